@@ -1,0 +1,11 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using Avalonia.Styling;
+
+namespace ArchiveTools.Shared.Theme;
+
+public class HouseTheme : Styles
+{
+    public HouseTheme() => AvaloniaXamlLoader.Load(this);
+}
