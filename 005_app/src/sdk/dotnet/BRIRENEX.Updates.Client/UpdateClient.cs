@@ -141,3 +141,25 @@ public enum MsiUiLevel
 }
 
 public sealed class UpdateException(string message, Exception? inner = null) : Exception(message, inner);
+
+public sealed class DownloadException(string message) : Exception(message);
+
+/// <summary>The client's own reading of version strings: three parts (four when the fourth is set).</summary>
+internal static class AppVersion
+{
+    public static string Normalize(Version version)
+        => version.Revision > 0
+            ? $"{version.Major}.{version.Minor}.{Math.Max(version.Build, 0)}.{version.Revision}"
+            : $"{version.Major}.{version.Minor}.{Math.Max(version.Build, 0)}";
+
+    public static bool TryParse(string? text, out Version version)
+    {
+        version = new Version(0, 0, 0, 0);
+        if (!Version.TryParse(text?.Trim().TrimStart('v', 'V'), out var read)) return false;
+        version = new Version(read.Major, read.Minor, Math.Max(read.Build, 0), Math.Max(read.Revision, 0));
+        return true;
+    }
+
+    public static Version Parse(string text)
+        => TryParse(text, out var version) ? version : throw new FormatException($"'{text}' is not a version.");
+}

@@ -171,13 +171,13 @@ public sealed class UpdateClient : IDisposable
         if (release.Version != AppVersion.Normalize(AppVersion.Parse(release.Version)))
             throw new ArgumentException($"'{release.Version}' is not a plain version.", nameof(release));
         var artifact = release.Artifact;
-        if (!ApiQuery.Safe(artifact.File))
+        if (!ApiQuery.Safe(artifact.FileName))
             throw new DownloadException("The update's file name is not a plain file name.");
         if (!ServiceUrls.IsAllowedDownload(artifact.Url, _o.AllowInsecureHttp))
             throw new DownloadException("The update's download address is not https.");
 
         Directory.CreateDirectory(DownloadsDir);
-        var target = Path.Combine(DownloadsDir, artifact.File);
+        var target = Path.Combine(DownloadsDir, artifact.FileName);
 
         // Schon da und stimmt die Prüfsumme → nichts laden.
         if (File.Exists(target) && string.Equals(await Sha256Async(target, ct), artifact.Sha256, StringComparison.OrdinalIgnoreCase))
