@@ -115,10 +115,10 @@ public static class ScanKinds
             case ScanKind.Dithered:
                 return Bilevel.Dither(scanned);
             case ScanKind.Colour8:
-                scanned.Kind = FrameCut.Colours(scanned, 256) <= 256 ? PixelKind.Colour8 : PixelKind.Colour24;
+                scanned.Kind = FrameCut.Colours(scanned, 256) <= 256 ? PixelKind.Palette : PixelKind.Colour;
                 return scanned;
             default:
-                scanned.Kind = scanned.IsGray ? PixelKind.Gray : PixelKind.Colour24;
+                scanned.Kind = scanned.IsGray ? PixelKind.Gray : PixelKind.Colour;
                 return scanned;
         }
     }

@@ -30,7 +30,7 @@ public static class ThumbnailCache
     {
         Raster image = PictureFile.Read(imagePath);
         image.ShrinkToFit(size);
-        PictureFile.Write(png, image, new OutputFile(OutputFormat.Png, TiffCompression.Deflate, TiffCompression.Deflate, TiffCompression.Deflate, Quality: 90, Raster: true));
+        PictureFile.Write(png, image, new OutputFile(OutputFormat.Png, TiffCompression.Deflate, TiffCompression.Deflate, TiffCompression.Deflate, JpegQuality: 90, KeepsColour: true));
     };
 
     private static readonly ConcurrentDictionary<string, object> Making = new();

@@ -100,13 +100,13 @@ public sealed class ColourSnap
 
         var edits = settings.Edits ?? new();
         if (settings is { ReduceColours: true, ReduceTo: ReduceTarget.Palette, HasPalette: true }
-            && (settings.Mode == Mode.Mono || settings.ColorSegmentation))
+            && (settings.Mode == ColourMode.BlackAndWhite || settings.ColorSegmentation))
         {
             var palette = settings.PaletteColours.Select(p => p.Colour).Distinct().ToArray();
             return new ColourSnap(palette, palette);
         }
 
-        bool picker = settings.Mode == Mode.Mono && !settings.Posterize
+        bool picker = settings.Mode == ColourMode.BlackAndWhite && !settings.Posterize
             && settings.ReduceColours && settings.ReduceTo == ReduceTarget.Grey
             && ColourSettings.PowerOfTwo(settings.Colours) == Most;
         if (picker)

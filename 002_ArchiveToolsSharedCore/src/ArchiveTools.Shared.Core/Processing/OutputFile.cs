@@ -37,7 +37,7 @@ public sealed record OutputFile(
     {
         var wanted = kind switch
         {
-            PixelKind.Grey => Grey,
+            PixelKind.Gray => Grey,
             PixelKind.Bilevel => Bitonal,
             _ => Colour
         };

@@ -273,7 +273,7 @@ internal static class Sane
   }
 
   /// <summary>One option descriptor: its number, what it is called and its title, its value's type, unit, size and capabilities, the constraint on its value, and the constraint's range or value lists</summary>
-  public sealed record Option(int Number, string Name, string Title, ValueType Type, Unit Unit, int Size, Capabilities Capabilities, Constraint Constraint, (int Min, int Max, int Quant) Range, int[] Words, string[] Strings)
+  public sealed record Option(int Number, string Name, string Title, ValueType Type, Unit Unit, int Size, Capabilities Capabilities, Constraint Constraint, (int Min, int Max, int Quantum) Range, int[] Words, string[] Strings)
   {
     public bool Settable => (Capabilities & (Capabilities.SoftSelect | Capabilities.Inactive)) == Capabilities.SoftSelect;
 

@@ -33,7 +33,7 @@ public static partial class LosslessTurn
         return compression ?? 1;
     }
 
-    private static string Writable(int compression)
+    private static string? Writable(int compression)
     {
         if (StoredPicture.Writable(compression))
         {
@@ -47,6 +47,52 @@ public static partial class LosslessTurn
         }
 
         return $"its compression ({compression}) cannot be written again";
+    }
+
+    /// <summary>Why a picture cannot be turned or saved in its place, or null when it can.</summary>
+    public static string? Refusal(string path)
+    {
+        string extension = Path.GetExtension(path).ToLowerInvariant();
+
+        if (!Extensions.Contains(extension))
+        {
+            return "it is not a TIFF, PNG or JPG";
+        }
+
+        if (!File.Exists(path))
+        {
+            return "it is not there";
+        }
+
+        if (File.GetAttributes(path).HasFlag(FileAttributes.ReadOnly))
+        {
+            return "it is read-only";
+        }
+
+        if (extension is ".jpg" or ".jpeg")
+        {
+            return JpegTurn.Refusal(path);
+        }
+
+        if (extension is ".png")
+        {
+            return null;
+        }
+
+        try
+        {
+            return Compression(path) switch
+            {
+                null => "its pages are compressed in different ways",
+                -1 => "it is a BigTIFF, which is not written again",
+                7 => JpegTiffTurn.Refusal(path),
+                int compression => Writable(compression),
+            };
+        }
+        catch (Exception caught) when (caught is InvalidDataException or EndOfStreamException or IOException)
+        {
+            return "it cannot be read";
+        }
     }
 
     public static string Turn(string path, int quarters)
@@ -81,7 +127,7 @@ public static partial class LosslessTurn
 
             foreach (StoredPage page in picture.Pages)
             {
-                page.Replace(page.Pixels.Turned(quarters), swapsSize: quarters % 2 == 1);
+                page.Replace(page.Pixels.Turned(quarters), transposed: quarters % 2 == 1);
             }
 
             WriteNew(temporary, picture.Write());

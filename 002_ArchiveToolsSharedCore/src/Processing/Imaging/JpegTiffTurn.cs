@@ -209,6 +209,19 @@ public static partial class JpegTiffTurn
             Put16(at + 10, (ushort) v);
         }
 
+        // the two RATIONAL values of a turn's swapped sides (the resolutions across and down) traded
+        void SwapRationals(int tagA, int tagB)
+        {
+            if (Entry(tagA) is not { } a || Entry(tagB) is not { } b || U16(a + 2) != Rational || U16(b + 2) != Rational
+                || Count(a) != 1 || Count(b) != 1) return;
+            var atA = (int) U32(a + 8);
+            var atB = (int) U32(b + 8);
+            if (atA < 0 || atB < 0 || atA + 8 > _data.Length || atB + 8 > _data.Length) return;
+            var first = _data.AsSpan(atA, 8).ToArray();
+            _data.AsSpan(atB, 8).CopyTo(_data.AsSpan(atA, 8));
+            first.CopyTo(_data.AsSpan(atB, 8));
+        }
+
         void SwapSampling()
         {
             if (Entry(530) is not { } at || U16(at + 2) != Short || Count(at) != 2) return;

@@ -2,6 +2,7 @@ using System.Text;
 
 namespace ArchiveTools.Shared.Processing.Pdf;
 
+/// <summary>Any value in a PDF file.</summary>
 public abstract class PdfObject
 {
     public abstract void Write(Stream to);
@@ -13,6 +14,7 @@ public abstract class PdfObject
     }
 }
 
+/// <summary>The PDF <c>null</c> - there only for the vials nothing was put in.</summary>
 public sealed class PdfNull : PdfObject
 {
     public static readonly PdfNull Value = new();
@@ -25,6 +27,7 @@ public sealed class PdfBool(bool value) : PdfObject
     public override void Write(Stream to) => Ascii(to, Value ? "true" : "false");
 }
 
+/// <summary>A number.</summary>
 public sealed class PdfNumber(double value) : PdfObject
 {
     public double Value { get; } = value;
@@ -41,6 +44,7 @@ public sealed class PdfNumber(double value) : PdfObject
     }
 }
 
+/// <summary>A name such as <c>/FlateDecode</c>.</summary>
 public sealed class PdfName : PdfObject
 {
     public PdfName(string name) => Name = name;

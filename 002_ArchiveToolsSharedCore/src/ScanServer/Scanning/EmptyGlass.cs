@@ -287,7 +287,7 @@ public static class EmptyGlass
     {
         var flatbed = (await driver.AbilitiesAsync(scannerId))?.Flatbed ?? throw new InvalidOperationException("The scanner has no flatbed.");
         var dpi = flatbed.Resolutions.Where(d => d >= Dpi).DefaultIfEmpty(flatbed.Resolutions.DefaultIfEmpty(Dpi).Max()).Min();
-        var colour = flatbed.Colour ? ScanColour.Colour : ScanColour.Gray;
+        var colour = flatbed.Colour ? ScanColour.Colour : ScanColour.Grey;
         var format = flatbed.Formats.Contains(ScanFormat.Png) ? ScanFormat.Png : ScanFormat.Tiff;
         return await driver.ScanBedAsync(scannerId, new(dpi, colour, format), null, progress, cancel);
     }

@@ -106,7 +106,7 @@ public static class FrameCut
     {
         var raster = PictureFile.ToRaster(PictureFile.Decode(new MemoryStream(scanned.Data, writable: false)), false);
         raster.DpiX = raster.DpiY = dpi;
-        raster.Kind = raster.IsGray ? PixelKind.Grey : PixelKind.Colour;
+        raster.Kind = raster.IsGray ? PixelKind.Gray : PixelKind.Colour;
         return raster;
     }
 

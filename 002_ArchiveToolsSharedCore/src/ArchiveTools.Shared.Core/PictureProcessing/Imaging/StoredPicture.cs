@@ -412,7 +412,7 @@ public sealed class StoredPicture
         public int BitDepth, ColourType, Interlace;
 
         /// <summary> The chunks in their order, type and body, with an empty one where the image data went. </summary>
-        public readonly List<(string Type, byte[] Body)> Kept = [];
+        public readonly List<(string Name, byte[] Bytes)> Kept = [];
     }
 
     private static StoredPicture ReadPng(byte[] data)

@@ -1,5 +1,3 @@
-using ArchiveTools.Shared.Processing.DataTypes;
-
 namespace ArchiveTools.Shared.Processing.Imaging;
 
 public readonly record struct ImageHeader(int Width, int Height, double DpiX, double DpiY);

@@ -150,12 +150,12 @@ public static class PictureFile
     public static Depth StoredDepth(string path)
     {
         var header = StoredHeader(path);
-        var monochrome = header.BitsPerSample == 1 && header.Kind is StoredKind.Plain or StoredKind.Compressed or StoredKind.Packed;
+        var monochrome = header.BitsPerSample == 1 && header.Kind is StoredKind.Bilevel or StoredKind.Gray;
         return monochrome ? Depth.Bitonal : !header.IsGray ? Depth.Colour : Depth.Grey;
     }
 
     /// <summary>The list of colours a picture on disk is indexed by, found from its header alone.</summary>
-    public static IReadOnlyList<Bgr> StoredPalette(string path) => StoredHeader(path).Palette;
+    public static IReadOnlyList<Bgr> StoredPalette(string path) => StoredHeader(path).Palette ?? [];
 
     /// <summary>Reads a picture from disk, with any transparency dropped.</summary>
     public static Raster Read(string path) => Read(path, overWhite: false);

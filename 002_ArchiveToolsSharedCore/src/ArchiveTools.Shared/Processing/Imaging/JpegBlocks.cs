@@ -53,7 +53,7 @@ public sealed class JpegBlocks
 
     /// <summary>The segments kept as they are - the application segments and comments, in the order they came in
     /// and each with its marker.</summary>
-    public List<(byte Marker, byte[] Data)> Kept { get; private init; } = [];
+    public List<(byte Signature, byte[] Body)> Kept { get; private init; } = [];
 
     public int MaxH => Components.Max(c => c.H);
     public int MaxV => Components.Max(c => c.V);
@@ -61,7 +61,7 @@ public sealed class JpegBlocks
     /// <summary>A picture built in place of a read file, from its size, its components, its quantisation tables and
     /// the segments to be kept with it.</summary>
     public static JpegBlocks Make(int width, int height, IReadOnlyList<Component> components,
-        ushort[][] quant, List<(byte Marker, byte[] Data)> kept) =>
+        ushort[][] quant, List<(byte Signature, byte[] Body)> kept) =>
         new() { Width = width, Height = height, Components = components, Quant = quant, Kept = kept };
 
     /// <summary>
@@ -358,7 +358,7 @@ public sealed class JpegBlocks
         public bool Progressive;
         public Component[]? Components;
         public readonly ushort[][] Quant = new ushort[4][];
-        public readonly List<(byte Marker, byte[] Data)> Kept = [];
+        public readonly List<(byte Signature, byte[] Body)> Kept = [];
         private readonly Huffman?[] _dc = new Huffman?[4], _ac = new Huffman?[4];
         private int _restart;
         private bool _sequential;
@@ -890,4 +890,10 @@ public sealed class JpegBlocks
         public void Dc(int table, int size, int bits) { dc[table].Put(writer, size); writer.Put(bits, size); }
         public void Ac(int table, int symbol, int size, int bits) { ac[table].Put(writer, symbol); writer.Put(bits, size); }
     }
+}
+
+/// <summary>What the JPG block code throws on a JPG it cannot take apart or put together again; Why says why.</summary>
+public sealed class JpegRefusedException(string why) : Exception(why)
+{
+    public string Why { get; } = why;
 }

@@ -324,6 +324,45 @@ public static partial class WebPLossless
     }
 
     /// <summary>
+    /// Writes the prefix code of a histogram — a simple code for one or two symbols under 256,
+    /// else the code lengths, themselves coded — and gives the code its symbols are put with.
+    /// </summary>
+    private static Code WriteCode(BitWriter bits, long[] counts)
+    {
+        var used = Enumerable.Range(0, counts.Length).Where(s => counts[s] > 0).ToArray();
+        if (used.Length <= 2 && used.All(s => s < 256))
+        {
+            int[] symbols = used.Length == 0 ? [0] : used;
+            bits.Write(1, 1);
+            bits.Write((uint)symbols.Length - 1, 1);
+            bits.Write(1, 1);   // the first symbol in eight bits
+            foreach (int symbol in symbols) bits.Write((uint)symbol, 8);
+            var simple = new int[counts.Length];
+            if (symbols.Length == 2) simple[symbols[0]] = simple[symbols[1]] = 1;
+            return new Code(simple, Canonical(simple));
+        }
+
+        var lengths = Lengths(counts, 15);
+        var lengthCounts = new long[CodeLengthOrder.Length];
+        foreach (int length in lengths) lengthCounts[length]++;
+        var lengthLengths = Lengths(lengthCounts, 7);
+        int written = CodeLengthOrder.Length;
+        while (written > 4 && lengthLengths[CodeLengthOrder[written - 1]] == 0) written--;
+        bits.Write(0, 1);
+        bits.Write((uint)written - 4, 4);
+        for (int i = 0; i < written; i++) bits.Write((uint)lengthLengths[CodeLengthOrder[i]], 3);
+        bits.Write(0, 1);   // a length for every symbol follows
+        var lengthCode = Alone(lengthLengths);
+        foreach (int length in lengths) lengthCode.Put(bits, length);
+        return Alone(lengths);
+
+        // A code of one symbol reads it in no bits.
+        static Code Alone(int[] lengths) => lengths.Count(l => l > 0) == 1
+            ? new Code(new int[lengths.Length], new uint[lengths.Length])
+            : new Code(lengths, Canonical(lengths));
+    }
+
+    /// <summary>
     /// The lengths Huffman assigns — but never more than the limit, by halving the
     /// frequencies until they fit.
     /// </summary>

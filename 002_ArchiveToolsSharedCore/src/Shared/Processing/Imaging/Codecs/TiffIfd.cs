@@ -113,7 +113,7 @@ internal sealed class TiffIfd
         return result;
     }
 
-    public long Number(int tag, long fallback) => Numbers(tag) is { Length: >= 1 } numbers ? numbers[0] : fallback;
+    public long Number(int tag, long fallback = 0) => Numbers(tag) is { Length: >= 1 } numbers ? numbers[0] : fallback;
 
     public double[]? Reals(int tag)
     {

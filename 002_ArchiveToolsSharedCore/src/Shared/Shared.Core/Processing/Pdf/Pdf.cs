@@ -2,32 +2,6 @@ using System.IO.Compression;
 
 namespace ArchiveTools.Shared.Processing.Pdf;
 
-/// <summary>Any value in a PDF file.</summary>
-public abstract class PdfObject
-{
-    public abstract void Write(Stream to);
-
-    protected static void Ascii(Stream to, string text) => to.Write(text.Select(c => (byte)c).ToArray());
-}
-
-/// <summary>A number.</summary>
-public sealed class PdfNumber(double value) : PdfObject
-{
-    public double Value { get; } = value;
-
-    public static string Format(double value) => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) ?? "0";
-
-    public override void Write(Stream to) => Ascii(to, Format(Value));
-}
-
-/// <summary>A name such as <c>/FlateDecode</c>.</summary>
-public sealed class PdfName(string value) : PdfObject
-{
-    public string Value { get; } = value;
-
-    public override void Write(Stream to) => Ascii(to, "/" + Value);
-}
-
 /// <summary>A string, held as the bytes that go between the brackets.</summary>
 public sealed class PdfString(byte[] bytes, bool hex = false) : PdfObject
 {
@@ -247,11 +221,4 @@ public sealed class PdfWriter
         var bytes = latin1 ? System.Text.Encoding.Latin1.GetBytes(text) : System.Text.Encoding.ASCII.GetBytes(text);
         to.Write(bytes, 0, bytes.Length);
     }
-}
-
-/// <summary>The PDF <c>null</c> - there only for the vials nothing was put in.</summary>
-file sealed class PdfNull : PdfObject
-{
-    public static readonly PdfNull Value = new();
-    public override void Write(Stream to) => Ascii(to, "null");
 }

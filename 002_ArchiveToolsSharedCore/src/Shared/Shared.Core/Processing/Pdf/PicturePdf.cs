@@ -67,7 +67,7 @@ public static class PicturePdf
     {
         var width = picture.Width;
         var height = picture.Height;
-        switch (PictureOutput.KindToWrite(picture))
+        switch (PictureOutput.KindToWrite(picture, false))
         {
             case PixelKind.Bilevel:
             {

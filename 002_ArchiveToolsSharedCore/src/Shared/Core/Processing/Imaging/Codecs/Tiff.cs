@@ -79,7 +79,7 @@ public static class Tiff
       Width = p.Width, Height = p.Height, DpiX = p.DpiX, DpiY = p.DpiY,
       Kind = p.Photometric switch
       {
-         0 or 1 => p.Bits == 1 ? StoredKind.Mask : StoredKind.Grey,
+         0 or 1 => p.Bits == 1 ? StoredKind.Bilevel : StoredKind.Gray,
          3 => StoredKind.Palette,
          5 => StoredKind.Cmyk,
          _ => StoredKind.Rgb
@@ -489,12 +489,15 @@ public static class Tiff
          case TiffCompression.Jpeg:
             compressed = 7;
             break;
+         case TiffCompression.Packbits:
+            compressed = 32773;
+            break;
          default:
             compressed = 8;
             break;
       }
 
-      if (compression == TiffCompression.CcittG4 && layout != PixelLayout.Mask)
+      if (compression == TiffCompression.CcittG4 && layout != PixelLayout.Bilevel)
          throw new ArgumentException("CCITT Group 4 is for black and white only.", nameof(compression));
       if (compression == TiffCompression.Jpeg && layout is not (PixelLayout.Gray8 or PixelLayout.Bgr24))
          throw new ArgumentException("JPEG is for grey and colour only.", nameof(compression));
@@ -512,7 +515,7 @@ public static class Tiff
             Rational(TiffTag.ReferenceBlackWhite, (0, 1), (255, 1), (128, 1), (255, 1), (128, 1), (255, 1));
          }
       }
-      else if (layout == PixelLayout.Mask)
+      else if (layout == PixelLayout.Bilevel)
       {
          var rowBytes = (width + 7) / 8;
          Short(TiffTag.BitsPerSample, 1);
@@ -537,7 +540,7 @@ public static class Tiff
                var keep = (byte)(0xFF << (8 - (width & 7)));
                for (var y = 0; y < height; y++) inverted[y * rowBytes + rowBytes - 1] &= keep;
             }
-            data = Compress(inverted, compression);
+            data = Compress(inverted, compression, rowBytes);
          }
       }
       else
@@ -572,7 +575,8 @@ public static class Tiff
             }
             Short(TiffTag.ColorMap, map);
          }
-         data = Compress(Rows(width, height, layout, pixels, deep, bits), compression);
+         var rows = Rows(width, height, layout, pixels, deep, bits);
+         data = Compress(rows, compression, rows.Length / height);
       }
 
       Short(TiffTag.Compression, compressed);
@@ -668,12 +672,14 @@ public static class Tiff
       return output;
    }
 
-   internal static byte[] Compress(byte[] rows, TiffCompression compression)
+   internal static byte[] Compress(byte[] rows, TiffCompression compression, int rowBytes = 0)
    {
       switch (compression)
       {
          case TiffCompression.None:
             return rows;
+         case TiffCompression.Packbits:
+            return PackBits.Encode(rows, rowBytes);
          case TiffCompression.Lzw:
             return TiffLzw.Encode(rows);
          default:

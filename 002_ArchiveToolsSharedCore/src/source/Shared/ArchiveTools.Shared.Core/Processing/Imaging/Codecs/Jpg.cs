@@ -659,6 +659,54 @@ public static partial class Jpeg
         }
     }
 
+    // The segments up to the first scan: the frame's size and components, the JFIF and Adobe
+    // segments, and the EXIF orientation.
+    private static Markers Walk(Stream stream)
+    {
+        var m = new Markers();
+        int Next() => stream.ReadByte() is var b and >= 0 ? b : throw new InvalidDataException("The JPG ends early.");
+        if (Next() != 0xFF || Next() != 0xD8) throw new PictureRefusedException("it is not a JPG");
+        bool framed = false;
+        while (true)
+        {
+            if (Next() != 0xFF) throw new InvalidDataException("The JPG is broken.");
+            int marker = Next();
+            while (marker == 0xFF) marker = Next();
+            if (marker is 0x01 or (>= 0xD0 and <= 0xD8)) continue;
+            if (marker is 0xD9 or 0xDA) break;
+            int length = Next() << 8 | Next();
+            if (length < 2) throw new InvalidDataException("The JPG is broken.");
+            var body = new byte[length - 2];
+            stream.ReadExactly(body);
+            switch (marker)
+            {
+                case 0xE0 when body.Length >= 12 && body.AsSpan(0, 5).SequenceEqual("JFIF\0"u8):
+                {
+                    m.Jfif = true;
+                    int x = body[8] << 8 | body[9], y = body[10] << 8 | body[11];
+                    if (body[7] == 1) (m.DpiX, m.DpiY) = (x, y);
+                    else if (body[7] == 2) (m.DpiX, m.DpiY) = (x * 2.54, y * 2.54);
+                    break;
+                }
+                case 0xE1 when JpegTurn.Exif.Is(body):
+                    m.Orientation = JpegTurn.Exif.Orientation(body) is var o and >= 1 and <= 8 ? o : 1;
+                    break;
+                case 0xEE when body.Length >= 12 && body.AsSpan(0, 5).SequenceEqual("Adobe"u8):
+                    m.Adobe = body[11];
+                    break;
+                case >= 0xC0 and <= 0xCF and not (0xC4 or 0xC8 or 0xCC) when body.Length >= 6:
+                    m.Height = body[1] << 8 | body[2];
+                    m.Width = body[3] << 8 | body[4];
+                    m.Components = body[5];
+                    m.Ids = Enumerable.Range(0, m.Components).Select(i => 6 + 3 * i < body.Length ? body[6 + 3 * i] : (byte)0).ToArray();
+                    framed = true;
+                    break;
+            }
+        }
+        if (!framed || m.Width <= 0 || m.Height <= 0) throw new InvalidDataException("The JPG is broken.");
+        return m;
+    }
+
     private sealed class Markers
     {
         public int Width;
