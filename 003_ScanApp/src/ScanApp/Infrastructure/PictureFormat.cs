@@ -83,7 +83,7 @@ public static class PictureFiles
 		{
 			FileFormat.Png => OutputFormat.Png,
 			_ => OutputFormat.Tiff
-		}, format.BlackWhite, format.Grey, format.Colour, format.JpgQuality, Median: false));
+		}, format.BlackWhite, format.Grey, format.Colour, format.JpgQuality));
 	}
 
 	private static void WriteFile(Raster picture, string path, PictureFormat format, string producer)
@@ -98,9 +98,9 @@ public static class PictureFiles
 		var output = new OutputFile(format.Format switch
 		{
 			FileFormat.Png => OutputFormat.Png,
-			FileFormat.Jpg => OutputFormat.Jpg,
+			FileFormat.Jpg => OutputFormat.Jpeg,
 			_ => OutputFormat.Tiff
-		}, format.BlackWhite, format.Grey, format.Colour, format.JpgQuality, Median: false);
+		}, format.BlackWhite, format.Grey, format.Colour, format.JpgQuality);
 		PictureFile.Write(picture, path, output);
 	}
 }

@@ -69,12 +69,11 @@ public sealed class StitchHost : ArchiveTools.Shared.Dialogs.IStitchHost
         }
 
         var output = new OutputFile(
-            format.Format switch { FileFormat.Png => OutputFormat.Png, FileFormat.Jpg => OutputFormat.Jpg, _ => OutputFormat.Tiff },
+            format.Format switch { FileFormat.Png => OutputFormat.Png, FileFormat.Jpg => OutputFormat.Jpeg, _ => OutputFormat.Tiff },
             format.BlackWhite,
             format.Grey,
             format.Colour,
-            format.JpgQuality,
-            transparent: false);
+            format.JpgQuality);
 
         // When the sheet records which of its pixels a part covered, the rest is written transparent.
         if (result.Covered is { } covered)
