@@ -11,7 +11,7 @@ public sealed record ScannedPicture(byte[] Data, string Extension);
 public readonly record struct ScanProgress(int Page, int Percent);
 
 /// <summary>Outcome of a feeder probe: the page count and a fault description.</summary>
-public sealed record FeedResult(int Pages, string Fault);
+public sealed record FeedResult(int Pages, string? Fault);
 
 /// <summary>Requested device settings for a scan.</summary>
 public sealed record ScanSettings(int Dpi, ScanColour Colour, ScanFormat Format)

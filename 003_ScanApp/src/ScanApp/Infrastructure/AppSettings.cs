@@ -41,8 +41,8 @@ public sealed class ScannerSettings
 	/// </summary>
 	public double Width { get; set; }
 	public double Height { get; set; }
-	public ScannerLevel SaidBrightness { get; set; }
-	public ScannerLevel SaidContrast { get; set; }
+	public ScannerLevel? SaidBrightness { get; set; }
+	public ScannerLevel? SaidContrast { get; set; }
 	public int? Brightness { get; set; }
 	public int? Contrast { get; set; }
 }

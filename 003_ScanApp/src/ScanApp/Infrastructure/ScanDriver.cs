@@ -19,7 +19,7 @@ public sealed class ScanDriver : IScanDriver
 
 	public ScanDriver() : this(Scanners.Driver) { }
 
-	public static Func<Action, IDisposable> Button => pressed => ScanButton.Listen(pressed);
+	public static Func<Action, IDisposable?> Button => pressed => OperatingSystem.IsWindows() ? ScanButton.Listen(pressed) : null;
 
 	public async Task<IReadOnlyList<ScannerInfo>> FindAsync()
 	{

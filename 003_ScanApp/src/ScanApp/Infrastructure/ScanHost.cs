@@ -22,7 +22,7 @@ public sealed class ScanHost : IScanHost
 	public static bool Holds(AppSettings settings, ScanKind kind) =>
 		settings.Format != FileFormat.Jpg
 		&& !(settings.Format == FileFormat.Pdf && settings.PdfCompression == PdfCompression.Jpg)
-		|| kind != ScanKind.Color && kind != ScanKind.GrayDeep && kind != ScanKind.Depth24
+		|| kind != ScanKind.Colour8
 		&& ScanKinds.Count(kind) == 0 && !ScanKinds.Deep(kind);
 
 	public string NextName

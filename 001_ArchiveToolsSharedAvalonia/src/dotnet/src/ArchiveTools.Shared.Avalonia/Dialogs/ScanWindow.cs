@@ -103,7 +103,7 @@ public partial class ScanWindow : Window
 	internal readonly ProgressBar Bar;
 	internal readonly Button StopButton;
 
-	public Func<Action, IDisposable>? ListenForButton { get; init; }
+	public Func<Action, IDisposable?>? ListenForButton { get; init; }
 
 	public int Written { get; private set; }
 
@@ -333,7 +333,7 @@ public partial class ScanWindow : Window
 		ScanMode.Colour => KindIn(BedColourKind),
 		ScanMode.Grey => KindIn(BedGreyKind),
 		ScanMode.BlackWhite => BedBlackWhite.IsVisible ? KindIn(BedBlackWhiteKind) : null,
-		_ => _abilities?.Flatbed?.Auto == true ? ScanKind.Automatic : null,
+		_ => _abilities?.Flatbed?.Auto == true ? ScanKind.Auto : null,
 	};
 
 	ScanKind? FeedKind(ScanMode mode) => mode switch
@@ -341,7 +341,7 @@ public partial class ScanWindow : Window
 		ScanMode.Colour => KindIn(FeedColourKind),
 		ScanMode.Grey => KindIn(FeedGreyKind),
 		ScanMode.BlackWhite => FeedBlackWhite.IsVisible ? KindIn(FeedBlackWhiteKind) : null,
-		_ => _abilities?.Feeder?.Auto == true ? ScanKind.Automatic : null,
+		_ => _abilities?.Feeder?.Auto == true ? ScanKind.Auto : null,
 	};
 
 	/// <summary>The mode to scan in: the last one pressed if it still has a kind.</summary>
@@ -565,8 +565,8 @@ public partial class ScanWindow : Window
 	void OnStop(object? sender, RoutedEventArgs e) => _cancel?.Cancel();
 
 	static ScanFormat Handed(SourceAbilities source)
-		=> !source.Formats.Contains(ScanFormat.Colours) && source.Formats.Count > 0
-			? ScanFormat.Deep : ScanFormat.Colours;
+		=> !source.Formats.Contains(ScanFormat.Png) && source.Formats.Count > 0
+			? ScanFormat.Tiff : ScanFormat.Png;
 
 	/// <summary>What the pictures say where there is nothing to show yet, and after.</summary>
 	void ShowNext() { Bar.Value = 0; StatusText.Text = "Next: " + _host.NextName; }

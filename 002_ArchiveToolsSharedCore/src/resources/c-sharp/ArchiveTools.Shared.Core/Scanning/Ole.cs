@@ -5,7 +5,7 @@ namespace ArchiveTools.Shared.Scanning;
 
 [GeneratedComInterface]
 [Guid("0000000C-0000-0000-C000-000000000046")]
-internal partial interface IStream : ISequentialStream
+internal unsafe partial interface IStream : ISequentialStream
 {
     [PreserveSig]
     public unsafe int Seek(long move, int origin, ulong* position);
