@@ -282,7 +282,7 @@ public static class Aligner
             var field = new WarpField(corners.Min(c => c.X) - 64, corners.Min(c => c.Y) - 64,
                 corners.Max(c => c.X) + 64, corners.Max(c => c.Y) + 64,
                 Math.Max(4, dpi / 40));
-            field.Fit(wishes[n], step, knotStep: 0.3, ridge: 5);
+            field.Fit(wishes[n], step, rest: 5);
             alignment.Warps[n] = field;
         }
     }

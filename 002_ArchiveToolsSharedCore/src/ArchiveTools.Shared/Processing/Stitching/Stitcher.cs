@@ -1,6 +1,4 @@
-using ArchiveTools.Shared.Helpers;
 using ArchiveTools.Shared.Processing.Imaging;
-using ArchiveTools.Shared.Processing.Reading;
 using Serilog;
 using System.Text.Json;
 
@@ -179,7 +177,7 @@ public static class Arrangement
             if (tile is null) return;
 
             lock (gate) drawn++;
-            if (tile.Value.Agreement < AgreementTiles.Threshold) return;
+            if (tile.Value.Weight < AgreementTiles.Threshold) return;
 
             lock (gate)
             {
