@@ -21,6 +21,7 @@ using Avalonia.Styling;
 using Avalonia.Themes.Fluent;
 using Avalonia.Utilities;
 using Avalonia.VisualTree;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace ArchiveTools.Shared.Theme;
 

@@ -95,6 +95,16 @@ public sealed partial class PictureView
         return true;
     }
 
+    /// <summary>Puts the ruler and the crop frame down.</summary>
+    public void ClearTools()
+    {
+        _toolDrag = ToolDrag.None;
+        _rulerFrom = _rulerTo = null;
+        _cropFrame = null;
+        _toolLayer.InvalidateVisual();
+        ToolsChanged?.Invoke(this, EventArgs.Empty);
+    }
+
     /// <summary>The point, clamped onto the picture.</summary>
     private Point KeptOn(Point shown) => new(Math.Clamp(shown.X, 0, _pictureWidth),
                                              Math.Clamp(shown.Y, 0, _pictureHeight));

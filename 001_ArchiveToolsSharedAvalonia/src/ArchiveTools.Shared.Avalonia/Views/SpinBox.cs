@@ -6,6 +6,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace ArchiveTools.Shared.Views;
 
@@ -18,6 +19,31 @@ public sealed class SpinBox : UserControl
     private readonly TextBox _text;
     private double _value;
     private bool _showing;
+
+    public SpinBox()
+    {
+        _text = new TextBox { MinWidth = 40, HorizontalContentAlignment = HorizontalAlignment.Right };
+        _text.Classes.Add("bare");
+        // Tunnelling, so the arrows step before the text box takes them for its caret.
+        _text.AddHandler(KeyDownEvent, OnKeys, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        _text.PointerWheelChanged += OnWheel;
+        _text.GotFocus += OnGotFocus;
+        _text.LostFocus += OnLostFocus;
+        _text.TextChanged += OnTextChanged;
+        var arrows = new StackPanel
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            Children = { Arrow("M0,4 L4,0 L8,4 Z", StepUp), Arrow("M0,0 L4,4 L8,0 Z", StepDown) },
+        };
+        Grid.SetColumn(arrows, 1);
+        Content = Themed.Use(new Border
+        {
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(2),
+            Child = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Children = { _text, arrows } },
+        }, Border.BorderBrushProperty, "BorderBrush");
+        Show();
+    }
 
     public double Minimum { get; set; } = 0;
     public double Maximum { get; set; } = 100;

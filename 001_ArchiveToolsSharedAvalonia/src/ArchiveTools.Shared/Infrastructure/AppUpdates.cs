@@ -26,7 +26,8 @@ public static class AppUpdates
 
     const string PortableKind = "portable";
 
-    const string ServiceUrl = "https://update.example";
+    // The update service's address comes from a setting; a build with none set does not check.
+    static string? ServiceUrl => Environment.GetEnvironmentVariable(Tool.Identity.UpdateProduct.ToUpperInvariant() + "_UPDATE_URL");
 
     static string DisplayName => Tool.Identity.DisplayName;
 
@@ -37,6 +38,7 @@ public static class AppUpdates
 
     static UpdateClient? _client;
     static string? _clientChannel;
+    static string? _clientUrl;
 
     /// <summary>
     /// The update client for this tool and the chosen channel.
@@ -48,11 +50,12 @@ public static class AppUpdates
     /// </summary>
     static UpdateClient? ClientFor(string product, string channel)
     {
-        if (_client == null || !string.Equals(_clientChannel, channel, StringComparison.OrdinalIgnoreCase))
+        if (ServiceUrl is not { Length: > 0 } url) return null;
+        if (_client == null || !string.Equals(_clientChannel, channel, StringComparison.OrdinalIgnoreCase) || _clientUrl != url)
         {
             _client = new UpdateClient(new UpdateClientOptions
             {
-                BaseUrl = ServiceUrl,
+                BaseUrl = url,
                 Product = product,
                 Channel = channel,
                 PublicKeys = PublicKeys,
@@ -60,6 +63,7 @@ public static class AppUpdates
                 Kind = Portable ? PortableKind : null,
             });
             _clientChannel = channel;
+            _clientUrl = url;
         }
         return _client;
     }
@@ -103,7 +107,7 @@ public static class AppUpdates
         try { result = await client.CheckAsync(); }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            result = new UpdateCheckResult(UpdateCheckOutcome.NetworkError, null, ex.Message, client.ServiceUrl);
+            result = new UpdateCheckResult(UpdateCheckOutcome.Failed, null, ex.Message, client.ServiceUrl);
         }
         if (!result.Succeeded)
         {
@@ -144,16 +148,16 @@ public static class AppUpdates
         if (!CanInstall)
         {
             await MessageDialog.AskAsync(owner, "Update available", $"{DisplayName} {latest.Version} is available",
-                $"You have {client.CurrentVersion}.", "OK", null, null, false, details: latest.NotesMarkdown,
-                message: warning.TrimEnd());
+                $"You have {client.CurrentVersion}.", "OK", null, null, false, notes: latest.NotesMarkdown,
+                footer: warning.TrimEnd());
             return;
         }
         var answer = await MessageDialog.AskAsync(owner, "Update available", $"{DisplayName} {latest.Version} is available",
-            $"You have {client.CurrentVersion}.", Portable ? "Update" : "Install", null, "Not now", false, details: latest.NotesMarkdown,
-            message: warning + (Portable
+            $"You have {client.CurrentVersion}.", Portable ? "Update" : "Install", null, "Not now", false, notes: latest.NotesMarkdown,
+            footer: warning + (Portable
                 ? $"Updating closes {DisplayName} and starts the new version in its place."
                 : $"Installing closes {DisplayName}. Windows asks for permission, and it starts again afterwards."));
-        if (answer != MessageChoice.Accept) return;
+        if (answer != Answer.Confirm) return;
 
         DownloadedUpdate? update = null;
         var dialog = ProgressDialog.Determinate(owner, "Downloading the update",

@@ -5,7 +5,12 @@ using Avalonia.Styling;
 
 namespace ArchiveTools.Shared.Theme;
 
-public class HouseTheme : Styles
+public partial class HouseTheme : Styles
 {
-    public HouseTheme() => AvaloniaXamlLoader.Load(this);
+    // The XAML's styles first, the code-built ones after them, so that those stand where both say something.
+    public HouseTheme()
+    {
+        AvaloniaXamlLoader.Load(this);
+        InitializeComponent();
+    }
 }

@@ -12,7 +12,7 @@ namespace ArchiveTools.Shared.Infrastructure;
 /// Remembers the window's size and position between runs, in a file of its own. A failed read or write
 /// just means the next run opens in the default position — it is logged, nothing more.
 /// </summary>
-public static class WindowPlacement
+public static partial class WindowPlacement
 {
     public static void Restore(Window window)
     {

@@ -151,3 +151,11 @@ public sealed class MessageDialog : Window
             Opened += delegate { button.Focus(); };
     }
 }
+
+/// <summary>The answer a dialog gives: its confirming button, its alternative, or cancel.</summary>
+public enum Answer
+{
+    Confirm,
+    Alternative,
+    Cancel,
+}
