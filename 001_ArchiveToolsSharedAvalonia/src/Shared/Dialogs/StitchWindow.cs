@@ -94,6 +94,7 @@ public class StitchWindow : Window
     internal readonly Button RemoveButton = new() { Content = "Remove" };
     internal readonly Button NewButton = new() { Content = "New" };
     internal readonly CheckBox ShowSeamsCheck = new() { Content = "Show seams" };
+    internal readonly CheckBox StitchEdges = new() { Content = "Blend the edges" };
     internal readonly Button StitchButton = new() { Content = "Stitch" };
     internal readonly Button AsPlacedButton = new() { Content = "Use as placed" };
     internal readonly Button SaveButton = new() { Content = "Save" };
@@ -132,6 +133,12 @@ public class StitchWindow : Window
     public StitchWindow(IStitchHost host)
     {
         _host = host;
+        Title = "Stitch";
+        Width = 1180;
+        Height = 780;
+        MinWidth = 900;
+        MinHeight = 600;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Build();
         PartList.ItemsSource = _parts;
         Closing += OnClosing;
@@ -505,7 +512,7 @@ public class StitchWindow : Window
                 return;
             }
 
-            var result = await Task.Run(() => Compositor.Compose(alignment, StitchEdges.Checked, progress, token), token);
+            var result = await Task.Run(() => Compositor.Compose(alignment, StitchEdges.IsChecked == true, progress, token), token);
 
             _stitched = parts;
             _alignment = alignment;
@@ -701,6 +708,7 @@ public class StitchWindow : Window
             {
                 CardTitle("Sheet"),
                 ShowSeamsCheck,
+                Row(StitchEdges, new HintMark { Text = "Blends the parts into each other along each seam, so their edges do not show." }),
                 Row(StitchButton, AsPlacedButton, SaveButton)
             }
         };
