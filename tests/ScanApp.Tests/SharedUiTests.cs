@@ -57,7 +57,7 @@ public class SharedUiTests
     [Fact]
     public Task The_settings_pages_show_save_and_keep_the_colour_scheme() => Ui.Run(async () =>
     {
-        var settings = TestSettings.Register();
+        var settings = App.Settings;
         var pages = new SettingsPages();
         var appearance = new AppearancePage();
         pages.Pages.Add(appearance);
@@ -76,6 +76,7 @@ public class SharedUiTests
         ((ComboBox)((StackPanel)((Border)appearance.Content!).Child!).Children[1]).SelectedIndex = 1;
         pages.Keep();
         Assert.Equal(ColorScheme.Dark, settings.ColorScheme);
+        settings.ColorScheme = ColorScheme.Light;
         ColorSchemes.Apply(ColorScheme.Light);
         window.Close();
     });
@@ -119,7 +120,6 @@ public class SharedUiTests
     [Fact]
     public Task With_no_update_service_set_a_check_says_this_build_does_not_check() => Ui.Run(async () =>
     {
-        TestSettings.Register();
         Environment.SetEnvironmentVariable("SCANAPP_UPDATE_URL", null);
         var owner = Shown(new TextBlock());
         var checking = AppUpdates.CheckNowAsync(owner);

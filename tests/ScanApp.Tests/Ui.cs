@@ -1,5 +1,3 @@
-using ArchiveTools.Shared.Infrastructure;
-using ArchiveTools.Shared.Theme;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -7,12 +5,27 @@ using Avalonia.Interactivity;
 
 namespace ScanApp.Tests;
 
-// The one headless session the window tests share, on its own UI thread.
+// The one headless session the window tests share, running the program's own App on its own UI thread, with the
+// user's folders (settings, logs, cache, trash) in a folder of the tests'.
 public static class Ui
 {
-    static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(Ui));
+    public static readonly string Home = Directory.CreateTempSubdirectory("scanapp-home").FullName;
+    static readonly HeadlessUnitTestSession Session;
 
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    static Ui()
+    {
+        Environment.SetEnvironmentVariable("HOME", Home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+        Environment.SetEnvironmentVariable("XDG_CACHE_HOME", Path.Combine(Home, ".cache"));
+        Session = HeadlessUnitTestSession.StartNew(typeof(Entry));
+    }
+
+    // Apart from Ui, whose initialiser waits for the session that calls this.
+    static class Entry
+    {
+        public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
 
     public static Task Run(Func<Task> body) => Session.Dispatch(async () => { await body(); return 0; }, CancellationToken.None);
 
@@ -27,26 +40,5 @@ public static class Ui
             await Task.Delay(10);
         }
         throw new TimeoutException($"No {typeof(T).Name} opened.");
-    }
-
-    public sealed class TestApp : Application
-    {
-        public override void Initialize() => Styles.Add(new HouseTheme());
-    }
-}
-
-// Settings for the shared code while no program has registered its own.
-public sealed class TestSettings : IToolSettings
-{
-    public ColorScheme ColorScheme { get; set; }
-    public bool AutoUpdate { get; set; }
-    public string UpdateChannel { get; set; } = "stable";
-    public DateTime LastUpdateCheck { get; set; }
-
-    public static TestSettings Register()
-    {
-        var settings = new TestSettings();
-        Tool.Register(new ToolIdentity("ScanAppTests", "ScanApp", "ScanApp", "ScanApp"), () => settings, () => { });
-        return settings;
     }
 }

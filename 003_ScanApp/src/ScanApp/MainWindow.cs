@@ -1,13 +1,12 @@
 using ArchiveTools.Shared.Dialogs;
 using ArchiveTools.Shared.Infrastructure;
-using ArchiveTools.Shared.Pager;
 using ArchiveTools.Shared.Processing;
-using ArchiveTools.Shared.Rendering;
 using ArchiveTools.Shared.Scanning;
 using ArchiveTools.Shared.Views;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -16,7 +15,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using ScanApp.Dialogs;
 using ScanApp.Infrastructure;
-using ScanApp.Infrastructure.ArchiveExtensions;
 using ScanApp.Views;
 using Serilog;
 using System.Globalization;
@@ -36,7 +34,7 @@ public sealed class MainWindow : Window
         TextTrimming = TextTrimming.CharacterEllipsis,
     };
     private readonly ComboBox FormatBox = Choices(("TIFF", nameof(FileFormat.Tiff)), ("PNG", nameof(FileFormat.Png)), ("JPG", nameof(FileFormat.Jpg)), ("PDF", nameof(FileFormat.Pdf)));
-    private readonly ComboBox BlackWhiteBox = Choices([.. Compressions, ("CCITT G4", nameof(TiffCompression.CcittG4))]);
+    private readonly ComboBox BlackWhiteBox = Choices([.. Compressions, ("PackBits", nameof(TiffCompression.Packbits)), ("CCITT G4", nameof(TiffCompression.CcittG4))]);
     private readonly ComboBox GreyBox = Choices(Compressions);
     private readonly ComboBox ColourBox = Choices(Compressions);
     private readonly ComboBox PdfBox = Choices(("Lossless", nameof(PdfCompression.Lossless)), ("JPG", nameof(PdfCompression.Jpg)));

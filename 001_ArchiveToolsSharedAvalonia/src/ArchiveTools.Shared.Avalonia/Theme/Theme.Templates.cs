@@ -77,7 +77,12 @@ public partial class HouseTheme
     private static ResourceDictionary CreateTokenResources()
     {
         var tokens = new ResourceDictionary { ["UiFont"] = FontFamily.Default };
-        foreach (var icon in Icons) tokens[icon] = new RectangleGeometry(new Rect(0, 0, 0, 0));
+        // A square's diagonal that is never stroked: it takes the icon's room and shows nothing.
+        foreach (var icon in Icons)
+            tokens[icon] = new PathGeometry
+            {
+                Figures = [new PathFigure { StartPoint = new Point(0, 0), IsFilled = false, Segments = [new LineSegment { Point = new Point(20, 20), IsStroked = false }] }],
+            };
         return tokens;
     }
 

@@ -406,7 +406,7 @@ public sealed class AlbumWindow : Window
     // Asks before a save that overwrites the turned pictures.
     private async Task<bool> AskOverwriteAsync(string heading, string message) =>
         await MessageDialog.AskAsync(this, "Album", heading, message,
-            primary: "Overwrite", cancel: "Cancel") == Answer.Primary;
+            confirm: "Overwrite", cancel: "Cancel") == Answer.Confirm;
 
     // Re-entry is refused – a second click, or Ctrl+S, while a save is still under
     // way gets false.
@@ -493,7 +493,7 @@ public sealed class AlbumWindow : Window
 
     private Task<Answer> AskSaveAsync() => MessageDialog.AskAsync(this, "Album",
         "Save the changes?", _album.NotSaved(),
-        primary: "Save", alternate: "Don't save", cancel: "Cancel");
+        confirm: "Save", alternative: "Don't save", cancel: "Cancel");
 
     // Opens a picture in its own window and waits for it to close.
     internal async Task OpenAsync(AlbumPicture picture)
@@ -522,7 +522,7 @@ public sealed class AlbumWindow : Window
             e.Cancel = true;
             if (_saving) return;
             var answer = await (AskToSave ?? AskSaveAsync)();
-            bool stay = answer == Answer.Cancel || (answer == Answer.Primary && !await SaveChangesAsync());
+            bool stay = answer == Answer.Cancel || (answer == Answer.Confirm && !await SaveChangesAsync());
             if (stay) return;
             _mayClose = true;
             Close();

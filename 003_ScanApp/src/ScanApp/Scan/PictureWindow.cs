@@ -62,7 +62,7 @@ public sealed partial class PictureWindow : Window
         Turn180Button = Views.Build.RibbonButton("Turn 180°", "icTurn180", "Half a turn", (_, _) => Turn(2));
         RulerButton = Views.Build.RibbonTool("Ruler", "icRuler", "Drag a line along what should be level or upright (Shift+M)", (_, _) => TakeTool(PictureTool.Ruler));
         StraightenButton = Views.Build.RibbonButton("Straighten", "icLevel", "Turn the picture so the ruler lies level, or upright (Enter)", (_, _) => Straighten());
-        CropFrameButton = Views.Build.RibbonTool("Crop frame", "icCropFrame", "Drag a frame round what to keep (Shift+C)", (_, _) => TakeTool(PictureTool.CropFrame));
+        CropFrameButton = Views.Build.RibbonTool("Crop frame", "icCropFrame", "Drag a frame round what to keep (Shift+C)", (_, _) => TakeTool(PictureTool.Crop));
         CropButton = Views.Build.RibbonButton("Crop", "icCrop", "Cut the picture to the frame (Enter)", (_, _) => Crop());
         DeleteButton = Views.Build.RibbonButton("Delete", "icTrash", "Send to the Recycle Bin when saved (Del)", async (_, _) => await DeleteAsync());
         ResetButton = Views.Build.RibbonButton("Reset", "icRestore", "Back as it is on disk", (_, _) => Reset());
@@ -200,6 +200,23 @@ public sealed partial class PictureWindow : Window
         if (!System.IO.Path.GetExtension(path).StartsWith(".tif", StringComparison.OrdinalIgnoreCase)) return 1;
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         return Math.Max(1, StoredPicture.TiffPages(stream).Item2.Count);
+    }
+
+    /// <summary>Shows how the window stands: what can be done now, the tools in hand, the deleted mark, the status and the zoom.</summary>
+    private void ShowState()
+    {
+        bool shown = View.Source is not null;
+        SaveButton.IsEnabled = ResetButton.IsEnabled = HasChanges;
+        TurnLeftButton.IsEnabled = TurnRightButton.IsEnabled = Turn180Button.IsEnabled = shown;
+        RulerButton.IsEnabled = CropFrameButton.IsEnabled = shown;
+        DeleteButton.IsEnabled = shown && !_deleted;
+        StraightenButton.IsEnabled = View.StraightenTurn is not null;
+        CropButton.IsEnabled = View.CropPixels is not null;
+        RulerButton.IsChecked = View.Tool == PictureTool.Ruler;
+        CropFrameButton.IsChecked = View.Tool == PictureTool.Crop;
+        DeletedMark.IsVisible = _deleted;
+        StatusText.Text = _said;
+        ShowZoom();
     }
 
     /// <summary>Shows the size of the picture as it is shown, and the zoom.</summary>
@@ -417,7 +434,7 @@ public sealed partial class PictureWindow : Window
 
     /// <summary>The question asked when <see cref="AskToOverwrite"/> is unset.</summary>
     private async Task<bool> AskOverwriteAsync(string heading, string message)
-        => await MessageDialog.AskAsync(this, "Album", heading, message, "Overwrite", null, "Cancel") == Answer.Yes;
+        => await MessageDialog.AskAsync(this, "Album", heading, message, "Overwrite", null, "Cancel") == Answer.Confirm;
 
     /// <summary>Asks about work not saved before closing; when unset, the window asks.</summary>
     public Func<Task<Answer>>? AskToSave { get; }
@@ -447,10 +464,10 @@ public sealed partial class PictureWindow : Window
             case Key.S: if (control && !shift && !alt) return SaveChangesAsync();              break;
             case Key.R: if (control && !alt) { Turn(shift ? 3 : 1); return Task.CompletedTask; } break;
             case Key.M: if (keys == KeyModifiers.Shift) { TakeTool(PictureTool.Ruler); return Task.CompletedTask; } break;
-            case Key.C: if (keys == KeyModifiers.Shift) { TakeTool(PictureTool.CropFrame); return Task.CompletedTask; } break;
+            case Key.C: if (keys == KeyModifiers.Shift) { TakeTool(PictureTool.Crop); return Task.CompletedTask; } break;
             case Key.Enter:
                 if (keys == KeyModifiers.None && View.Tool == PictureTool.Ruler && View.Ruler is not null) { Straighten(); return Task.CompletedTask; }
-                if (keys == KeyModifiers.None && View.Tool == PictureTool.CropFrame && View.CropFrame is not null) { Crop(); return Task.CompletedTask; }
+                if (keys == KeyModifiers.None && View.Tool == PictureTool.Crop && View.CropFrame is not null) { Crop(); return Task.CompletedTask; }
                 break;
             case Key.Escape:
                 if (keys == KeyModifiers.None && View.Tool != PictureTool.None)
@@ -485,7 +502,7 @@ public sealed partial class PictureWindow : Window
             if (_saving) return;                            // already being decided: a second close has nothing to say
             var answer = await (AskToSave ?? AskSaveAsync)();
             _closing = true;                                // a delete the save carries out does not close the window a second time
-            var keep = answer == Answer.Cancel || (answer == Answer.Yes && !await SaveChangesAsync());
+            var keep = answer == Answer.Cancel || (answer == Answer.Confirm && !await SaveChangesAsync());
             _closing = false;
             if (keep) return;                               // left open
             _mayClose = true;                               // the asking is over; the same close now goes through

@@ -5,6 +5,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using ArchiveTools.Shared.Processing;
 using ArchiveTools.Shared.Processing.Imaging;
 using Avalonia.Media.Imaging;
@@ -278,7 +279,7 @@ namespace ScanApp.Infrastructure
         /// <param name="refusal">
         /// What refuses a picture (<see cref="LosslessTurn.Refusal"/> by default).
         /// </param>
-        public IReadOnlyList<(AlbumPicture, string Why)> Turn(int quarters, Func<string, string?>? refusal = null)
+        public IReadOnlyList<(AlbumPicture Picture, string Why)> Turn(int quarters, Func<string, string?>? refusal = null)
         {
             refusal ??= LosslessTurn.Refusal;
             var refused = new List<(AlbumPicture, string)>();
@@ -290,6 +291,51 @@ namespace ScanApp.Infrastructure
                     p.Turn += quarters;
             }
             return refused;
+        }
+
+        /// <summary>
+        /// Saves what is pending, one picture at a time: each turn through <paramref name="turnFile"/> (a lossless turn
+        /// by default), each deleted picture through <paramref name="sendFile"/> (to the trash by default). Each one done is
+        /// kept for <see cref="Took"/>; a stop at the token leaves the rest as they were.
+        /// </summary>
+        public Saved Save(IProgress<(int Index, int Count, string File)> progress, CancellationToken token,
+            Func<string, int, string?>? turnFile = null, Action<string>? sendFile = null)
+        {
+            turnFile ??= LosslessTurn.Turn;
+            sendFile ??= ArchiveTools.Shared.Infrastructure.RecycleBin.Send;
+            var pending = Pictures.Where(p => p.IsChanged).ToList();
+            int turned = 0, sent = 0;
+            var failed = new List<(AlbumPicture, string)>();
+            var trimmed = new List<(AlbumPicture, string)>();
+            for (var i = 0; i < pending.Count; i++)
+            {
+                token.ThrowIfCancellationRequested();
+                var p = pending[i];
+                progress.Report((i, pending.Count, p.Name));
+                try
+                {
+                    if (p.Deleted)
+                    {
+                        sendFile(p.Path);
+                        lock (_done) _done.Add((p, 0, true));
+                        sent++;
+                    }
+                    else
+                    {
+                        var quarters = p.Turn;
+                        var note = turnFile(p.Path, quarters);
+                        lock (_done) _done.Add((p, quarters, false));
+                        turned++;
+                        if (note is not null) trimmed.Add((p, note));
+                    }
+                }
+                catch (Exception e) when (e is not OperationCanceledException)
+                {
+                    failed.Add((p, e.Message));
+                }
+            }
+            progress.Report((pending.Count, pending.Count, ""));
+            return new Saved(turned, sent, failed, trimmed);
         }
 
         public void Delete()
