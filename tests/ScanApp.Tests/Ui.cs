@@ -29,6 +29,9 @@ public static class Ui
 
     public static Task Run(Func<Task> body) => Session.Dispatch(async () => { await body(); return 0; }, CancellationToken.None);
 
+    // Lets the layout and the bindings catch up with what was just done.
+    public static Task Settle() => Task.Delay(30);
+
     public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     // The dialog a window opened over itself, once it is open.
@@ -36,7 +39,11 @@ public static class Ui
     {
         for (int i = 0; i < 200; i++)
         {
-            if (owner.OwnedWindows.OfType<T>().FirstOrDefault() is { } found) return found;
+            if (owner.OwnedWindows.OfType<T>().FirstOrDefault() is { IsVisible: true } found)
+            {
+                await Settle();
+                return found;
+            }
             await Task.Delay(10);
         }
         throw new TimeoutException($"No {typeof(T).Name} opened.");

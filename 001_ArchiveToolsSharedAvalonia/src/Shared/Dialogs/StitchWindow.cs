@@ -512,7 +512,8 @@ public class StitchWindow : Window
                 return;
             }
 
-            var result = await Task.Run(() => Compositor.Compose(alignment, StitchEdges.IsChecked == true, progress, token), token);
+            var edges = StitchEdges.IsChecked == true;
+            var result = await Task.Run(() => Compositor.Compose(alignment, edges, progress, token), token);
 
             _stitched = parts;
             _alignment = alignment;
