@@ -320,3 +320,78 @@ public class ProgramTests
         main.Close();
     });
 }
+
+public class ProgramRuleTests
+{
+    [Fact]
+    public Task A_folder_with_no_trash_deletes_nothing() => Ui.Run(async () =>
+    {
+        var folder = Directory.CreateTempSubdirectory("no-trash").FullName;
+        PictureFile.Write(StitchingTests.Page(200, 100, 1), Path.Combine(folder, "pic0001.png"));
+        var album = new AlbumWindow(folder);
+        album.Show();
+        await Ui.Settle();
+        var picture = album.GetVisualDescendants().OfType<ItemsControl>().First(c => c.ItemsSource is IEnumerable<AlbumPicture>)
+            .Items.OfType<AlbumPicture>().Single();
+
+        album.ClickOn(picture, KeyModifiers.None, 1);
+        var deleting = album.Press(Key.Delete, KeyModifiers.None)!;
+        var refused = await Ui.Owned<MessageDialog>(album);
+        Assert.Contains(refused.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Delete is not possible here");
+        Ui.Click(refused.Buttons[0]);
+        await deleting;
+        Assert.False(picture.Deleted);
+        album.Close();
+    });
+}
+
+public class StitchViewTests
+{
+    // A part of 200 × 100 pixels at (50, 50) on a canvas shown at 100%, so the screen's pixels are the canvas's.
+    static (Window Window, StitchView View, List<object> Said) Canvas()
+    {
+        var view = new StitchView();
+        var window = new Window { Width = 600, Height = 400, Content = view };
+        window.Show();
+        var picture = new Avalonia.Media.Imaging.WriteableBitmap(new PixelSize(200, 100), new Vector(96, 96));
+        view.ShowCanvas([new StitchView.Layer(0, picture, new Size(200, 100), Similarity.Of(0, 1, 50, 50), new Rect(0, 0, 200, 100))], 0, fit: false);
+        var said = new List<object>();
+        view.PartMoved += (_, moved) => said.Add(moved.Place);
+        view.CropBoxChanged += (_, cropped) => said.Add(cropped.Box);
+        return (window, view, said);
+    }
+
+    [Fact]
+    public Task Dragging_or_the_arrows_move_the_taken_part_by_picture_pixels() => Ui.Run(async () =>
+    {
+        var (window, view, said) = Canvas();
+        window.MouseDown(new Point(100, 80), MouseButton.Left);
+        window.MouseMove(new Point(130, 100));
+        window.MouseUp(new Point(130, 100), MouseButton.Left);
+        Assert.Equal(Similarity.Of(0, 1, 80, 70), said[^1]);
+
+        view.Focus();
+        window.KeyPress(Key.Right, RawInputModifiers.Shift, PhysicalKey.ArrowRight, null);
+        window.KeyPress(Key.Up, RawInputModifiers.None, PhysicalKey.ArrowUp, null);
+        Assert.Equal(Similarity.Of(0, 1, 90, 69), said[^1]);
+        window.Close();
+        await Task.CompletedTask;
+    });
+
+    [Fact]
+    public Task The_crop_box_stays_on_the_picture() => Ui.Run(async () =>
+    {
+        var (window, _, said) = Canvas();
+        window.MouseDown(new Point(250, 100), MouseButton.Left);
+        window.MouseMove(new Point(500, 100));
+        window.MouseUp(new Point(500, 100), MouseButton.Left);
+        Assert.Equal(new Rect(0, 0, 200, 100), said[^1]);
+
+        window.MouseDown(new Point(250, 100), MouseButton.Left);
+        window.MouseMove(new Point(200, 100));
+        window.MouseUp(new Point(200, 100), MouseButton.Left);
+        Assert.Equal(new Rect(0, 0, 150, 100), said[^1]);
+        window.Close();
+        await Task.CompletedTask;
+    });
+}
