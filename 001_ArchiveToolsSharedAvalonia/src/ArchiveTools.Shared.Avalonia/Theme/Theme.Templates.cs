@@ -77,13 +77,21 @@ public partial class HouseTheme
     private static ResourceDictionary CreateTokenResources()
     {
         var tokens = new ResourceDictionary { ["UiFont"] = FontFamily.Default };
-        // A square's diagonal that is never stroked: it takes the icon's room and shows nothing.
-        foreach (var icon in Icons)
-            tokens[icon] = new PathGeometry
-            {
-                Figures = [new PathFigure { StartPoint = new Point(0, 0), IsFilled = false, Segments = [new LineSegment { Point = new Point(20, 20), IsStroked = false }] }],
-            };
+        foreach (var icon in Icons) tokens[icon] = new RectangleGeometry();
         return tokens;
+    }
+
+    // A template part's own value, at the template's priority, so that the styles' triggers (:pointerover, :checked…) change it.
+    private static T Given<T>(T control, AvaloniaProperty property, object? value) where T : Control
+    {
+        control.SetValue(property, value, BindingPriority.Template);
+        return control;
+    }
+
+    private static T Given<T>(T control, AvaloniaProperty property, string key) where T : Control
+    {
+        control.Bind(property, control.GetResourceObservable(key), BindingPriority.Template);
+        return control;
     }
 
     private static T Bound<T>(T control, AvaloniaProperty property, AvaloniaProperty source) where T : Control
@@ -137,6 +145,11 @@ public partial class HouseTheme
         };
         icon[!Shape.StrokeProperty] = new DynamicResourceExtension("AccentForegroundBrush");
         Bound(icon, Path.DataProperty, Control.TagProperty);
+        // An icon with nothing in it, as the placeholders are, is not drawn.
+        icon[!Visual.IsVisibleProperty] = new TemplateBinding(Control.TagProperty)
+        {
+            Converter = new Avalonia.Data.Converters.FuncValueConverter<object?, bool>(g => g is Geometry { Bounds: { Width: > 0 } or { Height: > 0 } }),
+        };
         var text = Presenter("t");
         text.FontSize = 11.5;
         text.TextWrapping = TextWrapping.Wrap;
@@ -162,13 +175,8 @@ public partial class HouseTheme
         var glyph = Presenter();
         glyph.HorizontalAlignment = HorizontalAlignment.Center;
         glyph.VerticalAlignment = VerticalAlignment.Center;
-        return Named(new Border
-        {
-            Background = Brushes.Transparent,
-            CornerRadius = new CornerRadius(4),
-            Padding = new Thickness(10, 4),
-            Child = glyph,
-        }, "b", scope);
+        return Given(Named(new Border { CornerRadius = new CornerRadius(4), Padding = new Thickness(10, 4), Child = glyph }, "b", scope),
+            Border.BackgroundProperty, Brushes.Transparent);
     }
 
     // A tab of the ribbon: its text over a rule that the checked tab colours.
@@ -176,14 +184,8 @@ public partial class HouseTheme
     {
         var text = Presenter("t");
         scope.Register("t", text);
-        return Named(new Border
-        {
-            Background = Brushes.Transparent,
-            BorderBrush = Brushes.Transparent,
-            BorderThickness = new Thickness(0, 0, 0, 2),
-            Padding = new Thickness(12, 6),
-            Child = text,
-        }, "bd", scope);
+        var tab = Named(new Border { BorderThickness = new Thickness(0, 0, 0, 2), Padding = new Thickness(12, 6), Child = text }, "bd", scope);
+        return Given(Given(tab, Border.BackgroundProperty, Brushes.Transparent), Border.BorderBrushProperty, Brushes.Transparent);
     }
 
     // A tab of a settings page's navigation: a rounded face that the checked tab fills.
@@ -199,31 +201,17 @@ public partial class HouseTheme
         var text = Presenter("t");
         text.HorizontalContentAlignment = alignment;
         scope.Register("t", text);
-        var face = Named(new Border
-        {
-            Background = Brushes.Transparent,
-            BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(4),
-            Padding = padding,
-            Child = text,
-        }, "bd", scope);
-        face[!Border.BorderBrushProperty] = new DynamicResourceExtension("ChipBorderBrush");
-        return face;
+        var face = Named(new Border { BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(4), Padding = padding, Child = text }, "bd", scope);
+        return Given(Given(face, Border.BackgroundProperty, Brushes.Transparent), Border.BorderBrushProperty, "ChipBorderBrush");
     }
 
     // A switch: a track with its knob, which the checked switch moves to the right, and its text beside it.
     private static Control BuildSwitchTemplate(TemplatedControl control, INameScope scope)
     {
-        var knob = Named(new Border
-        {
-            Width = 12,
-            Height = 12,
-            CornerRadius = new CornerRadius(6),
-            HorizontalAlignment = HorizontalAlignment.Left,
-            VerticalAlignment = VerticalAlignment.Center,
-            Margin = new Thickness(4, 0, 0, 0),
-        }, "Knob", scope);
-        knob[!Border.BackgroundProperty] = new DynamicResourceExtension("MutedTextBrush");
+        var knob = Named(new Border { Width = 12, Height = 12, CornerRadius = new CornerRadius(6), VerticalAlignment = VerticalAlignment.Center },
+            "Knob", scope);
+        Given(Given(Given(knob, Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Left), Layoutable.MarginProperty, new Thickness(4, 0, 0, 0)),
+            Border.BackgroundProperty, "MutedTextBrush");
         var track = Named(new Border
         {
             Width = 40,
@@ -232,17 +220,16 @@ public partial class HouseTheme
             BorderThickness = new Thickness(1),
             Child = knob,
         }, "Track", scope);
-        track[!Border.BackgroundProperty] = new DynamicResourceExtension("SurfaceBrush");
-        track[!Border.BorderBrushProperty] = new DynamicResourceExtension("BorderBrush");
+        Given(Given(track, Border.BackgroundProperty, "SurfaceBrush"), Border.BorderBrushProperty, "BorderBrush");
         var focus = Named(new Border
         {
             BorderThickness = new Thickness(1),
-            BorderBrush = Brushes.Transparent,
             CornerRadius = new CornerRadius(12),
             Padding = new Thickness(1),
             VerticalAlignment = VerticalAlignment.Center,
             Child = track,
         }, "Focus", scope);
+        Given(focus, Border.BorderBrushProperty, Brushes.Transparent);
         var text = Presenter();
         text.Margin = new Thickness(8, 0, 0, 0);
         text.VerticalAlignment = VerticalAlignment.Center;
@@ -257,12 +244,10 @@ public partial class HouseTheme
             Name = "tick",
             Data = Geometry.Parse("M 2,7 L 5.5,10.5 L 12,3"),
             StrokeThickness = 2,
-            IsVisible = false,
         };
-        tick[!Shape.StrokeProperty] = new DynamicResourceExtension("TextOnAccentBrush");
+        Given(Given(tick, Visual.IsVisibleProperty, false), Shape.StrokeProperty, "TextOnAccentBrush");
         scope.Register("tick", tick);
-        var dash = new Rectangle { Name = "dash", Width = 8, Height = 2, IsVisible = false };
-        dash[!Shape.FillProperty] = new DynamicResourceExtension("TextOnAccentBrush");
+        var dash = Given(Given(new Rectangle { Name = "dash", Width = 8, Height = 2 }, Visual.IsVisibleProperty, false), Shape.FillProperty, "TextOnAccentBrush");
         scope.Register("dash", dash);
         var box = Named(new Border
         {
@@ -288,6 +273,6 @@ public partial class HouseTheme
         glyph.HorizontalAlignment = HorizontalAlignment.Center;
         glyph.VerticalAlignment = VerticalAlignment.Center;
         glyph.FontSize = 8;
-        return Named(new Border { Background = Brushes.Transparent, Padding = new Thickness(4, 0), Child = glyph }, "Face", scope);
+        return Given(Named(new Border { Padding = new Thickness(4, 0), Child = glyph }, "Face", scope), Border.BackgroundProperty, Brushes.Transparent);
     }
 }
