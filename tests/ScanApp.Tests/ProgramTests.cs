@@ -216,6 +216,8 @@ public class ProgramTests
         var stitch = await Ui.Owned<StitchWindow>(main);
 
         await stitch.AddPartsAsync([Path.Combine(folder, "left.tif"), Path.Combine(folder, "right.tif")]);
+        await stitch.LineUpAsync();
+        Assert.Equal(220, stitch.Parts[1].Placed!.Value.Tx - stitch.Parts[0].Placed!.Value.Tx, 1.0);
         await stitch.StitchAsync(asPlaced: false);
         Assert.NotNull(stitch.Result);
         await stitch.SaveAsync();
@@ -393,5 +395,31 @@ public class StitchViewTests
         Assert.Equal(new Rect(0, 0, 150, 100), said[^1]);
         window.Close();
         await Task.CompletedTask;
+    });
+}
+
+public class LevelsControlTests
+{
+    [Fact]
+    public Task The_middle_handle_dragged_sets_the_gamma_that_makes_its_grey_middle_grey() => Ui.Run(async () =>
+    {
+        var levels = new LevelsControl { Width = 256 };
+        var window = new Window { Width = 300, Height = 200, Content = levels };
+        window.Show();
+        levels.Set(0, 255, 1);
+        await Ui.Settle();
+        int changed = 0;
+        levels.Changed += (_, _) => changed++;
+
+        var at = levels.TranslatePoint(new Point(127.5, 80), window)!.Value;
+        var to = levels.TranslatePoint(new Point(64, 80), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseMove(to);
+        window.MouseUp(to, MouseButton.Left);
+
+        Assert.True(changed > 0);
+        var table = new ScanAdjustments { Black = levels.Black, White = levels.White, Gamma = levels.Gamma }.Table();
+        Assert.InRange(table[64], 126, 130);
+        window.Close();
     });
 }
