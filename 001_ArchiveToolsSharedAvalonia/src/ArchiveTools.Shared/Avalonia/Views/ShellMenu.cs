@@ -32,27 +32,27 @@ public sealed class ShellMenu : Button
 
     internal ContextMenu Open()
     {
+        ContextMenu ??= Menu();
+        ShowLogs();
+        ContextMenu.Open(this);
+        return ContextMenu;
+    }
+
+    // The menu, made once the program's own items are in: they first, then the shared ones.
+    private ContextMenu Menu()
+    {
         var updates = new MenuItem { Header = "Check for updates…" };
         updates.Click += OnCheckForUpdates;
         var about = new MenuItem { Header = "About" };
         about.Click += OnAbout;
-        ShowLogs();
-        _logs.Click -= OnDeleteLogs;
         _logs.Click += OnDeleteLogs;
 
         var menu = new ContextMenu();
-        foreach (var item in Own)
-        {
-            (item.Parent as ContextMenu)?.Items.Remove(item);
-            menu.Items.Add(item);
-        }
+        foreach (var item in Own) menu.Items.Add(item);
         if (Own.Count > 0) menu.Items.Add(new Separator());
         menu.Items.Add(updates);
-        (_logs.Parent as ContextMenu)?.Items.Remove(_logs);
         menu.Items.Add(_logs);
         menu.Items.Add(about);
-        ContextMenu = menu;
-        menu.Open(this);
         return menu;
     }
 

@@ -75,13 +75,13 @@ public static class Compositor
 
         progress?.Report(("Looking over the seams", 0.9));
         var seams = Seams(owner, width, height);
-        var breaks = Breaks(alignment, seams, owner, width, token);
+        var breaks = Breaks(alignment, seams, token);
         var holes = Holes(covered, width, height);
         progress?.Report(("Stitched", 1));
         return new StitchResult
         {
             Sheet = sheet,
-            Seams = seams,
+            Seams = [.. seams.Select(s => s.At)],
             Breaks = breaks,
             Holes = holes,
             Places = new Dictionary<int, Similarity>(alignment.Places),
@@ -106,19 +106,19 @@ public static class Compositor
         }
     }
 
-    // Where two parts meet: the boundary between neighbouring pixels drawn from different parts.
-    private static List<PointD> Seams(int[] owner, int width, int height)
+    // Where two parts meet: the boundary between neighbouring pixels drawn from different parts, and those parts.
+    private static List<(PointD At, int A, int B)> Seams(int[] owner, int width, int height)
     {
-        var seams = new List<PointD>();
+        var seams = new List<(PointD, int, int)>();
         for (int y = 0; y < height; y++)
             for (int x = 0; x < width; x++)
             {
                 int mine = owner[y * width + x];
                 if (mine < 0) continue;
                 if (x + 1 < width && owner[y * width + x + 1] is var right && right >= 0 && right != mine)
-                    seams.Add(new PointD(x + 1, y + .5));
+                    seams.Add((new PointD(x + 1, y + .5), mine, right));
                 if (y + 1 < height && owner[(y + 1) * width + x] is var below && below >= 0 && below != mine)
-                    seams.Add(new PointD(x + .5, y + 1));
+                    seams.Add((new PointD(x + .5, y + 1), mine, below));
             }
         return seams;
     }
@@ -126,19 +126,12 @@ public static class Compositor
     // Where a line drawn across a seam does not meet within a pixel: along each seam, a window of each of the
     // two parts is laid on the other, and a window with something on it that lines up only when moved two
     // pixels or more is a break.
-    private static List<PointD> Breaks(Alignment alignment, List<PointD> seams, int[] owner, int width, CancellationToken token)
+    private static List<PointD> Breaks(Alignment alignment, List<(PointD At, int A, int B)> seams, CancellationToken token)
     {
         const int Cell = 16, Half = 7, Reach = 3;
         var looked = new Dictionary<(int, int), (PointD At, int A, int B)>();
-        foreach (var s in seams)
-        {
-            var key = ((int)s.X / Cell, (int)s.Y / Cell);
-            if (looked.ContainsKey(key)) continue;
-            bool across = s.X % 1 == 0;
-            int x = (int)Math.Floor(s.X - (across ? 1 : 0)), y = (int)Math.Floor(s.Y - (across ? 0 : 1));
-            int a = owner[y * width + x], b = owner[across ? y * width + x + 1 : (y + 1) * width + x];
-            looked[key] = (s, a, b);
-        }
+        foreach (var seam in seams)
+            looked.TryAdd(((int)seam.At.X / Cell, (int)seam.At.Y / Cell), seam);
 
         var breaks = new List<PointD>();
         var gate = new object();
