@@ -152,6 +152,7 @@ public class ProgramTests
         var settings = await Ui.Owned<SettingsWindow>(main);
 
         var pages = Find<SettingsPages>(settings, _ => true);
+        Assert.True(settings.GetVisualDescendants().OfType<RadioButton>().First().IsChecked);
         pages.Show("Units");
         await Ui.Settle();
         Find<ComboBox>(settings, c => c.Items.Count == 2 && c.IsVisible).SelectedIndex = 1;
@@ -191,6 +192,8 @@ public class ProgramTests
         await scan.PreviewAsync();
         await scan.BedAsync(ScanMode.Grey);
         await scan.FeedAsync(ScanMode.Colour);
+        scan.ShowBed.IsChecked = true;
+        Assert.True(scan.Frames.Editable);
         scan.Close();
         await Until(() => Says(main, "12 pictures scanned"));
 
@@ -220,6 +223,7 @@ public class ProgramTests
         Assert.Equal(220, stitch.Parts[1].Placed!.Value.Tx - stitch.Parts[0].Placed!.Value.Tx, 1.0);
         await stitch.StitchAsync(asPlaced: false);
         Assert.NotNull(stitch.Result);
+        Assert.False(stitch.CanvasBar.IsVisible);
         await stitch.SaveAsync();
 
         var sheet = PictureFile.Read(Path.Combine(folder, "left-stitched.tif"));

@@ -93,7 +93,7 @@ public class StitchWindow : Window
     internal readonly ListBox PartList = new();
     internal readonly Button RemoveButton = new() { Content = "Remove" };
     internal readonly Button NewButton = new() { Content = "New" };
-    internal readonly CheckBox ShowSeamsCheck = new() { Content = "Show seams" };
+    internal readonly CheckBox ShowSeamsCheck = new() { Content = "Show seams", IsChecked = true };
     internal readonly CheckBox StitchEdges = new() { Content = "Blend the edges" };
     internal readonly Button StitchButton = new() { Content = "Stitch" };
     internal readonly Button AsPlacedButton = new() { Content = "Use as placed" };
@@ -104,9 +104,9 @@ public class StitchWindow : Window
     internal readonly RadioButton SheetTab = new() { Content = "Sheet" };
     internal readonly WrapPanel CanvasBar = new();
     internal readonly Button LineUpButton = new() { Content = "Line up" };
-    internal readonly SpinBox AngleBox = new();
+    internal readonly SpinBox AngleBox = new() { Minimum = -360, Maximum = 360, Decimals = 2 };
     internal readonly Button StraightButton = new() { Content = "0°" };
-    internal readonly Slider TransparencySlider = new();
+    internal readonly Slider TransparencySlider = new() { Width = 120 };
     internal readonly TextBlock TransparencyText = new();
     internal readonly CheckBox DifferenceCheck = new() { Content = "Difference" };
     internal readonly StitchView View = new();
@@ -297,10 +297,10 @@ public class StitchWindow : Window
     private void OnTab(object? sender, RoutedEventArgs e)
     {
         if (sender is not RadioButton { IsChecked: true }) return;
-        CanvasBar.IsVisible = CanvasTab.IsChecked == true;
-        if (CanvasTab.IsChecked == true)
+        CanvasBar.IsVisible = sender == CanvasTab;
+        if (sender == CanvasTab)
             ShowCanvas();
-        else if (SheetTab.IsChecked == true)
+        else
             ShowSheet();
     }
 
@@ -733,6 +733,7 @@ public class StitchWindow : Window
         AngleBox.ValueChanged += OnAngleTyped;
         StraightButton.Click += OnStraight;
         TransparencySlider.ValueChanged += OnTransparency;
+        TransparencySlider.Value = View.Transparency * 100;
         Themed.Use(TransparencyText, TextBlock.ForegroundProperty, "MutedTextBrush");
         DifferenceCheck.IsCheckedChanged += OnDifference;
         CanvasBar.Children.Add(LineUpButton);

@@ -596,7 +596,6 @@ public sealed class AlbumWindow : Window
     {
         private readonly AlbumWindow _album;
         private readonly Grid _square;
-        private readonly LayoutTransformControl _turned;
         private readonly Image _image;
         private readonly Avalonia.Controls.Shapes.Path _unreadable;
         private readonly Avalonia.Controls.Shapes.Path _bin;
@@ -609,8 +608,7 @@ public sealed class AlbumWindow : Window
         {
             _album = album;
             _square = new Grid();
-            _turned = new LayoutTransformControl();
-            _image = new Image { Stretch = Stretch.Uniform };
+            _image = new Image { Stretch = Stretch.Uniform, RenderTransformOrigin = RelativePoint.Center };
             _wash = new Rectangle { Opacity = 0.35, IsHitTestVisible = false };
             _name = new TextBlock { FontSize = 12, HorizontalAlignment = HorizontalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 4, 0, 0) };
 
@@ -618,7 +616,6 @@ public sealed class AlbumWindow : Window
             CornerRadius = new CornerRadius(3);
             BorderThickness = new Thickness(2);
             RenderOptions.SetBitmapInterpolationMode(_image, BitmapInterpolationMode.HighQuality);
-            _turned.Child = _image;
 
             var unreadable = new Avalonia.Controls.Shapes.Path { Stroke = new SolidColorBrush(Color.FromArgb(80, 255, 0, 0), 1), StrokeThickness = 2, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false };
             _unreadable = unreadable.Use(Avalonia.Controls.Shapes.Path.DataProperty, "icUnprocessed");
@@ -628,7 +625,7 @@ public sealed class AlbumWindow : Window
             _wash.Use(Shape.FillProperty, "AccentBrush");
             _name.Use(TextBlock.ForegroundProperty, "TextPrimaryBrush");
 
-            _square.Children.AddRange([_turned, _unreadable, _bin, _wash]);
+            _square.Children.AddRange([_image, _unreadable, _bin, _wash]);
             var stack = new StackPanel();
             stack.Children.Add(_square);
             stack.Children.Add(_name);
@@ -689,7 +686,7 @@ public sealed class AlbumWindow : Window
             _name.Opacity = picture.Deleted ? 0.5 : 1;
             _image.Source = picture.Thumbnail;
             _image.Opacity = picture.Deleted ? 0.3 : 1;
-            _turned.LayoutTransform = new RotateTransform(picture.Angle);
+            _image.RenderTransform = new RotateTransform(picture.Angle);
             _unreadable.IsVisible = picture.Unreadable;
             _bin.IsVisible = picture.Deleted;
             _wash.IsVisible = picture.Selected;

@@ -461,8 +461,9 @@ public partial class ScanWindow : Window
 
 	void OnPreviewSource(object? sender, RoutedEventArgs e)
 	{
-		if (!_filling && sender is RadioButton { IsChecked: true })
-			ShowPreview();
+		if (_filling || sender is not RadioButton { IsChecked: true } button) return;
+		(button == ShowBed ? ShowFeed : ShowBed).IsChecked = false;   // Avalonia unchecks it only after this event
+		ShowPreview();
 	}
 
 	/// <summary>The preview under the pickers: the flatbed, or where a feeder page falls on it.</summary>
