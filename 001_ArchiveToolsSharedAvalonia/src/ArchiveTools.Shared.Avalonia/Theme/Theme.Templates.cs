@@ -230,10 +230,16 @@ public partial class HouseTheme
             Child = track,
         }, "Focus", scope);
         Given(focus, Border.BorderBrushProperty, Brushes.Transparent);
+        return Beside(focus, 8);
+    }
+
+    // A switch's or a check box's mark with the control's content beside it, the gap between them.
+    private static StackPanel Beside(Control mark, double gap)
+    {
         var text = Presenter();
-        text.Margin = new Thickness(8, 0, 0, 0);
+        text.Margin = new Thickness(gap, 0, 0, 0);
         text.VerticalAlignment = VerticalAlignment.Center;
-        return new StackPanel { Orientation = Orientation.Horizontal, Background = Brushes.Transparent, Children = { focus, text } };
+        return new StackPanel { Orientation = Orientation.Horizontal, Background = Brushes.Transparent, Children = { mark, text } };
     }
 
     // A plain check box: its box, with a tick when checked and a dash when neither, and its text beside it.
@@ -260,10 +266,7 @@ public partial class HouseTheme
         }, "box", scope);
         Bound(box, Border.BackgroundProperty, TemplatedControl.BackgroundProperty);
         Bound(box, Border.BorderBrushProperty, TemplatedControl.BorderBrushProperty);
-        var text = Presenter();
-        text.Margin = new Thickness(6, 0, 0, 0);
-        text.VerticalAlignment = VerticalAlignment.Center;
-        return new StackPanel { Orientation = Orientation.Horizontal, Background = Brushes.Transparent, Children = { box, text } };
+        return Beside(box, 6);
     }
 
     // An arrow of a spin box: its glyph on a face that lights under the pointer.

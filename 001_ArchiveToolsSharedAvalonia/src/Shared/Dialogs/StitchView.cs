@@ -163,18 +163,14 @@ public sealed class StitchView : Control
 
     private PointD ToCanvas(Point screen) => new((screen.X - _offset.X) / _zoom, (screen.Y - _offset.Y) / _zoom);
 
-    // A point on the screen in the part's own pixels, at the view's zoom, so handles are measured as on the screen.
-    private Point ToLocalScreen(Layer layer, Point screen)
-    {
-        var local = layer.Place.Inverse().Apply(ToCanvas(screen));
-        return new Point(local.X * _zoom, local.Y * _zoom);
-    }
+    // A point on the screen in the part's own pixels.
+    private PointD ToLocal(Layer layer, Point screen) => layer.Place.Inverse().Apply(ToCanvas(screen));
 
     private Rect ScaledCrop(Layer layer) => new(layer.Crop.X * _zoom, layer.Crop.Y * _zoom, layer.Crop.Width * _zoom, layer.Crop.Height * _zoom);
 
     private bool Inside(Layer layer, Point screen)
     {
-        var local = layer.Place.Inverse().Apply(ToCanvas(screen));
+        var local = ToLocal(layer, screen);
         return layer.Crop.Contains(new Point(local.X, local.Y));
     }
 
@@ -240,8 +236,9 @@ public sealed class StitchView : Control
                 Begin(Drag.Turn, taken, e);
                 return;
             }
-            var local = ToLocalScreen(taken, at);
-            var (_, edges) = FrameHandles.Under(ScaledCrop(taken), local);
+            // At the view's zoom, so the handles are measured as on the screen.
+            var local = ToLocal(taken, at);
+            var (_, edges) = FrameHandles.Under(ScaledCrop(taken), new Point(local.X * _zoom, local.Y * _zoom));
             if (edges != FrameEdges.None)
             {
                 _edges = edges;
@@ -309,8 +306,8 @@ public sealed class StitchView : Control
             }
             case Drag.Crop:
             {
-                var local = ToLocalScreen(before, at);
-                double x = local.X / _zoom, y = local.Y / _zoom, least = FrameHandles.Least / _zoom;
+                var (x, y) = ToLocal(before, at);
+                double least = FrameHandles.Least / _zoom;
                 var box = before.Crop;
                 double left = box.Left, top = box.Top, right = box.Right, bottom = box.Bottom;
                 if (_edges.HasFlag(FrameEdges.Left)) left = Math.Clamp(x, 0, right - least);
@@ -322,11 +319,10 @@ public sealed class StitchView : Control
             }
             case Drag.CropMove:
             {
-                var was = ToLocalScreen(before, _from);
-                var now = ToLocalScreen(before, at);
+                var moved = ToLocal(before, at) - ToLocal(before, _from);
                 var box = before.Crop;
-                double dx = Math.Clamp((now.X - was.X) / _zoom, -box.Left, before.Size.Width - box.Right);
-                double dy = Math.Clamp((now.Y - was.Y) / _zoom, -box.Top, before.Size.Height - box.Bottom);
+                double dx = Math.Clamp(moved.X, -box.Left, before.Size.Width - box.Right);
+                double dy = Math.Clamp(moved.Y, -box.Top, before.Size.Height - box.Bottom);
                 Crop(taken, box.Translate(new Vector(dx, dy)), false);
                 break;
             }

@@ -283,10 +283,12 @@ public static class CcittDecoder
             while (true)
             {
                 var code = "";
-                int run = -1;
-                while (code.Length < 13 && !CcittCodes.Runs[colour].TryGetValue(code, out run))
+                int run;
+                while (!CcittCodes.Runs[colour].TryGetValue(code, out run))
+                {
+                    if (code.Length == 13) throw new InvalidDataException("The fax code is broken.");
                     code += Bit() == 1 ? '1' : '0';
-                if (!CcittCodes.Runs[colour].TryGetValue(code, out run)) throw new InvalidDataException("The fax code is broken.");
+                }
                 total += run;
                 if (run < 64) return total;
             }
