@@ -72,6 +72,11 @@ public sealed class PictureFileTests : IDisposable
         PictureFile.Write(picture, path, file);
         Assert.Equal(PictureFile.Depth.Bitonal, PictureFile.StoredDepth(path));
         SameAs(picture, PictureFile.Read(path));
+
+        var colour = picture.Clone();   // a colour page with only black and white in it
+        colour.ToColour();
+        PictureFile.Write(colour, path, file);
+        Assert.Equal(PictureFile.Depth.Bitonal, PictureFile.StoredDepth(path));
     }
 
     [Fact]
@@ -147,6 +152,23 @@ public sealed class PictureFileTests : IDisposable
         Assert.Equal(300, read.DpiX, 0);
         Assert.Equal(new Bgr(10, 20, 30), read[0, 0]);
         Assert.Equal(new Bgr(255, 0, 0), read[2, 1]);
+    }
+
+    [Fact]
+    public void A_deep_tiff_with_premultiplied_alpha_keeps_its_bright_colours()
+    {
+        // 1 x 1, RGBA at 16 bits, the colour multiplied by an alpha of 40000
+        var tiff = new List<byte>();
+        void Int(int v) => tiff.AddRange(BitConverter.GetBytes(v));
+        void Short(int v) => tiff.AddRange(BitConverter.GetBytes((ushort)v));
+        void Tag(int tag, int type, int count, int value) { Short(tag); Short(type); Int(count); Int(value); }
+        tiff.AddRange("II"u8.ToArray()); Short(42); Int(8); Short(11);
+        Tag(256, 3, 1, 1); Tag(257, 3, 1, 1); Tag(258, 3, 4, 146); Tag(259, 3, 1, 1); Tag(262, 3, 1, 2); Tag(273, 4, 1, 154);
+        Tag(277, 3, 1, 4); Tag(278, 3, 1, 1); Tag(279, 4, 1, 8); Tag(284, 3, 1, 1); Tag(338, 3, 1, 1); Int(0);
+        foreach (var v in new[] { 16, 16, 16, 16, 39000, 39000, 39000, 40000 }) Short(v);
+        var path = Path.Combine(_folder, "alpha.tif");
+        File.WriteAllBytes(path, [.. tiff]);
+        Assert.All(PictureFile.Read(path).Pixels, p => Assert.InRange(p, 245, 255));
     }
 
     [Fact]

@@ -194,6 +194,13 @@ public class ProgramTests
         await scan.FeedAsync(ScanMode.Colour);
         scan.ShowBed.IsChecked = true;
         Assert.True(scan.Frames.Editable);
+        var glass = scan.Frames.OnScreen(new ScanArea(20, 60, 40, 40));
+        Assert.True(scan.Frames.Press(glass.TopLeft));
+        scan.Frames.MoveTo(glass.Center);
+        scan.Frames.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Delete });
+        scan.Frames.MoveTo(glass.BottomRight);
+        scan.Frames.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Escape });
+        Assert.Equal(2, scan.Frames.Frames.Count);
         scan.Close();
         await Until(() => Says(main, "12 pictures scanned"));
 
@@ -278,8 +285,28 @@ public class ProgramTests
         var view = Find<PictureView>(window, _ => true);
         await Until(() => view.Source is not null);
 
+        view.Wheel(240, KeyModifiers.None, new Point(10, 10));
+        var middle = view.FromView(new Point(view.Bounds.Width / 2, view.Bounds.Height / 2));
+        window.Width += 100;
+        await Ui.Settle();
+        var kept = view.FromView(new Point(view.Bounds.Width / 2, view.Bounds.Height / 2));
+        Assert.Equal(middle.X, kept.X, 1.0);
+        Assert.Equal(middle.Y, kept.Y, 1.0);
+        view.ZoomToFit();
+
         await window.Press(Key.C, KeyModifiers.Shift)!;
         Assert.Equal(PictureTool.Crop, view.Tool);
+        // a frame at the least width by the left edge, its left edge dragged once zoomed out
+        window.MouseDown(view.TranslatePoint(view.ToView(new Point(0.5, 50)), window)!.Value, MouseButton.Left);
+        window.MouseMove(view.TranslatePoint(view.ToView(new Point(1, 150)), window)!.Value);
+        window.MouseUp(view.TranslatePoint(view.ToView(new Point(1, 150)), window)!.Value, MouseButton.Left);
+        view.Wheel(-240, KeyModifiers.None, new Point(200, 200));
+        var edge = view.TranslatePoint(view.ToView(new Point(0.5, 100)), window)!.Value + new Point(-2, 0);
+        window.MouseDown(edge, MouseButton.Left);
+        window.MouseMove(edge + new Point(-5, 0));
+        window.MouseUp(edge + new Point(-5, 0), MouseButton.Left);
+        Assert.Equal(0, view.CropFrame!.Value.Left);
+        view.ZoomToFit();
         var from = view.ToView(new Point(100, 50));
         var to = view.ToView(new Point(300, 250));
         window.MouseDown(view.TranslatePoint(from, window)!.Value, MouseButton.Left);
@@ -387,7 +414,7 @@ public class StitchViewTests
     [Fact]
     public Task The_crop_box_stays_on_the_picture() => Ui.Run(async () =>
     {
-        var (window, _, said) = Canvas();
+        var (window, view, said) = Canvas();
         window.MouseDown(new Point(250, 100), MouseButton.Left);
         window.MouseMove(new Point(500, 100));
         window.MouseUp(new Point(500, 100), MouseButton.Left);
@@ -397,6 +424,11 @@ public class StitchViewTests
         window.MouseMove(new Point(200, 100));
         window.MouseUp(new Point(200, 100), MouseButton.Left);
         Assert.Equal(new Rect(0, 0, 150, 100), said[^1]);
+
+        // the reset is offered on a right-click in the part, and not kept to open on every right-click after
+        window.MouseDown(new Point(100, 80), MouseButton.Right);
+        window.MouseUp(new Point(100, 80), MouseButton.Right);
+        Assert.Null(view.ContextMenu);
         window.Close();
         await Task.CompletedTask;
     });

@@ -100,6 +100,12 @@ public class SharedUiTests
         window.GetLogicalDescendants().OfType<TextBox>().Last().Focus();
         Assert.Equal(6, spin.Value);
         Assert.Equal("6", spin.Text);
+
+        var doubling = new SpinBox { Doubling = true, Maximum = 64, Value = 1 };
+        ((StackPanel)window.Content!).Children.Add(doubling);
+        doubling.Step(-1);
+        doubling.Step(+1);
+        Assert.Equal(2, doubling.Value);
         window.Close();
     });
 

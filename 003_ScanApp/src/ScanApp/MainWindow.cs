@@ -222,7 +222,7 @@ public sealed class MainWindow : Window
     private void TakeTypedDestination()
     {
         string typed = (DestinationBox.Text ?? "").Trim().Trim('"');
-        if (string.Equals(typed, App.Settings.Destination, StringComparison.OrdinalIgnoreCase)) return;
+        if (string.Equals(typed, App.Settings.Destination, StringComparison.Ordinal)) return;
         if (typed.Length > 0 && Path.IsPathFullyQualified(typed) && Directory.Exists(typed))
             SetDestination(Path.GetFullPath(typed));
         else

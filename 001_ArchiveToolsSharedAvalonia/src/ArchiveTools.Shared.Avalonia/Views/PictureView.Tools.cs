@@ -210,10 +210,10 @@ public sealed partial class PictureView
                     var top = was.Top;
                     var right = was.Right;
                     var bottom = was.Bottom;
-                    if (_edges.HasFlag(FrameEdges.Left)) { left = Math.Clamp(shown.X, 0, right - floor); }
-                    if (_edges.HasFlag(FrameEdges.Right)) { right = Math.Clamp(shown.X, left + floor, _pictureWidth); }
-                    if (_edges.HasFlag(FrameEdges.Top)) { top = Math.Clamp(shown.Y, 0, bottom - floor); }
-                    if (_edges.HasFlag(FrameEdges.Bottom)) { bottom = Math.Clamp(shown.Y, top + floor, _pictureHeight); }
+                    if (_edges.HasFlag(FrameEdges.Left)) { left = Math.Clamp(shown.X, 0, Math.Max(0, right - floor)); }
+                    if (_edges.HasFlag(FrameEdges.Right)) { right = Math.Clamp(shown.X, Math.Min(left + floor, _pictureWidth), _pictureWidth); }
+                    if (_edges.HasFlag(FrameEdges.Top)) { top = Math.Clamp(shown.Y, 0, Math.Max(0, bottom - floor)); }
+                    if (_edges.HasFlag(FrameEdges.Bottom)) { bottom = Math.Clamp(shown.Y, Math.Min(top + floor, _pictureHeight), _pictureHeight); }
                     _cropFrame = new Rect(left, top, Math.Max(0, right - left), Math.Max(0, bottom - top));
                     break;
                 }

@@ -248,9 +248,10 @@ public sealed partial class PictureView : global::Avalonia.Controls.Border
     /// </summary>
     public void Turn(int quarters)
     {
+        var edited = _edit is not null;
         Unedited();
         quarters = ((quarters % 4) + 4) % 4;
-        if (Source is not { } picture || quarters == _quarters)
+        if (Source is not { } picture || (quarters == _quarters && !edited))
         {
             _quarters = quarters;
             Redraw();
@@ -360,7 +361,7 @@ public sealed partial class PictureView : global::Avalonia.Controls.Border
         if (Source is null) { return; }
         if (PanByWheel(delta, keys)) { return; }
         // At the farthest zoom-out, a notch down moves towards the ideal place instead.
-        if (_relative <= FarthestOut && delta < 0) { MoveTowardsIdeal(-delta / 120 * 30); return; }
+        if (_relative <= FarthestOut && delta < 0) { MoveTowardsIdeal(-delta / 120.0 * 30); return; }
         ZoomTo(_relative * Math.Pow(2, (delta / 8.0) / 60.0), at);
     }
 
@@ -528,6 +529,7 @@ public sealed partial class PictureView : global::Avalonia.Controls.Border
     {
         var (w, h) = Viewport();
         if (Math.Abs(w - _lastPane.Width) < 0.5 && Math.Abs(h - _lastPane.Height) < 0.5) { return; }
+        _focalPicture = FromView(new Point(_lastPane.Width / 2, _lastPane.Height / 2));
         _focalWidget = new Point(w / 2, h / 2);   // a resize keeps the middle of the view on its picture part
         ApplyZoom(_centrePending);
     }

@@ -400,19 +400,19 @@ public sealed class ScanFrames : Control
                 var bottom = pressed.Y + pressed.Height;
                 if (_edges.HasFlag(FrameEdges.Left))
                 {
-                    left = Math.Clamp(mm.X, 0, right - least);
+                    left = Math.Clamp(mm.X, 0, Math.Max(0, right - least));
                 }
                 if (_edges.HasFlag(FrameEdges.Right))
                 {
-                    right = Math.Clamp(mm.X, left + least, _glass.Width);
+                    right = Math.Clamp(mm.X, Math.Min(left + least, _glass.Width), _glass.Width);
                 }
                 if (_edges.HasFlag(FrameEdges.Top))
                 {
-                    top = Math.Clamp(mm.Y, 0, bottom - least);
+                    top = Math.Clamp(mm.Y, 0, Math.Max(0, bottom - least));
                 }
                 if (_edges.HasFlag(FrameEdges.Bottom))
                 {
-                    bottom = Math.Clamp(mm.Y, top + least, _glass.Height);
+                    bottom = Math.Clamp(mm.Y, Math.Min(top + least, _glass.Height), _glass.Height);
                 }
                 _frames[_selected] = new ScanArea(left, top, right - left, bottom - top);
                 break;
@@ -540,7 +540,7 @@ public sealed class ScanFrames : Control
             Cancel();
             e.Handled = true;
         }
-        else if (e.Key == Key.Delete && e.KeyModifiers == KeyModifiers.None && SelectedIndex >= 0 && _editable)
+        else if (e.Key == Key.Delete && e.KeyModifiers == KeyModifiers.None && SelectedIndex >= 0 && _editable && _drag == Drag.None)
         {
             Remove(_selected);
             e.Handled = true;

@@ -130,7 +130,8 @@ public sealed class SpinBox : UserControl
         {
             value = Math.Pow(2, Math.Round(Math.Log2(value)));
         }
-        return Math.Round(Math.Clamp(value, Minimum, Maximum), Decimals);
+        // a doubling box never rounds down to 0, which no doubling leaves
+        return Math.Round(Math.Clamp(value, Doubling ? Math.Max(Minimum, Math.Pow(10, -Decimals)) : Minimum, Maximum), Decimals);
     }
 
     // One STEP is one doubling when Doubling: 128 -> 64, not 128 - SingleStep.

@@ -76,7 +76,8 @@ public sealed class HintMark : Border
         if (clipboard is null) return;
 
         e.Handled = true;
-        await clipboard.SetTextAsync(Copy);
+        try { await clipboard.SetTextAsync(Copy); }
+        catch (Exception) { return; }   // a busy clipboard took nothing, so no copy is told of
         Copied?.Invoke(this, EventArgs.Empty);
     }
 }

@@ -35,6 +35,7 @@ public sealed class StitchView : Control
     private IReadOnlyList<(int X, int Y, int W, int H)> _holes = [];
     private bool _showingSheet;
     private double _zoom = 1;
+    private double _pinched = 1;
     private Point _offset;
     private double _transparency = 0.5;
     private bool _difference;
@@ -49,7 +50,9 @@ public sealed class StitchView : Control
     {
         Focusable = true;
         ClipToBounds = true;
-        AddHandler(PinchEvent, (_, e) => ZoomAround(new Point(Bounds.Width / 2, Bounds.Height / 2), e.Scale));
+        // a pinch's scale counts from the start of the gesture, so each event zooms by its change since the last
+        AddHandler(PinchEvent, (_, e) => { ZoomAround(new Point(Bounds.Width / 2, Bounds.Height / 2), e.Scale / _pinched); _pinched = e.Scale; });
+        AddHandler(PinchEndedEvent, (_, _) => _pinched = 1);
     }
 
     public event EventHandler<int>? PartTaken;
@@ -310,10 +313,10 @@ public sealed class StitchView : Control
                 double least = FrameHandles.Least / _zoom;
                 var box = before.Crop;
                 double left = box.Left, top = box.Top, right = box.Right, bottom = box.Bottom;
-                if (_edges.HasFlag(FrameEdges.Left)) left = Math.Clamp(x, 0, right - least);
-                if (_edges.HasFlag(FrameEdges.Right)) right = Math.Clamp(x, left + least, before.Size.Width);
-                if (_edges.HasFlag(FrameEdges.Top)) top = Math.Clamp(y, 0, bottom - least);
-                if (_edges.HasFlag(FrameEdges.Bottom)) bottom = Math.Clamp(y, top + least, before.Size.Height);
+                if (_edges.HasFlag(FrameEdges.Left)) left = Math.Clamp(x, 0, Math.Max(0, right - least));
+                if (_edges.HasFlag(FrameEdges.Right)) right = Math.Clamp(x, Math.Min(left + least, before.Size.Width), before.Size.Width);
+                if (_edges.HasFlag(FrameEdges.Top)) top = Math.Clamp(y, 0, Math.Max(0, bottom - least));
+                if (_edges.HasFlag(FrameEdges.Bottom)) bottom = Math.Clamp(y, Math.Min(top + least, before.Size.Height), before.Size.Height);
                 Crop(taken, new Rect(left, top, right - left, bottom - top), false);
                 break;
             }
@@ -352,7 +355,6 @@ public sealed class StitchView : Control
         var reset = new MenuItem { Header = "Reset Crop Box" };
         reset.Click += (_, _) => Crop(layer, new Rect(layer.Size), true);
         var menu = new ContextMenu { Items = { reset } };
-        ContextMenu = menu;
         menu.Open(this);
     }
 

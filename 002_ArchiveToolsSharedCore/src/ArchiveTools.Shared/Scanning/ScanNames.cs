@@ -29,13 +29,15 @@ public static partial class ScanNames
         {
             var name = Next(originals) + picture.Extension;
             var path = Path.Combine(originals, name);
+            var created = false;
             try
             {
                 using var file = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                created = true;
                 file.Write(picture.Data);
                 return path;
             }
-            catch (IOException) when (File.Exists(path))
+            catch (IOException) when (!created && File.Exists(path))
             {
             }
         }

@@ -257,7 +257,7 @@ public static class Strips
         // carry over to the other strips rather than recur among themselves.
         var places = new List<(int Shift, int Depth)>[probes.Count];
 
-        Parallel.For(0, probes.Count, n =>
+        Parallel.For(0, probes.Count, new ParallelOptions { CancellationToken = token }, n =>
         {
             token.ThrowIfCancellationRequested();
 

@@ -81,6 +81,7 @@ public sealed class AlbumWindow : Window
     // readers are working through them – at most half the cores, and no more than four.
     private readonly Stack<AlbumPicture> _wanted = [];
     private int _readers;
+    private int _saves;   // counted, so a thumbnail read from before a save is not kept
     // Limits how much memory the decoding takes at the same time.
     private readonly MemoryGate _gate = MemoryGate.ForThisMachine();
     // Cancelled when the window closes, so a thumbnail still being decoded doesn't
@@ -224,12 +225,14 @@ public sealed class AlbumWindow : Window
                 if (!picture.Shown) { picture.Queued = false; continue; }
 
                 string path = picture.Path;
+                int saves = _saves;
                 Bitmap? thumbnail = null;
                 try { thumbnail = await Task.Run(() => ReadThumbnailAsync(path, _closed.Token)); }
                 catch (OperationCanceledException) { return; }
                 catch (Exception ex) { Serilog.Log.Warning(ex, "Album: no thumbnail for {Path}", path); picture.Unreadable = true; }
 
                 picture.Queued = false;
+                if (saves != _saves) { Want(picture); continue; }
                 if (thumbnail is not null && picture.Shown && picture.Path == path)
                     picture.Thumbnail = thumbnail;
             }
@@ -447,6 +450,7 @@ public sealed class AlbumWindow : Window
 
         // The pictures the save touched lose their thumbnails – the next reader
         // makes new ones from whatever is on disk by then.
+        _saves++;
         foreach (var picture in _album.Took())
         {
             picture.Thumbnail = null;

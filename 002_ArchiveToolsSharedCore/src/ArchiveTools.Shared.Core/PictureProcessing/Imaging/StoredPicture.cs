@@ -191,15 +191,15 @@ public sealed class StoredPicture
             throw new PictureRefusedException($"its compression ({p.Compression}) cannot be written again");
         }
 
-        int planeSamples = p.Planar == 2 ? p.Samples : 1;
-        int planeCount = p.Planar == 2 ? 1 : p.Samples;
+        int planeCount = p.Planar == 2 ? p.Samples : 1;
+        int planeSamples = p.Planar == 2 ? 1 : p.Samples;
 
-        var planes = Tiff.Planes(data, ifd, p, planeSamples, planeCount, p.Bits,
+        var planes = Tiff.Planes(data, ifd, p, planeCount, planeSamples, p.Bits,
             (raw, width, height, rowBytes) => Tiff.Decompress(p, raw, width, height, rowBytes));
 
         stream.Position = 0;
 
-        var page = new StoredPage(new StoredPixels(p.Width, p.Height, p.Bits, planeCount, planes, ifd.Motorola))
+        var page = new StoredPage(new StoredPixels(p.Width, p.Height, p.Bits, planeSamples, planes, ifd.Motorola))
         {
             Directory = DirectoryOf(ifd, stream, 0),
             

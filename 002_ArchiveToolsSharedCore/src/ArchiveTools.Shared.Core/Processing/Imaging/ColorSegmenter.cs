@@ -49,7 +49,7 @@ public static class ColorSegmenter
             for (var i = 0; i < pixelCount; i++)
             {
                 values[i] = ink.Bits[i] != 0 ? colour.Pixels[i * 3 + channel] : (byte)255;
-                histogram[values[i]]++;
+                if (ink.Bits[i] != 0) histogram[values[i]]++;
             }
             var threshold = Math.Clamp(Binarize.OtsuThreshold(histogram) + adjustment, 1, 255);
             var part = new bool[pixelCount];

@@ -20,7 +20,7 @@ public static class PictureOutput
         {
             kind = PixelKind.Gray;
         }
-        if (kind != PixelKind.Palette && image.IsGray
+        if (kind != PixelKind.Palette && (image.IsGray || kind == PixelKind.Gray)
             && image.Pixels.All(p => p == 0 || p == 255))
         {
             kind = PixelKind.Bilevel;

@@ -127,8 +127,8 @@ public static class Posterizer
                 pixels[i * 3 + 2] = (byte)((replacement >> 16) & 0xff);
             }
         }
-        image.Kind = colours.Count <= 256 ? PixelKind.Palette
-            : channels == 1 ? PixelKind.Gray
+        image.Kind = channels == 1 ? PixelKind.Gray
+            : colours.Count <= 256 ? PixelKind.Palette
             : PixelKind.Colour;
     }
 

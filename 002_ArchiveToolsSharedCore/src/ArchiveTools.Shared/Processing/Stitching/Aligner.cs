@@ -441,10 +441,10 @@ public static class Aligner
                 if (paper[index]) continue;
                 var cx = index % plane.Width;
                 var cy = index / plane.Width;
-                foreach (var (ax, ay) in new[] { (cx, depth), (cx, plane.Height - 1 - depth),
-                    (depth, cy), (plane.Width - 1 - depth, cy) })
+                foreach (var (ax, ay, off) in new[] { (cx, depth, cy), (cx, plane.Height - 1 - depth, plane.Height - 1 - cy),
+                    (depth, cy, cx), (plane.Width - 1 - depth, cy, plane.Width - 1 - cx) })
                 {
-                    if (Math.Abs(ax - cx) + Math.Abs(ay - cy) <= depth && paper[ay * plane.Width + ax])
+                    if (off < depth && paper[ay * plane.Width + ax])
                         paper[index] = true;
                 }
             }

@@ -127,9 +127,9 @@ public sealed record InstallResult(string Version, int ExitCode, DateTimeOffset 
     // 3010 = success, reboot required. The caller decides when to reboot; a
     // server update must not surprise its operator.
     public bool RestartRequired => ExitCode == 3010;
-    // 1223 and the 1602/1625 family all mean "the user backed out", which is
-    // not a failure and should not be reported as one.
-    public bool Cancelled => ExitCode is 1223 or 1602 or 1625;
+    // 1223 and 1602 mean "the user backed out", which is not a failure and
+    // should not be reported as one; 1625 (forbidden by system policy) is one.
+    public bool Cancelled => ExitCode is 1223 or 1602;
 }
 
 public enum MsiUiLevel

@@ -101,7 +101,8 @@ public sealed class StoredPixels
 	/// <param name="other">The image to compare against.</param>
 	public bool Same(StoredPixels other)
 	{
-		if (Width != other.Width || Height != other.Height || BitsPerSample != other.BitsPerSample || Samples != other.Samples || Planes.Count != other.Planes.Count)
+		if (Width != other.Width || Height != other.Height || BitsPerSample != other.BitsPerSample || Samples != other.Samples || Planes.Count != other.Planes.Count
+			|| (BitsPerSample > 8 && BigEndian != other.BigEndian))
 		{
 			return false;
 		}

@@ -34,7 +34,7 @@ public static class Features
             List<(PointD A, PointD B)> pairs = Pairs(unrotated, rotated);
             if (Environment.GetEnvironmentVariable("STITCH_DEBUG") == "1")
             {
-                Console.WriteLine($"    points: quarter {quarter}: {unrotated.Count} and {rotated.Count} corners, {pairs.Count} pairs, consensus {Consensus(pairs)?.Item2}");
+                Console.WriteLine($"    points: quarter {quarter}: {unrotated.Count} and {rotated.Count} corners, {pairs.Count} pairs, consensus {(pairs.Count < 6 ? null : Consensus(pairs)?.Item2)}");
             }
             if (pairs.Count < 6)
             {

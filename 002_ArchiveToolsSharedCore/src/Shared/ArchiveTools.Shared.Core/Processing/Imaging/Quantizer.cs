@@ -524,7 +524,7 @@ public static partial class Quantizer
                 break;
             }
 
-            var (_, lo, hi) = ranges[widest];
+            var (kept, lo, hi) = ranges[widest];
             double half = Weight(histogram, (lo, hi)) / 2;
             long seen = 0;
             int cut = lo;
@@ -539,8 +539,9 @@ public static partial class Quantizer
             }
             var (fillLow, fillHigh) = Bounds(histogram, lo, cut);
             var (fillHigh2, fillHigh3) = Bounds(histogram, cut + 1, hi);
-            ranges[widest] = (null, fillLow, fillHigh);
-            ranges.Add((null, fillHigh2, fillHigh3));
+            // a given grey stays, with the half it lies in
+            ranges[widest] = (kept?.G <= cut ? kept : null, fillLow, fillHigh);
+            ranges.Add((kept?.G > cut ? kept : null, fillHigh2, fillHigh3));
         }
 
         return ranges.Where(r => r.Fixed is not null || Weight(histogram, (r.Lo, r.Hi)) > 0).Select(r =>
@@ -677,7 +678,7 @@ public static partial class Quantizer
                     break;
                 }
             }
-            boxes[widest] = (null, Shrink(ordered[..(cut + 1)], histogram));
+            boxes[widest] = (boxes[widest].Fixed, Shrink(ordered[..(cut + 1)], histogram));   // a given colour stays
             boxes.Add((null, Shrink(ordered[(cut + 1)..], histogram)));
         }
 
@@ -872,7 +873,7 @@ public static partial class Quantizer
     /// <summary>If a picture already has few enough colours they are reported exactly, as they are</summary>
     public static IReadOnlyList<Bgr> ColoursOf(Raster image, int colours, IReadOnlyList<Bgr>? locked)
     {
-        var keep = locked is null ? [] : locked.Distinct().ToList();
+        var keep = locked is null ? [] : locked.Where(c => !image.IsGray || (c.R == c.G && c.G == c.B)).Distinct().ToList();
         if (keep.Count == 0)
         {
             return ColoursOf(image, colours);
@@ -881,7 +882,7 @@ public static partial class Quantizer
         colours = Math.Clamp(colours, 2, 256);
         if (keep.Count >= colours)
         {
-            return keep;
+            return MostUsedOf(image, keep, colours);
         }
         var exact = MostUsed(image, colours + keep.Count);
         if (exact is not null && exact.Count(c => !keep.Contains(c)) <= colours - keep.Count)

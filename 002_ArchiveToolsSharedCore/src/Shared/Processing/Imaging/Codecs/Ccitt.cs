@@ -170,7 +170,7 @@ public static class CcittDecoder
         {
             var line = new byte[width];
             bool oneD = mode != Mode.Group4;
-            if (mode == Mode.ModifiedHuffman) reader.Align();
+            if (mode == Mode.ModifiedHuffman && byteAligned) reader.Align();
             if (mode == Mode.Group3)
             {
                 reader.SkipEol();

@@ -251,7 +251,7 @@ public static class Tiff
                _ => CcittDecoder.Mode.Group4
             };
             var grid = CcittDecoder.Decode(raw, width, rows, mode,
-               (p.T4Options & 1) != 0, (p.T4Options & 0x4) != 0, false);
+               (p.T4Options & 1) != 0, p.Compression == 2 || (p.T4Options & 0x4) != 0, false);
             var bitmap = new byte[expected];
             for (var y = 0; y < rows; y++)
                for (var x = 0; x < width; x++)
@@ -421,7 +421,7 @@ public static class Tiff
             {
                // Premultiplied colour is divided back out; a fully transparent pixel comes out
                // black.
-               static int Un(int c, int a, int max) => a == 0 ? 0 : Math.Min(max, (c * max + a / 2) / a);
+               static int Un(int c, int a, int max) => a == 0 ? 0 : (int)Math.Min(max, ((long)c * max + a / 2) / a);
                r = Un(r, a, max); g = Un(g, a, max); b = Un(b, a, max);
             }
             if (channels == 1)
