@@ -129,14 +129,16 @@ public static class RecycleBin
             if (info)
             {
                 record = Path.Combine(infos, name + ".trashinfo");
+                var created = false;
                 try
                 {
                     using var stream = new StreamWriter(new FileStream(
                         record, FileMode.CreateNew, FileAccess.Write, FileShare.None));
+                    created = true;
                     stream.Write($"[Trash Info]\nPath={Escaped(full)}\n"
                         + $"DeletionDate={DateTime.Now:yyyy-MM-ddTHH:mm:ss}\n");
                 }
-                catch (IOException) when (File.Exists(record)) { continue; }
+                catch (IOException) when (!created && File.Exists(record)) { continue; }
             }
             try
             {
