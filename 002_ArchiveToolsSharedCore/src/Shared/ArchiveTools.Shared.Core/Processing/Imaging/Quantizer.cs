@@ -17,12 +17,14 @@ public static partial class Quantizer
         image.Kind = PixelKind.Palette;
     }
 
+    // the locked colours a picture can keep: each once, and on a grey picture only the greys
+    private static List<Bgr> Keepable(Raster image, IReadOnlyList<Bgr>? locked) =>
+        locked is null ? [] : locked.Where(c => !image.IsGray || (c.R == c.G && c.G == c.B)).Distinct().ToList();
+
     /// <summary>Quantises with some colours forced into the palette first.</summary>
     public static void Apply(Raster image, int colours, bool dither, IReadOnlyList<Bgr> locked)
     {
-        var keep = locked is null
-            ? []
-            : locked.Where(c => !image.IsGray || (c.R == c.G && c.G == c.B)).Distinct().ToList();
+        var keep = Keepable(image, locked);
         if (keep.Count == 0)
         {
             Apply(image, colours, dither);
@@ -873,7 +875,7 @@ public static partial class Quantizer
     /// <summary>If a picture already has few enough colours they are reported exactly, as they are</summary>
     public static IReadOnlyList<Bgr> ColoursOf(Raster image, int colours, IReadOnlyList<Bgr>? locked)
     {
-        var keep = locked is null ? [] : locked.Where(c => !image.IsGray || (c.R == c.G && c.G == c.B)).Distinct().ToList();
+        var keep = Keepable(image, locked);
         if (keep.Count == 0)
         {
             return ColoursOf(image, colours);
