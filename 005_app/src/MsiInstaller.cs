@@ -120,7 +120,7 @@ public static class MsiInstaller
         try
         {
             return File.Exists(path)
-                ? JsonSerializer.Deserialize<InstallResult>(File.ReadAllText(path), ClientJson.Default.InstallResult)
+                ? JsonSerializer.Deserialize(File.ReadAllText(path), ClientJson.Default.InstallResult)
                 : null;
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)

@@ -13,7 +13,7 @@ namespace BRIRENEX.Updates.Client;
 /// </summary>
 public sealed class UpdateClient : IDisposable
 {
-    private readonly UpdateClientOptions _o;
+    private readonly UpdateClientOptions _options;
     private readonly string _compiledBaseUrl;
     private readonly Version _current;
     private readonly HttpClient _http;
@@ -21,7 +21,7 @@ public sealed class UpdateClient : IDisposable
 
     public UpdateClient(UpdateClientOptions options)
     {
-        _o = options;
+        _options = options;
         _compiledBaseUrl = ServiceUrls.Normalize(options.BaseUrl, options.AllowInsecureHttp)
             ?? throw new ArgumentException($"'{options.BaseUrl}' is not a usable service address (https, no query).", nameof(options));
         if (options.PublicKeys.Count == 0)
@@ -42,10 +42,10 @@ public sealed class UpdateClient : IDisposable
     /// <summary>Die Adresse, an die die nächste Anfrage geht — nach einem Umzug die neue.</summary>
     public string ServiceUrl => EndpointState.Load(EndpointPath, _compiledBaseUrl).MovedTo ?? _compiledBaseUrl;
 
-    private string EndpointPath => Path.Combine(_o.StateDirectory, "update-endpoint.json");
-    private string DownloadsDir => Path.Combine(_o.StateDirectory, "downloads");
-    private string LogsDir => Path.Combine(_o.StateDirectory, "logs");
-    private string LastInstallPath => Path.Combine(_o.StateDirectory, "last-install.json");
+    private string EndpointPath => Path.Combine(_options.StateDirectory, "update-endpoint.json");
+    private string DownloadsDir => Path.Combine(_options.StateDirectory, "downloads");
+    private string LogsDir => Path.Combine(_options.StateDirectory, "logs");
+    private string LastInstallPath => Path.Combine(_options.StateDirectory, "last-install.json");
 
     // ----- Prüfen -----
 
@@ -67,7 +67,7 @@ public sealed class UpdateClient : IDisposable
                 if (state.MovedTo is null) return result; // Einprogrammierte Adresse und es geht nicht — das ist der Ausfall.
 
                 state.ConsecutiveFailures++;
-                if (state.ConsecutiveFailures < _o.FallbackAfterFailures)
+                if (state.ConsecutiveFailures < _options.FallbackAfterFailures)
                 {
                     TrySave(state);
                     return result;
@@ -84,7 +84,7 @@ public sealed class UpdateClient : IDisposable
             }
 
             // Nur bis hierher kommt eine Antwort, die von einem eingebauten Schlüssel geöffnet wurde.
-            var service = ServiceUrls.Normalize(result.Answer!.Service.BaseUrl, _o.AllowInsecureHttp);
+            var service = ServiceUrls.Normalize(result.Answer!.Service.BaseUrl, _options.AllowInsecureHttp);
             var changed = state.ConsecutiveFailures != 0;
             state.ConsecutiveFailures = 0;
 
@@ -92,7 +92,7 @@ public sealed class UpdateClient : IDisposable
             {
                 // Stimmt sie mit der einprogrammierten überein, ist kein Umzug passiert, nur eine andere Schreibweise.
                 state.MovedTo = ServiceUrls.Same(service, _compiledBaseUrl) ? null : service;
-                state.MovedAt = _o.TimeProvider.GetUtcNow();
+                state.MovedAt = _options.TimeProvider.GetUtcNow();
                 changed = true;
             }
             if (changed) TrySave(state);
@@ -107,12 +107,12 @@ public sealed class UpdateClient : IDisposable
     private async Task<UpdateCheckResult> CheckAtAsync(string serviceUrl, CancellationToken ct)
     {
         var address = serviceUrl
-            + UpdateApi.LatestPath(_o.Product, _o.Component)
-            + $"?current={Uri.EscapeDataString(CurrentVersion)}&os={_o.ResolveOs()}&arch={_o.ResolveArch()}" +
-              $"&channel={Uri.EscapeDataString(_o.Channel)}" + (_o.Kind is null ? "" : $"&kind={Uri.EscapeDataString(_o.Kind)}");
+            + UpdateApi.LatestPath(_options.Product, _options.Component)
+            + $"?current={Uri.EscapeDataString(CurrentVersion)}&os={_options.ResolveOs()}&arch={_options.ResolveArch()}" +
+              $"&channel={Uri.EscapeDataString(_options.Channel)}" + (_options.Kind is null ? "" : $"&kind={Uri.EscapeDataString(_options.Kind)}");
 
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        timeout.CancelAfter(_o.CheckTimeout);
+        timeout.CancelAfter(_options.CheckTimeout);
 
         SignedEnvelope? envelope;
         try
@@ -132,20 +132,20 @@ public sealed class UpdateClient : IDisposable
         }
 
         // Hier — und nur hier — kommt irgendetwas zurück, das geglaubt werden darf.
-        if (envelope is null || !envelope.TryOpen<UpdateCheckPayload>(_o.PublicKeys, out var payload))
+        if (envelope is null || !envelope.TryOpen<UpdateCheckPayload>(_options.PublicKeys, out var payload))
             return UpdateCheckResult.Fail(serviceUrl, "The update answer is not signed by a trusted key.");
 
-        if (!payload.IsFresh(_o.TimeProvider.GetUtcNow(), null))
+        if (!payload.IsFresh(_options.TimeProvider.GetUtcNow(), null))
             return UpdateCheckResult.Fail(serviceUrl, "The update answer is outdated (or this computer's clock is wrong).");
-        if (payload.Product != _o.Product || payload.Component != _o.Component ||
-            !string.Equals(payload.Channel, _o.Channel, StringComparison.OrdinalIgnoreCase) || payload.Current != CurrentVersion)
+        if (payload.Product != _options.Product || payload.Component != _options.Component ||
+            !string.Equals(payload.Channel, _options.Channel, StringComparison.OrdinalIgnoreCase) || payload.Current != CurrentVersion)
             return UpdateCheckResult.Fail(serviceUrl, "The update answer was meant for a different app or version.");
 
         // Das Paket kommt nicht nur vom eigenen Dienst, sondern auch woanders her — dann muss es besonders sein.
         var latest = payload.Latest;
         if (latest is not null && AppVersion.TryParse(latest.Version, out var offered) && offered > _current && payload.UpdateAvailable)
         {
-            if (!ServiceUrls.IsAllowedDownload(latest.Artifact.Url, _o.AllowInsecureHttp))
+            if (!ServiceUrls.IsAllowedDownload(latest.Artifact.Url, _options.AllowInsecureHttp))
                 return UpdateCheckResult.Fail(serviceUrl, "The update's download address is not https.");
             return new UpdateCheckResult(UpdateCheckOutcome.UpdateAvailable, payload, null, serviceUrl);
         }
@@ -173,7 +173,7 @@ public sealed class UpdateClient : IDisposable
         var artifact = release.Artifact;
         if (!ApiQuery.Safe(artifact.FileName))
             throw new DownloadException("The update's file name is not a plain file name.");
-        if (!ServiceUrls.IsAllowedDownload(artifact.Url, _o.AllowInsecureHttp))
+        if (!ServiceUrls.IsAllowedDownload(artifact.Url, _options.AllowInsecureHttp))
             throw new DownloadException("The update's download address is not https.");
 
         Directory.CreateDirectory(DownloadsDir);

@@ -1,87 +1,24 @@
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text.Json;
 using BRIRENEX.Updates.Contracts;
 
 namespace BRIRENEX.Updates.Client;
 
 public sealed class UpdateClientOptions
 {
-    public required string BaseUrl
-    {
-        get;
-        init;
-    }
-    public required string Product
-    {
-        get;
-        init;
-    }
-    public string Component
-    {
-        get;
-        init;
-    } = "app";
-    public string Channel
-    {
-        get;
-        init;
-    } = "stable";
-    public Version? CurrentVersion
-    {
-        get;
-        init;
-    }
-    public string? Os
-    {
-        get;
-        init;
-    }
-    public string? Arch
-    {
-        get;
-        init;
-    }
-    public string? Kind
-    {
-        get;
-        init;
-    }
-    public required IReadOnlyDictionary<string, string> PublicKeys
-    {
-        get;
-        init;
-    }
-    public required string StateDirectory
-    {
-        get;
-        init;
-    }
-    public bool AllowInsecureHttp
-    {
-        get;
-        init;
-    }
-    public TimeSpan CheckTimeout
-    {
-        get;
-        init;
-    } = TimeSpan.FromSeconds(30);
-    public int FallbackAfterFailures
-    {
-        get;
-        init;
-    } = 5;
-    public TimeProvider TimeProvider
-    {
-        get;
-        init;
-    } = TimeProvider.System;
-    public HttpMessageHandler? HttpHandler
-    {
-        get;
-        init;
-    }
+    public required string BaseUrl { get; init; }
+    public required string Product { get; init; }
+    public string Component { get; init; } = "app";
+    public string Channel { get; init; } = "stable";
+    public Version? CurrentVersion { get; init; }
+    public string? Os { get; init; }
+    public string? Arch { get; init; }
+    public string? Kind { get; init; }
+    public required IReadOnlyDictionary<string, string> PublicKeys { get; init; }
+    public required string StateDirectory { get; init; }
+    public bool AllowInsecureHttp { get; init; }
+    public TimeSpan CheckTimeout { get; init; } = TimeSpan.FromSeconds(30);
+    public int FallbackAfterFailures { get; init; } = 5;
+    public TimeProvider TimeProvider { get; init; } = TimeProvider.System;
+    public HttpMessageHandler? HttpHandler { get; init; }
 
     internal Version ResolveCurrentVersion() => CurrentVersion ?? System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0, 0, 0);
 
