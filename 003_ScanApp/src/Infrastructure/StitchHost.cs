@@ -10,13 +10,13 @@ namespace ScanApp.Infrastructure;
 /// new output to, together with the format and producer every saved file is written in.</summary>
 public sealed class StitchHost : ArchiveTools.Shared.Dialogs.IStitchHost
 {
-    private PictureFormat format;
-    private string producer;
+    private readonly PictureFormat _format;
+    private readonly string _producer;
 
     public StitchHost(string folder, PictureFormat format, string producer)
     {
-        this.format = format;
-        this.producer = producer;
+        _format = format;
+        _producer = producer;
         Folder = folder;
     }
 
@@ -34,7 +34,7 @@ public sealed class StitchHost : ArchiveTools.Shared.Dialogs.IStitchHost
     public string Save(StitchResult result, string firstPart)
     {
         string name = Path.GetFileNameWithoutExtension(firstPart) + "-stitched";
-        string extension = format.Extension;
+        string extension = _format.Extension;
 
         // The name can be taken between choosing it and writing it, so find one that is free and let
         // the file system — a no-replace move — be the authority.
@@ -61,19 +61,19 @@ public sealed class StitchHost : ArchiveTools.Shared.Dialogs.IStitchHost
 
     private void Write(StitchResult result, string path)
     {
-        if (format.Format == FileFormat.Pdf)
+        if (_format.Format == FileFormat.Pdf)
         {
             using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
-            PicturePdf.Write(result.Sheet, stream, format.Pdf == PdfCompression.Jpg ? format.JpgQuality : null, producer, DateTime.Now);
+            PicturePdf.Write(result.Sheet, stream, _format.Pdf == PdfCompression.Jpg ? _format.JpgQuality : null, _producer, DateTime.Now);
             return;
         }
 
         var output = new OutputFile(
-            format.Format switch { FileFormat.Png => OutputFormat.Png, FileFormat.Jpg => OutputFormat.Jpeg, _ => OutputFormat.Tiff },
-            format.BlackWhite,
-            format.Grey,
-            format.Colour,
-            format.JpgQuality);
+            _format.Format switch { FileFormat.Png => OutputFormat.Png, FileFormat.Jpg => OutputFormat.Jpeg, _ => OutputFormat.Tiff },
+            _format.BlackWhite,
+            _format.Grey,
+            _format.Colour,
+            _format.JpgQuality);
 
         // When the sheet records which of its pixels a part covered, the rest is written transparent.
         if (result.Covered is { } covered)

@@ -76,7 +76,7 @@ public sealed class MainWindow : Window
         if (App.Started) WindowPlacement.Restore(this);
         Activated += (_, _) => ShowNextFile();
         Closing += OnClosing;
-        AddHandler(KeyDownEvent, OnKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
     }
 
     public void SetStatus(string message)

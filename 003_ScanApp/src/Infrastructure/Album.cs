@@ -18,7 +18,7 @@ namespace ScanApp.Infrastructure
     public sealed class AlbumPicture : INotifyPropertyChanged
     {
         private string path;
-        private int turn;        // quarter-turns: how far this picture is from what was downloaded
+        private int turn;        // quarter-turns: how far this picture is from its file
         private bool deleted;
         private bool selected;
         private Bitmap? thumbnail;

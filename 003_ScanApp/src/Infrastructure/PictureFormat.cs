@@ -49,17 +49,17 @@ public static class PictureFiles
 		Action<string> writeFile, string folder, string baseName, PictureFormat format)
 	{
 		var extension = format.Extension;
-		var other = NameCounter.Of(baseName);
+		var counter = NameCounter.Of(baseName);
 		while (true)
 		{
-			var name = other.Free(folder, extension).First();
+			var name = counter.Free(folder, extension).First();
 			var path = Path.Combine(folder, name.Name + extension);
 			var writing = Path.Combine(folder, $"{name.Name}.{Guid.NewGuid():N}.writing");
 			try
 			{
 				writeFile(writing);
 				try { File.Move(writing, path); return (path, name.Next.Name); }
-				catch (IOException) when (File.Exists(path)) { other = name.Next; }
+				catch (IOException) when (File.Exists(path)) { counter = name.Next; }
 			}
 			finally
 			{
