@@ -25,7 +25,7 @@ namespace ArchiveTools.Shared.Views;
 ///   <item>A middle drag pans. So does a left drag while Space is held.</item>
 /// </list>
 /// </summary>
-public sealed partial class PictureView : global::Avalonia.Controls.Border
+public sealed partial class PictureView : Border
 {
     private const double FarthestOut = 0.8;
 
@@ -110,16 +110,16 @@ public sealed partial class PictureView : global::Avalonia.Controls.Border
         RenderOptions.SetBitmapInterpolationMode(_surface, BitmapInterpolationMode.HighQuality);
 
         _marks = new Canvas { IsHitTestVisible = false,
-                              HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Left,
-                              VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Top,
+                              HorizontalAlignment = HorizontalAlignment.Left,
+                              VerticalAlignment = VerticalAlignment.Top,
                               RenderTransformOrigin = RelativePoint.TopLeft,
                               RenderTransform = _marksPlace };
         _toolLayer = new ToolLayer(RenderTools);
-        _across = new ScrollBar { Orientation = global::Avalonia.Layout.Orientation.Horizontal,
-                                  VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Bottom,
+        _across = new ScrollBar { Orientation = Orientation.Horizontal,
+                                  VerticalAlignment = VerticalAlignment.Bottom,
                                   IsVisible = false };
-        _down = new ScrollBar { Orientation = global::Avalonia.Layout.Orientation.Vertical,
-                                HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Right,
+        _down = new ScrollBar { Orientation = Orientation.Vertical,
+                                HorizontalAlignment = HorizontalAlignment.Right,
                                 IsVisible = false };
         _across.ValueChanged += (_, e) => Scrolled(e.NewValue - e.OldValue, 0);
         _down.ValueChanged += (_, e) => Scrolled(0, e.NewValue - e.OldValue);
@@ -218,8 +218,8 @@ public sealed partial class PictureView : global::Avalonia.Controls.Border
         (_edit is not null || Source is not { } shown
          ? Matrix.Identity
          : Of(new TurnStep(_quarters).Forward(shown.PixelSize.Width, shown.PixelSize.Height)))
-        * global::Avalonia.Matrix.CreateScale(_zoom, _zoom)
-        * global::Avalonia.Matrix.CreateTranslation(ViewAt.X, ViewAt.Y);
+        * Matrix.CreateScale(_zoom, _zoom)
+        * Matrix.CreateTranslation(ViewAt.X, ViewAt.Y);
 
     /// <summary>Converts a plane transform to an Avalonia matrix.</summary>
     internal static Matrix Of(PlaneTransform t) =>
@@ -676,7 +676,7 @@ public sealed partial class PictureView : global::Avalonia.Controls.Border
     // ---- drawing ------------------------------------------------------------
 
     /// <summary>The filler around the picture.</summary>
-    private static readonly IBrush Room = new ImmutableSolidColorBrush(global::Avalonia.Media.Color.FromRgb(63, 63, 70));
+    private static readonly IBrush Room = new ImmutableSolidColorBrush(Color.FromRgb(63, 63, 70));
 
     private void RenderPicture(DrawingContext dc, Rect bounds)
     {
@@ -687,8 +687,8 @@ public sealed partial class PictureView : global::Avalonia.Controls.Border
         {
             if (_edit is { } edit)
             {
-                using var moved = dc.PushTransform(global::Avalonia.Matrix.CreateScale(_zoom, _zoom)
-                                                 * global::Avalonia.Matrix.CreateTranslation(ViewAt.X, ViewAt.Y));
+                using var moved = dc.PushTransform(Matrix.CreateScale(_zoom, _zoom)
+                                                 * Matrix.CreateTranslation(ViewAt.X, ViewAt.Y));
                 EditedPicture.Draw(dc, picture, edit);
                 return;
             }

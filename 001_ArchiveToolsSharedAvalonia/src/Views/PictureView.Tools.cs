@@ -298,7 +298,7 @@ public sealed partial class PictureView
     }
 
     private static readonly IPen RulerPen = new ImmutablePen(
-        new ImmutableSolidColorBrush(global::Avalonia.Media.Color.FromRgb(0, 0, 209)),
+        new ImmutableSolidColorBrush(Color.FromRgb(0, 0, 209)),
         1.5, null, PenLineCap.Flat, PenLineJoin.Miter, 10);
 
     private sealed class ToolLayer : Control
