@@ -115,8 +115,8 @@ public sealed class ColourSnap
             foreach (var e in edits)
                 if (e.From.R == e.From.G && e.From.G == e.From.B) changed[e.From.R] = e.To;
             var back = changed.DistinctBy(c => c.Value).ToDictionary(c => c.Value, c => c.Key);
-            return new ColourSnap([], [], c => changed.TryGetValue(c.Gray, out var g) ? g : ColourSnap.AsGrey(c),
-                c => back.TryGetValue(c, out var n) ? new Bgr(n, n, n) : ColourSnap.AsGrey(c));
+            return new ColourSnap([], [], c => changed.TryGetValue(c.Gray, out var g) ? g : AsGrey(c),
+                c => back.TryGetValue(c, out var n) ? new Bgr(n, n, n) : AsGrey(c));
         }
 
         var distinct = new HashSet<Bgr>();

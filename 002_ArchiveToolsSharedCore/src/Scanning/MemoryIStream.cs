@@ -8,7 +8,7 @@ namespace ArchiveTools.Shared.Scanning;
 /// </summary>
 [SupportedOSPlatform("windows")]
 [GeneratedComClass]
-internal sealed partial class MemoryIStream(System.IO.MemoryStream inner, WriteMeter? meter = null) : IStream
+internal sealed partial class MemoryIStream(MemoryStream inner, WriteMeter? meter = null) : IStream
 {
     private const int NotImplemented = unchecked((int)0x80004001);
 
@@ -42,7 +42,7 @@ internal sealed partial class MemoryIStream(System.IO.MemoryStream inner, WriteM
 
     public unsafe int Seek(long move, int origin, ulong* position)
     {
-        var seeked = inner.Seek(move, (System.IO.SeekOrigin)origin);
+        var seeked = inner.Seek(move, (SeekOrigin)origin);
 
         if (position is not null)
         {

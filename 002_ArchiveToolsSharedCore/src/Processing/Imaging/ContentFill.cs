@@ -509,7 +509,7 @@ public static class ContentFill
         public void FillFromEdges()
         {
             var known = (bool[])Known.Clone();
-            var distance = ContentFill.Distances(Known, W, H, int.MaxValue / 2, true);
+            var distance = Distances(Known, W, H, int.MaxValue / 2, true);
             Span<float> sum = stackalloc float[3];
             foreach (var i in Index.OrderBy(i => distance[i]).ThenBy(i => i))
             {

@@ -12,7 +12,7 @@ public static class EditedSave
 		var refusal = LosslessTurn.Refusal(path);
 		if (refusal != null) throw new InvalidOperationException("It is not saved: " + refusal + ".");
 		var temporary = LosslessTurn.Temporary(path);
-		var extension = System.IO.Path.GetExtension(path).ToLowerInvariant();
+		var extension = Path.GetExtension(path).ToLowerInvariant();
 		try
 		{
 			string? loss = null;
@@ -170,7 +170,7 @@ public static class EditedSave
 		for (var i = 0; i < indexed.Length; i++)
 		{
 			var (b, g, r, a) = (pixels[i * 4], pixels[i * 4 + 1], pixels[i * 4 + 2], pixels[i * 4 + 3]);
-			var key = (uint)b | (uint)g << 8 | (uint)r << 16 | (uint)a << 24;
+			var key = b | (uint)g << 8 | (uint)r << 16 | (uint)a << 24;
 			if (!mapped.TryGetValue(key, out var index))
 			{
 				long best = long.MaxValue;

@@ -25,7 +25,7 @@ internal static class Gray
 		var w = source.Width;
 		var h = source.Height;
 		var across = new byte[w * h];
-		System.Threading.Tasks.Parallel.For(0, h, y =>
+		Parallel.For(0, h, y =>
 		{
 			// One line at a time, so the filter's positions are an array it indexes.
 			var line = new byte[w];
@@ -33,7 +33,7 @@ internal static class Gray
 			Array.Copy(Running(line, bw, lightest, outside), 0, across, y * w, w);
 		});
 		var down = new byte[w * h];
-		System.Threading.Tasks.Parallel.For(0, w, x =>
+		Parallel.For(0, w, x =>
 		{
 			var line = new byte[h];
 			for (var y = 0; y < h; y++) line[y] = across[y * w + x];

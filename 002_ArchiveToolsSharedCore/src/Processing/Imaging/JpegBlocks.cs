@@ -29,7 +29,7 @@ public sealed class JpegBlocks
 
         public int V { get; init; }
 
-        /// <summary>The slot of the component's quantisation table in <see cref="JpegBlocks.Quant"/>.</summary>
+        /// <summary>The slot of the component's quantisation table in <see cref="Quant"/>.</summary>
         public int Table { get; init; }
 
         /// <summary>How many blocks the component has per row and per column, which is what padding to whole
@@ -424,7 +424,7 @@ public sealed class JpegBlocks
             var maxV = frame.Max(p => p.V);
             Components = frame.Select(p =>
             {
-                var (width, height) = JpegBlocks.GridFor(Width, Height, p.H, p.V, maxH, maxV);
+                var (width, height) = GridFor(Width, Height, p.H, p.V, maxH, maxV);
                 var c = new Component
                 {
                     Id = p.Id, H = p.H, V = p.V, Table = p.Table, BlocksWide = width, BlocksHigh = height,
@@ -466,7 +466,7 @@ public sealed class JpegBlocks
                 {
                     if (p + (precision == 0 ? 1 : 2) > body.Length) throw Broken();
                     // the file carries the table in zigzag; it is held in natural order
-                    table[JpegBlocks.ZigZag[i]] = precision == 0 ? body[p] : (ushort)((body[p] << 8) | body[p + 1]);
+                    table[ZigZag[i]] = precision == 0 ? body[p] : (ushort)((body[p] << 8) | body[p + 1]);
                     p += precision == 0 ? 1 : 2;
                 }
                 Quant[slot] = table;
@@ -674,7 +674,7 @@ public sealed class JpegBlocks
         public int EobRun;
 
         /// <summary>Decodes one block's part of the scan into the blocks, the DC prediction carried from block to block.</summary>
-        public void Block(short[] blocks, int at, JpegBlocks.Huffman dc, JpegBlocks.Huffman ac, ref int prediction)
+        public void Block(short[] blocks, int at, Huffman dc, Huffman ac, ref int prediction)
         {
             if (_sequential)
             {
@@ -700,7 +700,7 @@ public sealed class JpegBlocks
         private static InvalidDataException Missing() => new("The JPG names a Huffman table it does not have.");
 
         /// <summary>A sequential scan's whole block.</summary>
-        private void Sequential(short[] blocks, int at, JpegBlocks.Huffman dc, JpegBlocks.Huffman ac, ref int prediction)
+        private void Sequential(short[] blocks, int at, Huffman dc, Huffman ac, ref int prediction)
         {
             var size = bits.Decode(dc);
             prediction += size == 0 ? 0 : Extend(bits.Get(size), size);
@@ -718,12 +718,12 @@ public sealed class JpegBlocks
                 }
                 k += zeros;
                 if (k > 63) throw new InvalidDataException("The JPG is broken.");
-                blocks[at + JpegBlocks.ZigZag[k]] = (short)Extend(bits.Get(size), size);
+                blocks[at + ZigZag[k]] = (short)Extend(bits.Get(size), size);
             }
         }
 
         /// <summary>A first visit to an AC band.</summary>
-        private void AcFirst(short[] blocks, int at, JpegBlocks.Huffman ac)
+        private void AcFirst(short[] blocks, int at, Huffman ac)
         {
             if (EobRun > 0) { EobRun--; return; }
             for (int k = ss; k <= se; k++)
@@ -735,7 +735,7 @@ public sealed class JpegBlocks
                 {
                     k += zeros;
                     if (k > 63) throw new InvalidDataException("The JPG is broken.");
-                    blocks[at + JpegBlocks.ZigZag[k]] = (short)(Extend(bits.Get(size), size) << al);
+                    blocks[at + ZigZag[k]] = (short)(Extend(bits.Get(size), size) << al);
                 }
                 else if (zeros != 15)
                 {
@@ -748,7 +748,7 @@ public sealed class JpegBlocks
         }
 
         /// <summary>A later visit to an AC band, refining the numbers already there by one more bit.</summary>
-        private void AcRefine(short[] blocks, int at, JpegBlocks.Huffman ac)
+        private void AcRefine(short[] blocks, int at, Huffman ac)
         {
             int levels = 1 << al, backwards = -1 << al;
             int k = ss;
@@ -768,7 +768,7 @@ public sealed class JpegBlocks
                     }
                     do
                     {
-                        var blockAt = at + JpegBlocks.ZigZag[k];
+                        var blockAt = at + ZigZag[k];
                         var value = blocks[blockAt];
                         if (value != 0)
                         {
@@ -778,14 +778,14 @@ public sealed class JpegBlocks
                         else if (--zeros < 0) break;
                         k++;
                     } while (k <= se);
-                    if (size != 0 && k <= 63) blocks[at + JpegBlocks.ZigZag[k]] = (short)size;
+                    if (size != 0 && k <= 63) blocks[at + ZigZag[k]] = (short)size;
                 }
             }
             if (EobRun > 0)
             {
                 for (; k <= se; k++)
                 {
-                    var blockAt = at + JpegBlocks.ZigZag[k];
+                    var blockAt = at + ZigZag[k];
                     var value = blocks[blockAt];
                     if (value != 0 && bits.Get(1) != 0 && (value & levels) == 0)
                         blocks[blockAt] = (short)(value >= 0 ? value + levels : value + backwards);
@@ -821,7 +821,7 @@ public sealed class JpegBlocks
                     b = _data[_pos];
                     if (b == 0xFF)
                     {
-                        var next = _pos + 1 < _data.Length ? (int)_data[_pos + 1] : 0xD9;
+                        var next = _pos + 1 < _data.Length ? _data[_pos + 1] : 0xD9;
                         if (next == 0x00) { _pos += 2; }
                         else { _marker = true; b = 0; }
                     }
@@ -842,7 +842,7 @@ public sealed class JpegBlocks
             return (int)value;
         }
 
-        public int Decode(JpegBlocks.Huffman table)
+        public int Decode(Huffman table)
         {
             Fill();
             var fast = table.Fast[_buffer >> 23];
@@ -878,14 +878,14 @@ public sealed class JpegBlocks
     }
 
     /// <summary>Counts the symbols each table is to code.</summary>
-    private sealed class Counter(long[][] dc, long[][] ac) : JpegBlocks.ISymbols
+    private sealed class Counter(long[][] dc, long[][] ac) : ISymbols
     {
         public void Dc(int table, int size, int bits) => dc[table][size]++;
         public void Ac(int table, int symbol, int size, int bits) => ac[table][symbol]++;
     }
 
     /// <summary>Writes each symbol with its table's code, followed by its extra bits.</summary>
-    private sealed class Emitter(JpegBlocks.BitWriter writer, JpegBlocks.Coder[] dc, JpegBlocks.Coder[] ac) : JpegBlocks.ISymbols
+    private sealed class Emitter(BitWriter writer, Coder[] dc, Coder[] ac) : ISymbols
     {
         public void Dc(int table, int size, int bits) { dc[table].Put(writer, size); writer.Put(bits, size); }
         public void Ac(int table, int symbol, int size, int bits) { ac[table].Put(writer, symbol); writer.Put(bits, size); }

@@ -16,7 +16,7 @@ public static partial class JpegTiffTurn
             var tiff = Tiff.Head(stream);
             var refusal = tiff.Refusal();
             if (refusal != null) return refusal;
-            stream.Position = (long) tiff.Value(273)!.Value;
+            stream.Position = tiff.Value(273)!.Value;
             return JpegBlocks.Refusal(stream);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException)

@@ -161,7 +161,7 @@ public static class JpegTurn
             components.Add(new JpegBlocks.Component { Id = c.Id, H = ch, V = cv, Table = c.Table, BlocksWide = wcW, BlocksHigh = wcH, Blocks = blocks });
         }
         var quant = source.Quant.Select(q => q is null ? null : d.Transpose ? TransposeTable(q) : q.ToArray()).ToArray();
-        var kept = source.Kept.Select(k => (k.Signature, (byte[])k.Body.ToArray())).ToList();
+        var kept = source.Kept.Select(k => (k.Signature, k.Body.ToArray())).ToList();
         return (JpegBlocks.Make(w, h, components, quant, kept), source.Width - width, source.Height - height);
     }
 
@@ -198,7 +198,7 @@ public static class JpegTurn
             components.Add(new JpegBlocks.Component { Id = c.Id, H = c.H, V = c.V, Table = c.Table, BlocksWide = wcW, BlocksHigh = wcH, Blocks = blocks });
         }
         var quant = source.Quant.Select(q => q is null ? null : q.ToArray()).ToArray();
-        return JpegBlocks.Make(width, height, components, quant, source.Kept.Select(k => (k.Signature, (byte[])k.Body.ToArray())).ToList());
+        return JpegBlocks.Make(width, height, components, quant, source.Kept.Select(k => (k.Signature, k.Body.ToArray())).ToList());
     }
 
     // --- The equality --------------------------------------------------------------------------------------

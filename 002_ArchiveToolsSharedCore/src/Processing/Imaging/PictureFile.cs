@@ -197,7 +197,7 @@ public static class PictureFile
         }
 
         var rgb = new byte[w * h * 3];
-        System.Threading.Tasks.Parallel.For(0, h, y =>
+        Parallel.For(0, h, y =>
         {
             for (int x = 0; x < w; x++)
             {
@@ -235,7 +235,7 @@ public static class PictureFile
     {
         int width = page.Width, channels = page.Channels;
         var pixels = page.Pixels;
-        System.Threading.Tasks.Parallel.For(0, page.Height, y =>
+        Parallel.For(0, page.Height, y =>
         {
             int row = y * width * channels;
             for (int x = 0; x < width / 2; x++)
@@ -410,7 +410,7 @@ public static class PictureFile
         int w = image.Width, h = image.Height, channels = image.Channels;
         var source = image.Pixels;
         var pixels = new byte[w * h * 4];
-        System.Threading.Tasks.Parallel.For(0, h, y =>
+        Parallel.For(0, h, y =>
         {
             for (int x = 0; x < w; x++)
             {

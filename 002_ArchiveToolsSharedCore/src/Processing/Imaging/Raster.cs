@@ -499,7 +499,7 @@ public sealed class Raster
         var ratio = (Double)along / size;
         for (var index = 0; index < size; index++)
         {
-            var starts = new System.Collections.Generic.List<(Int32, Single)>();
+            var starts = new List<(int, float)>();
             if (ratio >= 1)
             {
                 var start = index * ratio;

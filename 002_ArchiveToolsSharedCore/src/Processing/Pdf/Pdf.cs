@@ -147,7 +147,7 @@ public static class Flate
     public static byte[] Encode(byte[] data)
     {
         using var output = new MemoryStream();
-        using (var zlib = new ZLibStream(output, System.IO.Compression.CompressionLevel.Optimal, true))
+        using (var zlib = new ZLibStream(output, CompressionLevel.Optimal, true))
             zlib.Write(data, 0, data.Length);
         return output.ToArray();
     }
@@ -155,7 +155,7 @@ public static class Flate
     public static byte[] Decode(byte[] data)
     {
         using var input = new MemoryStream(data);
-        using var zlib = new ZLibStream(input, System.IO.Compression.CompressionMode.Decompress);
+        using var zlib = new ZLibStream(input, CompressionMode.Decompress);
         using var output = new MemoryStream();
         zlib.CopyTo(output);
         return output.ToArray();

@@ -453,7 +453,7 @@ public static class Aligner
             foreach (var line in parts[n].CutAways)
             {
                 if (line.Count < 3) continue;
-                var cutRows = ArchiveTools.Shared.Processing.Imaging.Raster.PolygonSpans(
+                var cutRows = Raster.PolygonSpans(
                     [.. line.Select(p => (X: p.X / cell, Y: p.Y / cell))], width, height, false);
                 foreach (var (row, from, to) in cutRows)
                     for (var c = Math.Max(0, from - 1); c <= Math.Min(width - 1, to + 1); c++)

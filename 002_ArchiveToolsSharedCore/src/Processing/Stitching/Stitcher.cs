@@ -191,7 +191,7 @@ public static class Arrangement
         return drawn >= 8 ? (double)passed / drawn : 0;
     }
 
-    static int Diagonal(Plane p) => (int)Math.Ceiling(Math.Sqrt((double)(p.Width * p.Width + p.Height * p.Height)));
+    static int Diagonal(Plane p) => (int)Math.Ceiling(Math.Sqrt(p.Width * p.Width + p.Height * p.Height));
 
     // Tapered in from the frame, so a page with ink cut off at its edges does not meet itself
     // across the wrap.

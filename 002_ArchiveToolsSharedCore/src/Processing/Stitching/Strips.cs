@@ -115,13 +115,13 @@ public static class Strips
                 int x, y;
 
                 // d rows in from that edge, so the seam itself is row zero
-                (x, y) = ((int, int))(side switch
+                (x, y) = side switch
                 {
                     0 => (u, d),
                     1 => (u, h - 1 - d),
                     2 => (d, u),
                     _ => (w - 1 - d, u),
-                });
+                };
 
                 data[d * along + u] = p.Data[y * w + x];
             }

@@ -486,7 +486,7 @@ public static partial class Jpeg
             jfif[11] = 1;
         }
 
-        var kept = new List<(byte, byte[])> { ((byte)0xE0, jfif) };
+        var kept = new List<(byte, byte[])> { (0xE0, jfif) };
         output.Write(Encode(width, height, layout, pixels, quality, kept));
     }
 
