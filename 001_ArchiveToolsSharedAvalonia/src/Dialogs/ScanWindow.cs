@@ -792,7 +792,7 @@ public partial class ScanWindow : Window
 
 	Bitmap ShowLast(string path, Raster small, int? frame)
 	{
-		WriteableBitmap shown = Views.PictureBitmap.From(small);
+		WriteableBitmap shown = PictureBitmap.From(small);
 		LastText.Text = frame is { } number
 			? $"Last scan: {Path.GetFileName(path)} · frame {number}"
 			: "Last scan: " + Path.GetFileName(path);
@@ -916,7 +916,7 @@ public partial class ScanWindow : Window
 				histogram ? adjustments.Histogram(raw) : null));
 			// Only the latest preview shows.
 			if (asked != _previewAsked || !ReferenceEquals(raw, _bedRaw)) return;
-			WriteableBitmap blank = Views.PictureBitmap.From(shown);
+			WriteableBitmap blank = PictureBitmap.From(shown);
 			_bedPreview = blank;
 			if (maximums is not null) LevelsBox.Histogram = maximums;
 			if (!ShowingFeed) Frames.ShowPicture(blank);

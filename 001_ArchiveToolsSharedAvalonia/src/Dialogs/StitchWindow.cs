@@ -455,7 +455,7 @@ public class StitchWindow : Window
             var inputs = await Inputs(parts, placed: false, token, progress);
             if (inputs == null)
                 return;
-            var alignment = await Task.Run(() => ArchiveTools.Shared.Processing.Stitching.Aligner.Align(inputs, progress, token, false, false), token);
+            var alignment = await Task.Run(() => Aligner.Align(inputs, progress, token, false, false), token);
             foreach (var part in parts) part.Placed = null;     // set by the ones that match, against those that do not
             foreach (var (i, similarity) in alignment.Places) parts[i].Placed = similarity;
             _arranged = true;
@@ -505,7 +505,7 @@ public class StitchWindow : Window
             if (inputs == null)
                 return;
 
-            var alignment = await Task.Run(() => ArchiveTools.Shared.Processing.Stitching.Aligner.Align(inputs, progress, token, asPlaced, false), token);
+            var alignment = await Task.Run(() => Aligner.Align(inputs, progress, token, asPlaced, false), token);
             if (alignment.Places.Count < 2)
             {
                 StatusText.Text = "No two parts were found to overlap. Are they parts of one sheet, with overlaps that share something drawn?";
@@ -635,7 +635,7 @@ public class StitchWindow : Window
             var saved = await Task.Run(() => _host.Save(result, first));
             Saved.Add(saved);
             _saved = true;
-            StatusText.Text = "Saved " + System.IO.Path.GetFileName(saved) + ".";
+            StatusText.Text = "Saved " + Path.GetFileName(saved) + ".";
             Log.Information("Stitched sheet saved to {Path}", saved);
         }
         catch (Exception ex)
@@ -671,9 +671,9 @@ public class StitchWindow : Window
             }
         });
         PartList.SelectionChanged += OnPartChosen;
-        PartList.AddHandler(InputElement.PointerPressedEvent, OnPartPress, RoutingStrategies.Tunnel, true);
-        PartList.AddHandler(InputElement.PointerMovedEvent, OnPartDrag, RoutingStrategies.Tunnel, true);
-        PartList.AddHandler(InputElement.PointerReleasedEvent, OnPartDrop, RoutingStrategies.Tunnel, true);
+        PartList.AddHandler(PointerPressedEvent, OnPartPress, RoutingStrategies.Tunnel, true);
+        PartList.AddHandler(PointerMovedEvent, OnPartDrag, RoutingStrategies.Tunnel, true);
+        PartList.AddHandler(PointerReleasedEvent, OnPartDrop, RoutingStrategies.Tunnel, true);
         Grid.SetRow(PartList, 1);
 
         var addButton = Look(new Button { Content = "Add parts…", Padding = new Thickness(8, 4) }, "secondary");

@@ -135,7 +135,7 @@ public static partial class WindowPlacement
         return (long)shared.Width * shared.Height;
     }
 
-    [System.Text.Json.Serialization.JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true)]
-    [System.Text.Json.Serialization.JsonSerializable(typeof(Placement))]
+    [JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true)]
+    [JsonSerializable(typeof(Placement))]
     private sealed partial class PlacementJson : JsonSerializerContext;
 }

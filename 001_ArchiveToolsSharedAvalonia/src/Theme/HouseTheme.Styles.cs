@@ -28,7 +28,7 @@ namespace ArchiveTools.Shared.Theme;
 /// <summary>
 /// Application-wide styles layered over the Fluent theme.
 /// </summary>
-public partial class HouseTheme : Avalonia.Styling.Styles
+public partial class HouseTheme : Styles
 {
     private static Setter Dynamic(AvaloniaProperty property, string key) =>
         new(property, new DynamicResourceExtension(key));

@@ -135,12 +135,12 @@ public sealed partial class PictureView : Border
         Child = _pane;
         Focusable = true;
 
-        AddHandler(InputElement.PointerWheelChangedEvent, OnWheel, RoutingStrategies.Tunnel);
-        AddHandler(InputElement.PointerPressedEvent, OnDown, RoutingStrategies.Tunnel);
-        AddHandler(InputElement.PointerMovedEvent, OnMove, RoutingStrategies.Tunnel);
-        AddHandler(InputElement.PointerReleasedEvent, OnUp, RoutingStrategies.Tunnel);
-        AddHandler(InputElement.KeyDownEvent, OnKey, RoutingStrategies.Tunnel);
-        AddHandler(InputElement.KeyUpEvent, OnKey, RoutingStrategies.Tunnel);
+        AddHandler(PointerWheelChangedEvent, OnWheel, RoutingStrategies.Tunnel);
+        AddHandler(PointerPressedEvent, OnDown, RoutingStrategies.Tunnel);
+        AddHandler(PointerMovedEvent, OnMove, RoutingStrategies.Tunnel);
+        AddHandler(PointerReleasedEvent, OnUp, RoutingStrategies.Tunnel);
+        AddHandler(KeyDownEvent, OnKey, RoutingStrategies.Tunnel);
+        AddHandler(KeyUpEvent, OnKey, RoutingStrategies.Tunnel);
         PointerEntered += (_, _) => Focus();
         PointerExited += (_, _) => _pointer = null;
         PointerCaptureLost += (_, _) =>
@@ -655,7 +655,7 @@ public sealed partial class PictureView : Border
     private void OnKey(object? sender, KeyEventArgs e)
     {
         if (e.Key != Key.Space || e.KeyModifiers != KeyModifiers.None) { return; }
-        _spaceHeld = e.RoutedEvent == InputElement.KeyDownEvent;
+        _spaceHeld = e.RoutedEvent == KeyDownEvent;
         if (!_panning) { Cursor = _spaceHeld && Source is not null ? ZoneCursors.OpenHand : null; }
         e.Handled = true;
     }
