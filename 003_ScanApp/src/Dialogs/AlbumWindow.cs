@@ -101,17 +101,17 @@ public sealed class AlbumWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         ShowInTaskbar = false;
 
-        SaveButton = ScanApp.Views.Build.RibbonButton("Save", "icSave",
+        SaveButton = Views.Build.RibbonButton("Save", "icSave",
             "Write the turns and send the deleted pictures to the " + RecycleBin.Name + " (Ctrl+S)", async (_, _) => await SaveChangesAsync());
-        TurnLeftButton = ScanApp.Views.Build.RibbonButton("Turn left", "icTurnLeft",
+        TurnLeftButton = Views.Build.RibbonButton("Turn left", "icTurnLeft",
             "A quarter turn anticlockwise (Ctrl+Shift+R)", (_, _) => Turn(3));
-        TurnRightButton = ScanApp.Views.Build.RibbonButton("Turn right", "icTurnRight",
+        TurnRightButton = Views.Build.RibbonButton("Turn right", "icTurnRight",
             "A quarter turn clockwise (Ctrl+R)", (_, _) => Turn(1));
-        Turn180Button = ScanApp.Views.Build.RibbonButton("Turn 180°", "icTurn180",
+        Turn180Button = Views.Build.RibbonButton("Turn 180°", "icTurn180",
             "Half a turn", (_, _) => Turn(2));
-        DeleteButton = ScanApp.Views.Build.RibbonButton("Delete", "icTrash",
+        DeleteButton = Views.Build.RibbonButton("Delete", "icTrash",
             "Send to the " + RecycleBin.Name + " when saved (Del)", async (_, _) => await DeleteAsync());
-        ResetButton = ScanApp.Views.Build.RibbonButton("Reset", "icRestore",
+        ResetButton = Views.Build.RibbonButton("Reset", "icRestore",
             "Back as they are on disk", OnReset);
 
         _album = new Album(folder);
@@ -132,20 +132,20 @@ public sealed class AlbumWindow : Window
 
     private void Build()
     {
-        var saveGroup = ScanApp.Views.Build.Group("Album", SaveButton);
-        var turnGroup = ScanApp.Views.Build.Group("Turn", TurnLeftButton, TurnRightButton, Turn180Button);
-        var editGroup = ScanApp.Views.Build.Group("Edit", DeleteButton, ResetButton);
+        var saveGroup = Views.Build.Group("Album", SaveButton);
+        var turnGroup = Views.Build.Group("Turn", TurnLeftButton, TurnRightButton, Turn180Button);
+        var editGroup = Views.Build.Group("Edit", DeleteButton, ResetButton);
 
         // A small square and a large one either side of the slider.
         var smaller = new Rectangle { Width = 8, Height = 8, StrokeThickness = 1.2, VerticalAlignment = VerticalAlignment.Center }.Use(Shape.StrokeProperty, "MutedTextBrush");
         var larger = new Rectangle { Width = 16, Height = 16, StrokeThickness = 1.2, VerticalAlignment = VerticalAlignment.Center }.Use(Shape.StrokeProperty, "MutedTextBrush");
         ToolTip.SetTip(SizeSlider, "How large the thumbnails are");
-        var size = ScanApp.Views.Build.Columns("Auto,Auto,Auto", smaller, SizeSlider, larger);
+        var size = Views.Build.Columns("Auto,Auto,Auto", smaller, SizeSlider, larger);
         size.VerticalAlignment = VerticalAlignment.Center;
         size.Margin = new Thickness(8, 0);
-        var sizeGroup = ScanApp.Views.Build.Group("Size", size);
+        var sizeGroup = Views.Build.Group("Size", size);
 
-        var ribbon = ScanApp.Views.Build.Ribbon(null, saveGroup, turnGroup, editGroup, sizeGroup);
+        var ribbon = Views.Build.Ribbon(null, saveGroup, turnGroup, editGroup, sizeGroup);
 
         Pictures.ItemsPanel = new FuncTemplate<Panel>(() =>
         {
@@ -158,7 +158,7 @@ public sealed class AlbumWindow : Window
         Scroller.Content = Pictures;
         // A press that doesn't land on a card clears the selection – like Explorer's
         // empty space. Seen on the way down, before the card's own press.
-        Scroller.AddHandler(InputElement.PointerPressedEvent, OnPaneDown, RoutingStrategies.Tunnel);
+        Scroller.AddHandler(PointerPressedEvent, OnPaneDown, RoutingStrategies.Tunnel);
 
         EmptyText.Use(TextBlock.ForegroundProperty, "MutedTextBrush");
         StatusText.Use(TextBlock.ForegroundProperty, "MutedTextBrush");
@@ -167,7 +167,7 @@ public sealed class AlbumWindow : Window
         content.Children.Add(Scroller);
         content.Children.Add(EmptyText);
 
-        Content = ScanApp.Views.Build.Shell(ribbon, content, ScanApp.Views.Build.StatusBar(StatusText));
+        Content = Views.Build.Shell(ribbon, content, Views.Build.StatusBar(StatusText));
     }
 
     // -- What's shown -------------------------------------------------------

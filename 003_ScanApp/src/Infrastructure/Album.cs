@@ -165,11 +165,11 @@ namespace ScanApp.Infrastructure
         public Album(string folder)
         {
             Folder = folder;
-            var names = System.IO.Directory.Exists(folder) ? System.IO.Directory.EnumerateFiles(folder) : [];
+            var names = Directory.Exists(folder) ? Directory.EnumerateFiles(folder) : [];
             Pictures = new ObservableCollection<AlbumPicture>(
-                names.Where(f => Extensions.Contains(System.IO.Path.GetExtension(f).ToLowerInvariant())
-                && (System.IO.File.GetAttributes(f) & FileAttributes.Hidden) == 0)
-                    .OrderBy(System.IO.Path.GetFileName, NaturalComparer.Instance)
+                names.Where(f => Extensions.Contains(Path.GetExtension(f).ToLowerInvariant())
+                && (File.GetAttributes(f) & FileAttributes.Hidden) == 0)
+                    .OrderBy(Path.GetFileName, NaturalComparer.Instance)
                     .Select(f => new AlbumPicture(f)));
         }
 
