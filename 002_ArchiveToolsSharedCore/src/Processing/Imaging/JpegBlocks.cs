@@ -425,14 +425,13 @@ public sealed class JpegBlocks
             Components = frame.Select(p =>
             {
                 var (width, height) = GridFor(Width, Height, p.H, p.V, maxH, maxV);
-                var c = new Component
+                return new Component
                 {
                     Id = p.Id, H = p.H, V = p.V, Table = p.Table, BlocksWide = width, BlocksHigh = height,
                     Blocks = (long)width * height * 64 <= int.MaxValue
                         ? new short[width * height * 64]
                         : throw new JpegRefusedException("it is too large"),
                 };
-                return c;
             }).ToArray();
             Progressive = progressive;
             _sequential = !progressive;

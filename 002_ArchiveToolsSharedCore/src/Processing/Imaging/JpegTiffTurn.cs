@@ -1,6 +1,7 @@
 using System;
 using System.Buffers.Binary;
 using System.IO;
+using ArchiveTools.Shared.Processing.Imaging.Codecs;
 
 namespace ArchiveTools.Shared.Processing.Imaging;
 
@@ -16,7 +17,7 @@ public static partial class JpegTiffTurn
             var tiff = Tiff.Head(stream);
             var refusal = tiff.Refusal();
             if (refusal != null) return refusal;
-            stream.Position = tiff.Value(273)!.Value;
+            stream.Position = tiff.Value(TiffTag.StripOffsets)!.Value;
             return JpegBlocks.Refusal(stream);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException)
@@ -38,7 +39,7 @@ public static partial class JpegTiffTurn
 
     // the page's own orientation: tag 274 of its IFD, or 1 when it declares none
     internal static int Orientation(byte[] file)
-        => Tiff.Read(file).Value(274) is { } o and >= 1 and <= 8 ? (int) o : 1;
+        => Tiff.Read(file).Value(TiffTag.Orientation) is { } o and >= 1 and <= 8 ? (int) o : 1;
 
     internal static byte[] Rewrapped(byte[] file, byte[] jpeg, int width, int height, bool transposed,
         (int H, int V)? sampling)
@@ -131,22 +132,22 @@ public static partial class JpegTiffTurn
 
         public string? Refusal()
         {
-            if (Value(259) != 7) return "it is not a TIFF holding a JPG";
+            if (Value(TiffTag.Compression) != 7) return "it is not a TIFF holding a JPG";
             if (U32(_ifd + 2 + 12 * Entries) != 0) return "it holds more than one page";
-            if (Entry(322) != null || Entry(324) != null) return "its JPG is kept in tiles";
-            if (Entry(273) is not { } offset || Count(offset) != 1
-                || Entry(279) is not { } length || Count(length) != 1) return "its JPG is kept in more than one strip";
-            if (Value(273) is not { } at || Value(279) is not { } size || at + (ulong) size > (ulong) _length || size < 4)
+            if (Entry(TiffTag.TileWidth) != null || Entry(TiffTag.TileOffsets) != null) return "its JPG is kept in tiles";
+            if (Entry(TiffTag.StripOffsets) is not { } offset || Count(offset) != 1
+                || Entry(TiffTag.StripByteCounts) is not { } length || Count(length) != 1) return "its JPG is kept in more than one strip";
+            if (Value(TiffTag.StripOffsets) is not { } at || Value(TiffTag.StripByteCounts) is not { } size || at + (ulong) size > (ulong) _length || size < 4)
                 return "it cannot be read";
             return null;
         }
 
         public byte[] Jpeg()
         {
-            var at = Value(273)!.Value;
-            var size = Value(279)!.Value;
+            var at = Value(TiffTag.StripOffsets)!.Value;
+            var size = Value(TiffTag.StripByteCounts)!.Value;
             var strip = _data.AsSpan((int) at, (int) size);
-            if (Entry(347) is not { } bytesAt || U16(bytesAt + 2) is not (1 or 7))
+            if (Entry(TiffTag.JpegTables) is not { } bytesAt || U16(bytesAt + 2) is not (1 or 7))
                 return strip.ToArray();
             var count = (int) Count(bytesAt);
             var start = (int) (count <= 4 ? (uint) (bytesAt + 8) : U32(bytesAt + 8));
@@ -158,22 +159,22 @@ public static partial class JpegTiffTurn
 
         public byte[] With(byte[] jpeg, int width, int height, bool transposed)
         {
-            var was = (int) Value(273)!.Value;
-            var end = was + (int) Value(279)!.Value;
+            var was = (int) Value(TiffTag.StripOffsets)!.Value;
+            var end = was + (int) Value(TiffTag.StripByteCounts)!.Value;
             var nTable = _data.AsSpan(end).IndexOfAnyExcept((byte) 0) < 0 ? was : (_data.Length + 1) & ~1;
             var image = new byte[nTable + jpeg.Length];
             _data.AsSpan(0, Math.Min(nTable, _data.Length)).CopyTo(image);
             jpeg.CopyTo(image, nTable);
             var page = new Tiff(image, image.Length);
-            page.Set(273, (uint) nTable);
-            page.Set(279, (uint) jpeg.Length);
-            page.Set(256, (uint) width);
-            page.Set(257, (uint) height);
-            page.Set(278, (uint) height);
-            page.Set(274, 1);
+            page.Set(TiffTag.StripOffsets, (uint) nTable);
+            page.Set(TiffTag.StripByteCounts, (uint) jpeg.Length);
+            page.Set(TiffTag.ImageWidth, (uint) width);
+            page.Set(TiffTag.ImageLength, (uint) height);
+            page.Set(TiffTag.RowsPerStrip, (uint) height);
+            page.Set(TiffTag.Orientation, 1);
             if (transposed)
             {
-                page.SwapRationals(282, 283);
+                page.SwapRationals(TiffTag.XResolution, TiffTag.YResolution);
                 page.SwapSampling();
             }
             return image;
@@ -204,7 +205,7 @@ public static partial class JpegTiffTurn
         // a SAMPLING word's two units
         public void Sampling(int h, int v)
         {
-            if (Entry(530) is not { } at || U16(at + 2) != Short || Count(at) != 2) return;
+            if (Entry(TiffTag.YCbCrSubsampling) is not { } at || U16(at + 2) != Short || Count(at) != 2) return;
             Put16(at + 8, (ushort) h);
             Put16(at + 10, (ushort) v);
         }
@@ -224,7 +225,7 @@ public static partial class JpegTiffTurn
 
         void SwapSampling()
         {
-            if (Entry(530) is not { } at || U16(at + 2) != Short || Count(at) != 2) return;
+            if (Entry(TiffTag.YCbCrSubsampling) is not { } at || U16(at + 2) != Short || Count(at) != 2) return;
             var hv = U16(at + 8);
             var vh = U16(at + 10);
             Put16(at + 8, vh);

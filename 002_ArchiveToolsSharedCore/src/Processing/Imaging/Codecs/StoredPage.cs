@@ -62,7 +62,7 @@ public sealed class StoredPage
         (DpiX, DpiY) = (DpiY, DpiX);
         var directory = Directory;
         if (directory != null
-            && directory.Tags.TryGetValue(282, out var x) && directory.Tags.TryGetValue(283, out var y))
+            && directory.Tags.TryGetValue(TiffTag.XResolution, out var x) && directory.Tags.TryGetValue(TiffTag.YResolution, out var y))
         {
             (directory.Tags[282], directory.Tags[283]) = (y, x);
         }
