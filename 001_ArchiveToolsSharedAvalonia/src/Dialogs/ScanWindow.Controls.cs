@@ -85,7 +85,7 @@ public partial class ScanWindow
 		StopButton = Look(new Button { Content = "Stop", Margin = new Thickness(12, 0, 0, 0) }, "danger");
 
 		Build();
-		ShowAdjustments(S.Adjustments);
+		ShowAdjustments(Settings.Adjustments);
 
 		Loaded += OnLoaded;
 		Closing += OnClosing;

@@ -107,7 +107,7 @@ public partial class ScanWindow : Window
 
 	public int Written { get; private set; }
 
-	ScanWindowSettings S => _host.Settings;
+	ScanWindowSettings Settings => _host.Settings;
 
 	bool Scanning => _cancel is not null;
 
@@ -182,7 +182,7 @@ public partial class ScanWindow : Window
 		}
 		_filling = true;
 		ScannerBox.ItemsSource = _scanners;
-		ScannerBox.SelectedItem = _scanners.FirstOrDefault(s => s.Id == S.ScannerId) ??
+		ScannerBox.SelectedItem = _scanners.FirstOrDefault(s => s.Id == Settings.ScannerId) ??
 		                          (_scanners.Count == 1 ? _scanners[0] : null);
 		_filling = false;
 		ShowScannerState(State());
@@ -194,8 +194,8 @@ public partial class ScanWindow : Window
 		if (_scanners.Count == 0)
 			return "No scanner found. Is one installed, on and plugged in? "
 			       + "↻ looks again.";
-		if (Scanner is null && S.ScannerId.Length > 0)
-			return (S.ScannerName.Length > 0 ? S.ScannerName : "The scanner chosen before") +
+		if (Scanner is null && Settings.ScannerId.Length > 0)
+			return (Settings.ScannerName.Length > 0 ? Settings.ScannerName : "The scanner chosen before") +
 			       " is not there: turn it on and press ↻, or choose another.";
 		return Scanner is null ? "Choose a scanner." : "";
 	}
@@ -218,8 +218,8 @@ public partial class ScanWindow : Window
 	async void OnScannerChosen(object? sender, SelectionChangedEventArgs e)
 	{
 		if (_filling || Scanner is not { } scanner) return;
-		S.ScannerId = scanner.Id;
-		S.ScannerName = scanner.Name;
+		Settings.ScannerId = scanner.Id;
+		Settings.ScannerName = scanner.Name;
 		_host.SaveSettings();
 		ShowScannerState("");
 		await LoadAbilitiesAsync();
@@ -261,13 +261,13 @@ public partial class ScanWindow : Window
 		ResolutionBox.ItemsSource = dpis.Select(d => d == abilities!.OpticalDpi ? $"{d} dpi (optical)" : $"{d} dpi").ToList();
 		ResolutionBox.Tag = dpis;
 		ResolutionBox.SelectedIndex = dpis.Count == 0 ? -1
-			: dpis.Contains(S.Resolution) ? dpis.ToList().IndexOf(S.Resolution)
-				: dpis.Select((d, i) => (Distance: Math.Abs(d - S.Resolution), Index: i)).Min().Index;
+			: dpis.Contains(Settings.Resolution) ? dpis.ToList().IndexOf(Settings.Resolution)
+				: dpis.Select((d, i) => (Distance: Math.Abs(d - Settings.Resolution), Index: i)).Min().Index;
 		ResolutionBox.IsEnabled = abilities is not null;
 		FeedCard.IsVisible = feeder is not null;
 		BedCard.IsVisible = bed is not null;
 		DuplexRow.IsVisible = abilities?.Duplex == true;
-		DuplexCheck.IsChecked = abilities?.Duplex == true && S.Duplex;
+		DuplexCheck.IsChecked = abilities?.Duplex == true && Settings.Duplex;
 		AutoSizeRow.IsVisible = feeder?.AutoSize == true;
 		AutoSizeCheck.IsChecked = feeder?.AutoSize == true && Page().Auto;
 		IReadOnlyList<PaperSize> feedSizes = feeder is null ? Array.Empty<PaperSize>()
@@ -278,9 +278,9 @@ public partial class ScanWindow : Window
 		FeedSizeHint.Text = feeder is null ? "" : $"The largest page the feeder takes: "
 			+ $"{Shown(feeder.WidthMm)} × {Shown(feeder.HeightMm)} {Unit}.";
 		FillKinds(BedColourKind, BedGreyKind, BedBlackWhiteKind, BedBlackWhite, BedAutoRow, BedButtons,
-			bed, S.BedKinds);
+			bed, Settings.BedKinds);
 		FillKinds(FeedColourKind, FeedGreyKind, FeedBlackWhiteKind, FeedBlackWhite, FeedAutoRow, FeedButtons,
-			feeder, S.FeedKinds);
+			feeder, Settings.FeedKinds);
 		IReadOnlyList<PaperSize> sizes = bed is null ? Array.Empty<PaperSize>()
 			: PaperSizes.Fitting(bed.WidthMm, bed.HeightMm);
 		SizeBox.ItemsSource = sizes.Select(p => $"{p.Name} ({Shown(p.WidthMm)} × {Shown(p.HeightMm)} {Unit})")
@@ -301,18 +301,18 @@ public partial class ScanWindow : Window
 	{
 		if (_filling) return;
 		if (ResolutionBox.Tag is IReadOnlyList<int> dpis && ResolutionBox.SelectedIndex >= 0)
-			S.Resolution = dpis[ResolutionBox.SelectedIndex];
+			Settings.Resolution = dpis[ResolutionBox.SelectedIndex];
 		_host.SaveSettings();
 	}
 
 	int Dpi()
 		=> ResolutionBox.Tag is IReadOnlyList<int> dpis && ResolutionBox.SelectedIndex >= 0
-			? dpis[ResolutionBox.SelectedIndex] : S.Resolution;
+			? dpis[ResolutionBox.SelectedIndex] : Settings.Resolution;
 
 	void OnDuplex(object? sender, RoutedEventArgs e)
 	{
 		if (_filling || _abilities?.Duplex != true) return;
-		S.Duplex = DuplexCheck.IsChecked == true;
+		Settings.Duplex = DuplexCheck.IsChecked == true;
 		_host.SaveSettings();
 	}
 
@@ -348,7 +348,7 @@ public partial class ScanWindow : Window
 	ScanMode? BedMode()
 	{
 		if (_abilities?.Flatbed is null) return null;
-		if (BedKind(S.BedMode) is not null) return S.BedMode;
+		if (BedKind(Settings.BedMode) is not null) return Settings.BedMode;
 		foreach (ScanMode mode in Enum.GetValues<ScanMode>())
 			if (BedKind(mode) is not null) return mode;
 		return null;
@@ -360,7 +360,7 @@ public partial class ScanWindow : Window
 	{
 		if (!_filling && sender is ComboBox box && KindIn(box) is { } kind)
 		{
-			S.BedKinds[ModeOf(box)] = kind;
+			Settings.BedKinds[ModeOf(box)] = kind;
 			_host.SaveSettings();
 			ShowThreshold();
 			ShowAdjustedPreview();
@@ -371,7 +371,7 @@ public partial class ScanWindow : Window
 	{
 		if (!_filling && sender is ComboBox box && KindIn(box) is { } kind)
 		{
-			S.FeedKinds[ModeOf(box)] = kind;
+			Settings.FeedKinds[ModeOf(box)] = kind;
 			_host.SaveSettings();
 			ShowThreshold();
 		}
@@ -392,13 +392,13 @@ public partial class ScanWindow : Window
 	}
 
 	IReadOnlyList<ScanArea> KeptFrames()
-		=> Scanner is { } s && S.Frames.TryGetValue(s.Id, out List<ScanArea>? kept)
+		=> Scanner is { } s && Settings.Frames.TryGetValue(s.Id, out List<ScanArea>? kept)
 			? kept : new List<ScanArea>();
 
 	void OnFramesChanged(object? sender, IReadOnlyList<ScanArea> frames)
 	{
 		if (Scanner is null || ShowingFeed) return;
-		S.Frames[Scanner.Id] = frames.ToList();
+		Settings.Frames[Scanner.Id] = frames.ToList();
 		_host.SaveSettings();
 		ShowSizes();
 		UpdateButtons();
@@ -494,10 +494,10 @@ public partial class ScanWindow : Window
 	FeederPage Page()
 	{
 		string id = Scanner?.Id ?? "";
-		if (!S.Feeder.TryGetValue(id, out FeederPage? page))
+		if (!Settings.Feeder.TryGetValue(id, out FeederPage? page))
 		{
 			SourceAbilities? feeder = _abilities?.Feeder;
-			S.Feeder[id] = page = new FeederPage
+			Settings.Feeder[id] = page = new FeederPage
 			{
 				Width = feeder is { WidthMm: > 0 } ? Math.Min(210, feeder.WidthMm) : 210,
 				Height = feeder is { HeightMm: > 0 } ? Math.Min(297, feeder.HeightMm) : 297,
@@ -576,7 +576,7 @@ public partial class ScanWindow : Window
 	{
 		if (Scanning || Scanner is not { } scanner || _abilities?.Flatbed is not { } flatbed ||
 		    BedKind(mode) is not { } kind) return;
-		S.BedMode = mode;
+		Settings.BedMode = mode;
 		_host.SaveSettings();
 		ShowAdjustedPreview();
 		ScanAdjustments adjustments = _adjustments;
@@ -848,7 +848,7 @@ public partial class ScanWindow : Window
 		ScanAdjustments before = _adjustments;
 		_adjustments = Collected();
 		if (_adjustments == before) return;
-		S.Adjustments = _adjustments;
+		Settings.Adjustments = _adjustments;
 		SaveSoon();
 		ShowValues();
 		ShowProfiles();
@@ -926,8 +926,8 @@ public partial class ScanWindow : Window
 
 	void ShowProfiles()
 	{
-		List<string> names = S.Profiles.Keys.OrderBy(n => n, NaturalComparer.Instance).ToList();
-		string? current = names.FirstOrDefault(n => S.Profiles[n] == _adjustments);
+		List<string> names = Settings.Profiles.Keys.OrderBy(n => n, NaturalComparer.Instance).ToList();
+		string? current = names.FirstOrDefault(n => Settings.Profiles[n] == _adjustments);
 		_filling = true;
 		ProfileBox.ItemsSource = names;
 		ProfileBox.SelectedItem = current;
@@ -938,10 +938,10 @@ public partial class ScanWindow : Window
 
 	void OnProfileChosen(object? sender, SelectionChangedEventArgs e)
 	{
-		if (_filling || ProfileBox.SelectedItem is not string name || !S.Profiles.TryGetValue(name, out ScanAdjustments? chosen)) return;
+		if (_filling || ProfileBox.SelectedItem is not string name || !Settings.Profiles.TryGetValue(name, out ScanAdjustments? chosen)) return;
 		ScanAdjustments before = _adjustments;
 		ShowAdjustments(chosen);
-		S.Adjustments = chosen;
+		Settings.Adjustments = chosen;
 		_host.SaveSettings();
 		ShowAdjustedPreview(histogram: true);
 		Log.Information("Profile {Profile} chosen: {Adjustments} (was {Before})", name, chosen, before);
@@ -950,12 +950,12 @@ public partial class ScanWindow : Window
 	async void OnSaveProfile(object? sender, RoutedEventArgs e)
 	{
 		if (await AskProfileName(this, ProfileBox.SelectedItem as string ?? "") is not { } name) return;
-		if (S.Profiles.Keys.FirstOrDefault(n => string.Equals(n, name, StringComparison.CurrentCultureIgnoreCase)) is { } taken)
+		if (Settings.Profiles.Keys.FirstOrDefault(n => string.Equals(n, name, StringComparison.CurrentCultureIgnoreCase)) is { } taken)
 		{
 			if (!await AskReplaceProfile(this, taken)) return;
-			S.Profiles.Remove(taken);
+			Settings.Profiles.Remove(taken);
 		}
-		S.Profiles[name] = _adjustments;
+		Settings.Profiles[name] = _adjustments;
 		_host.SaveSettings();
 		ShowProfiles();
 		Log.Information("Profile {Profile} saved: {Adjustments}", name, _adjustments);
@@ -964,7 +964,7 @@ public partial class ScanWindow : Window
 	async void OnDeleteProfile(object? sender, RoutedEventArgs e)
 	{
 		if (ProfileBox.SelectedItem is not string name || !await AskDeleteProfile(this, name)) return;
-		S.Profiles.Remove(name);
+		Settings.Profiles.Remove(name);
 		_host.SaveSettings();
 		ShowProfiles();
 		Log.Information("Profile {Profile} deleted", name);
