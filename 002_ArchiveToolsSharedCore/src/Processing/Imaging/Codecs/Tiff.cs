@@ -421,8 +421,8 @@ public static class Tiff
             {
                // Premultiplied colour is divided back out; a fully transparent pixel comes out
                // black.
-               static int Un(int c, int a, int max) => a == 0 ? 0 : (int)Math.Min(max, ((long)c * max + a / 2) / a);
-               r = Un(r, a, max); g = Un(g, a, max); b = Un(b, a, max);
+               static int Unpremultiply(int c, int a, int max) => a == 0 ? 0 : (int)Math.Min(max, ((long)c * max + a / 2) / a);
+               r = Unpremultiply(r, a, max); g = Unpremultiply(g, a, max); b = Unpremultiply(b, a, max);
             }
             if (channels == 1)
             {
