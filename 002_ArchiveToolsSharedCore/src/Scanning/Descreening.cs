@@ -60,18 +60,18 @@ public static class Descreening
         {
             var radius = radii[pass];
             if (radius < 1) continue;
-            Parallel.For(0, height, () => (new int[width], new long[width]),
+            Parallel.For(0, height, () => (Line: new int[width], Sums: new long[width]),
                 (y, _, buffers) =>
                 {
                     for (var c = 0; c < channels; c++)
-                        Box(pixels, y * width * channels + c, channels, width, radius, buffers.Item1, buffers.Item2);
+                        Box(pixels, y * width * channels + c, channels, width, radius, buffers.Line, buffers.Sums);
                     return buffers;
                 }, _ => { });
-            Parallel.For(0, width, () => (new int[height], new long[height]),
+            Parallel.For(0, width, () => (Line: new int[height], Sums: new long[height]),
                 (x, _, buffers) =>
                 {
                     for (var c = 0; c < channels; c++)
-                        Box(pixels, x * channels + c, width * channels, height, radius, buffers.Item1, buffers.Item2);
+                        Box(pixels, x * channels + c, width * channels, height, radius, buffers.Line, buffers.Sums);
                     return buffers;
                 }, _ => { });
         }
@@ -100,18 +100,18 @@ public static class Descreening
         {
             var radius = radii[pass];
             if (radius < 1) continue;
-            Parallel.For(0, height, () => (new int[width], new int[width]),
+            Parallel.For(0, height, () => (Line: new int[width], Sums: new int[width]),
                 (y, _, buffers) =>
                 {
                     for (var c = 0; c < channels; c++)
-                        Box(pixels, y * width * channels + c, channels, width, radius, buffers.Item1, buffers.Item2);
+                        Box(pixels, y * width * channels + c, channels, width, radius, buffers.Line, buffers.Sums);
                     return buffers;
                 }, _ => { });
-            Parallel.For(0, width, () => (new int[height], new int[height]),
+            Parallel.For(0, width, () => (Line: new int[height], Sums: new int[height]),
                 (x, _, buffers) =>
                 {
                     for (var c = 0; c < channels; c++)
-                        Box(pixels, x * channels + c, width * channels, height, radius, buffers.Item1, buffers.Item2);
+                        Box(pixels, x * channels + c, width * channels, height, radius, buffers.Line, buffers.Sums);
                     return buffers;
                 }, _ => { });
         }

@@ -11,7 +11,7 @@ using System.Text.Json.Serialization;
 /// things like  <see cref="Main.IsWhitespace" />, which decide whether a pixel is worth writing or drawing by checking if it's bright first.
 /// Moving whole blocks around is done on the bytes
 /// </summary>
-public readonly record struct Bgr(Byte B, Byte G, Byte R)
+public readonly record struct Bgr(byte B, byte G, byte R)
 {
     public static readonly Bgr White = new(255, 255, 255);
 
@@ -19,11 +19,11 @@ public readonly record struct Bgr(Byte B, Byte G, Byte R)
 
     /// <summary> Weights chosen so green counts sixteen, red eleven and blue five thirty-seconths of white </summary>
     [JsonIgnore]
-    public Byte Gray
+    public byte Gray
     {
         get
         {
-            return (Byte)((R * 11 + G * 16 + B * 5) >> 5);
+            return (byte)((R * 11 + G * 16 + B * 5) >> 5);
         }
     }
 }

@@ -395,10 +395,10 @@ public static partial class Quantizer
                     // near as the palette's choice and as every colour a later layer asked for
                     if (dither)
                     {
-                        var at2 = channels == 1 ? new Bgr((byte)sample[0], (byte)sample[0], (byte)sample[0]) : new Bgr((byte)sample[0], (byte)sample[1], (byte)sample[2]);
-                        long mine = Distance(at2, theirs);
-                        spreads = mine <= Distance(at2, palette[nearestIndex])
-                            && higher[own[index]].All(r => mine <= Distance(at2, r));
+                        var sampled = channels == 1 ? new Bgr((byte)sample[0], (byte)sample[0], (byte)sample[0]) : new Bgr((byte)sample[0], (byte)sample[1], (byte)sample[2]);
+                        long mine = Distance(sampled, theirs);
+                        spreads = mine <= Distance(sampled, palette[nearestIndex])
+                            && higher[own[index]].All(r => mine <= Distance(sampled, r));
                     }
                 }
                 else

@@ -14,8 +14,8 @@ using System.Threading.Tasks;
 /// </summary>
 public sealed class Raster
 {
-    public Raster(Int32 width, Int32 height, Int32 channels, Byte[]? pixels = null,
-        Double dpiX = 0, Double dpiY = 0)
+    public Raster(int width, int height, int channels, byte[]? pixels = null,
+        double dpiX = 0, double dpiY = 0)
     {
         if (channels != 1 && channels != 3) throw new ArgumentOutOfRangeException(nameof(channels));
         if (width < 1 || height < 1) throw new ArgumentOutOfRangeException(nameof(width));
@@ -34,39 +34,39 @@ public sealed class Raster
     }
 
     /// <summary> A blank sheet of the given size filled with one colour </summary>
-    public static Raster Filled(Int32 width, Int32 height, Bgr colour, Boolean gray = false, Double dpi = 0)
+    public static Raster Filled(int width, int height, Bgr colour, bool gray = false, double dpi = 0)
     {
         var raster = new Raster(width, height, gray ? 1 : 3, null, dpi, dpi);
         raster.Fill(colour);
         return raster;
     }
 
-    public Int32 Width { get; private set; }
+    public int Width { get; private set; }
 
-    public Int32 Height { get; private set; }
+    public int Height { get; private set; }
 
     /// <summary> One, a grey byte, or three, blue, green and red, the channel being the last index </summary>
-    public Int32 Channels { get; private set; }
+    public int Channels { get; private set; }
 
-    public Boolean IsGray => Channels == 1;
+    public bool IsGray => Channels == 1;
 
-    public Byte[] Pixels { get; private set; }
+    public byte[] Pixels { get; private set; }
 
     /// <summary>Bytes between the start of one row and the next</summary>
-    public Int32 Stride => Width * Channels;
+    public int Stride => Width * Channels;
 
     /// <summary> The resolution the sheet was scanned at </summary>
-    public Double DpiX { get; set; }
+    public double DpiX { get; set; }
 
-    public Double DpiY { get; set; }
+    public double DpiY { get; set; }
 
     /// <summary> Falls back to six hundred when no resolution was written </summary>
-    public Double Dpi => DpiX > 1 ? DpiX : 600;
+    public double Dpi => DpiX > 1 ? DpiX : 600;
 
     public PixelKind Kind { get; set; }
 
     /// <summary> Swaps in new contents and keeps the kind in step with the channel count </summary>
-    private void Replace(Int32 width, Int32 height, Int32 channels, Byte[] pixels)
+    private void Replace(int width, int height, int channels, byte[] pixels)
     {
         Width = width;
         Height = height;
@@ -91,11 +91,11 @@ public sealed class Raster
 
     public Raster Clone()
     {
-        return new Raster(Width, Height, Channels, (Byte[])Pixels.Clone(), DpiX, DpiY) { Kind = Kind };
+        return new Raster(Width, Height, Channels, (byte[])Pixels.Clone(), DpiX, DpiY) { Kind = Kind };
     }
 
     /// <summary> One pixel, for the few places that touch a single one </summary>
-    public Bgr this[Int32 x, Int32 y]
+    public Bgr this[int x, int y]
     {
         get
         {
@@ -138,17 +138,17 @@ public sealed class Raster
     }
 
     /// <summary> The grey of every pixel, done here so a caller never writes the weighting twice </summary>
-    public Byte[] GrayPixels()
+    public byte[] GrayPixels()
     {
-        if (Channels == 1) return (Byte[])Pixels.Clone();
-        var gray = new Byte[Width * Height];
+        if (Channels == 1) return (byte[])Pixels.Clone();
+        var gray = new byte[Width * Height];
         var source = Pixels;
         Parallel.For(0, Height, y =>
         {
             var src = y * Width * 3;
             for (var x = 0; x < Width; x++, src += 3)
             {
-                gray[y * Width + x] = (Byte)((source[src + 2] * 11 + source[src + 1] * 16 + source[src] * 5) >> 5);
+                gray[y * Width + x] = (byte)((source[src + 2] * 11 + source[src + 1] * 16 + source[src] * 5) >> 5);
             }
         });
         return gray;
@@ -164,7 +164,7 @@ public sealed class Raster
     public void ToColour()
     {
         if (Channels == 3) return;
-        var colour = new Byte[Width * Height * 3];
+        var colour = new byte[Width * Height * 3];
         for (var index = 0; index < Pixels.Length; index++)
         {
             colour[index * 3] = colour[index * 3 + 1] = colour[index * 3 + 2] = Pixels[index];
@@ -177,7 +177,7 @@ public sealed class Raster
     /// Quarter turns by writing rows into columns, which is what a turn is and needs no interpolation
     /// because every byte moves exactly onto another.
     /// </summary>
-    public void Turn(Int32 degrees)
+    public void Turn(int degrees)
     {
         degrees = (degrees % 360 + 360) % 360;
         if (degrees == 0) return;
@@ -186,7 +186,7 @@ public sealed class Raster
         var c = Channels;
         var (nw, nh) = degrees == 180 ? (w, h) : (h, w);
         var source = Pixels;
-        var turned = new Byte[source.Length];
+        var turned = new byte[source.Length];
         Parallel.For(0, nh, y =>
         {
             for (var x = 0; x < nw; x++)
@@ -208,20 +208,20 @@ public sealed class Raster
     }
 
     /// <summary> A copy of one region, clipped to the picture, whatever the channel count </summary>
-    public Raster Area(Int32 x, Int32 y, Int32 width, Int32 height)
+    public Raster Area(int x, int y, int width, int height)
     {
         var (left, top, w, h) = Clamped(x, y, width, height);
         return new Raster(w, h, Channels, Copied(left, top, w, h), DpiX, DpiY) { Kind = Kind };
     }
 
-    public void Crop(Int32 x, Int32 y, Int32 width, Int32 height)
+    public void Crop(int x, int y, int width, int height)
     {
         var (left, top, w, h) = Clamped(x, y, width, height);
         if (w == Width && h == Height) return;
         Replace(w, h, Channels, Copied(left, top, w, h));
     }
 
-    private (Int32 Left, Int32 Top, Int32 Width, Int32 Height) Clamped(Int32 x, Int32 y, Int32 width, Int32 height)
+    private (int Left, int Top, int Width, int Height) Clamped(int x, int y, int width, int height)
     {
         var left = Math.Clamp(x, 0, Width - 1);
         var top = Math.Clamp(y, 0, Height - 1);
@@ -230,9 +230,9 @@ public sealed class Raster
         return (left, top, right - left, bottom - top);
     }
 
-    private Byte[] Copied(Int32 left, Int32 top, Int32 w, Int32 h)
+    private byte[] Copied(int left, int top, int w, int h)
     {
-        var slice = new Byte[w * h * Channels];
+        var slice = new byte[w * h * Channels];
         for (var row = 0; row < h; row++)
         {
             Buffer.BlockCopy(Pixels, ((top + row) * Width + left) * Channels, slice, row * w * Channels, w * Channels);
@@ -245,7 +245,7 @@ public sealed class Raster
     /// Makes this picture the given region, blank in the background colour where the region sticks
     /// out of this one.
     /// </summary>
-    public void Extent(Int32 x, Int32 y, Int32 width, Int32 height, Bgr background)
+    public void Extent(int x, int y, int width, int height, Bgr background)
     {
         var canvas = Filled(width, height, background, IsGray);
         var left = Math.Max(0, x);
@@ -265,7 +265,7 @@ public sealed class Raster
     }
 
     /// <summary> Everything outside the region becomes the colour </summary>
-    public void FillOutside(Int32 x, Int32 y, Int32 width, Int32 height, Bgr colour)
+    public void FillOutside(int x, int y, int width, int height, Bgr colour)
     {
         for (var row = 0; row < Height; row++)
         {
@@ -281,13 +281,13 @@ public sealed class Raster
     }
 
     /// <summary> Averaged per channel over the clipped region, summed into Int64s so a large block cannot wrap, and rounded to nearest </summary>
-    public Bgr Mean(Int32 x, Int32 y, Int32 width, Int32 height)
+    public Bgr Mean(int x, int y, int width, int height)
     {
         var left = Math.Clamp(x, 0, Width - 1);
         var top = Math.Clamp(y, 0, Height - 1);
         var right = Math.Clamp(x + width, left + 1, Width);
         var bottom = Math.Clamp(y + height, top + 1, Height);
-        Int64 b = 0, g = 0, r = 0;
+        long b = 0, g = 0, r = 0;
         for (var row = top; row < bottom; row++)
         {
             for (var column = left; column < right; column++)
@@ -309,18 +309,18 @@ public sealed class Raster
         var area = (right - left) * (bottom - top);
         if (Channels == 1)
         {
-            var gray = (Byte)((b + area / 2) / area);
+            var gray = (byte)((b + area / 2) / area);
             return new Bgr(gray, gray, gray);
         }
 
-        return new Bgr((Byte)((b + area / 2) / area), (Byte)((g + area / 2) / area), (Byte)((r + area / 2) / area));
+        return new Bgr((byte)((b + area / 2) / area), (byte)((g + area / 2) / area), (byte)((r + area / 2) / area));
     }
 
     /// <summary>
     /// Rotate in place about the middle, growing the bounds to fit and filling what is outside
     /// with a colour.
     /// </summary>
-    public void Rotate(Double degrees, Bgr background)
+    public void Rotate(double degrees, Bgr background)
     {
         if (Math.Abs(degrees) < 1e-9) return;
         var theta = degrees * Math.PI / 180;
@@ -329,15 +329,15 @@ public sealed class Raster
         var w = Width;
         var h = Height;
         var c = Channels;
-        var nw = (Int32)Math.Ceiling(Math.Abs(w * cos) + Math.Abs(h * sin) - 1e-6);
-        var nh = (Int32)Math.Ceiling(Math.Abs(w * sin) + Math.Abs(h * cos) - 1e-6);
+        var nw = (int)Math.Ceiling(Math.Abs(w * cos) + Math.Abs(h * sin) - 1e-6);
+        var nh = (int)Math.Ceiling(Math.Abs(w * sin) + Math.Abs(h * cos) - 1e-6);
         var source = Pixels;
-        var target = new Byte[nw * nh * c];
+        var target = new byte[nw * nh * c];
         var gray = background.Gray;
         var fill = c == 1 ? new[] { gray } : new[] { background.B, background.G, background.R };
         Parallel.For(0, nh, y =>
         {
-            Span<Double> sum = stackalloc Double[3];
+            Span<double> sum = stackalloc double[3];
             for (var x = 0; x < nw; x++)
             {
                 var rx = x + 0.5 - nw / 2.0;
@@ -359,7 +359,7 @@ public sealed class Raster
                 Bicubic(source, w, h, c, sx, sy, fill, sum);
                 for (var channel = 0; channel < c; channel++)
                 {
-                    target[o + channel] = (Byte)Math.Clamp(Math.Round(sum[channel]), 0, 255);
+                    target[o + channel] = (byte)Math.Clamp(Math.Round(sum[channel]), 0, 255);
                 }
             }
         });
@@ -370,14 +370,14 @@ public sealed class Raster
     /// Which pixels of the rotated bounds read well inside the source picture, so the ones that
     /// read nothing or only the edge can be told apart.
     /// </summary>
-    public static Boolean[] RotatedFromPicture(Int32 w, Int32 h, Double degrees)
+    public static bool[] RotatedFromPicture(int w, int h, double degrees)
     {
         var theta = degrees * Math.PI / 180;
         var cos = Math.Cos(theta);
         var sin = Math.Sin(theta);
-        var nw = (Int32)Math.Ceiling(Math.Abs(w * cos) + Math.Abs(h * sin) - 1e-6);
-        var nh = (Int32)Math.Ceiling(Math.Abs(w * sin) + Math.Abs(h * cos) - 1e-6);
-        var inside = new Boolean[nw * nh];
+        var nw = (int)Math.Ceiling(Math.Abs(w * cos) + Math.Abs(h * sin) - 1e-6);
+        var nh = (int)Math.Ceiling(Math.Abs(w * sin) + Math.Abs(h * cos) - 1e-6);
+        var inside = new bool[nw * nh];
         Parallel.For(0, nh, y =>
         {
             for (var x = 0; x < nw; x++)
@@ -393,14 +393,14 @@ public sealed class Raster
     }
 
     /// <summary>One cubic, summed per channel where the neighbours reach off the picture read the fill</summary>
-    public static void Bicubic(Byte[] source, Int32 w, Int32 h, Int32 c, Double x, Double y, Byte[] fill, Span<Double> sum)
+    public static void Bicubic(byte[] source, int w, int h, int c, double x, double y, byte[] fill, Span<double> sum)
     {
-        var px = (Int32)Math.Floor(x);
-        var py = (Int32)Math.Floor(y);
+        var px = (int)Math.Floor(x);
+        var py = (int)Math.Floor(y);
         var tx = x - px;
         var ty = y - py;
-        Span<Double> fx = stackalloc Double[4];
-        Span<Double> fy = stackalloc Double[4];
+        Span<double> fx = stackalloc double[4];
+        Span<double> fy = stackalloc double[4];
         Weights(tx, fx);
         Weights(ty, fy);
         for (var channel = 0; channel < c; channel++)
@@ -415,7 +415,7 @@ public sealed class Raster
             {
                 var xx = px - 1 + i;
                 var weight = fx[i] * fy[j];
-                if ((UInt32)xx < (UInt32)w && (UInt32)yy < (UInt32)h)
+                if ((uint)xx < (uint)w && (uint)yy < (uint)h)
                 {
                     var o = (yy * w + xx) * c;
                     for (var channel = 0; channel < c; channel++)
@@ -434,7 +434,7 @@ public sealed class Raster
         }
     }
 
-    private static void Weights(Double t, Span<Double> w)
+    private static void Weights(double t, Span<double> w)
     {
         var t2 = t * t;
         var t3 = t2 * t;
@@ -448,7 +448,7 @@ public sealed class Raster
     /// Area sampling each way through floats, so blocks of white survive being shrunk and swapped
     /// with their surround, which nearest or linear filtering does not.
     /// </summary>
-    public void Resize(Int32 width, Int32 height)
+    public void Resize(int width, int height)
     {
         width = Math.Max(1, width);
         height = Math.Max(1, height);
@@ -456,47 +456,47 @@ public sealed class Raster
         var c = Channels;
         var horizontal = Resample(Pixels, Width, Height, c, width, true);
         var full = Resample(horizontal, width, Height, c, height, false);
-        var bytes = new Byte[full.Length];
+        var bytes = new byte[full.Length];
         for (var index = 0; index < full.Length; index++)
         {
-            bytes[index] = (Byte)Math.Clamp(Math.Round(full[index]), 0, 255);
+            bytes[index] = (byte)Math.Clamp(Math.Round(full[index]), 0, 255);
         }
 
         Replace(width, height, c, bytes);
     }
 
     /// <summary> Nothing done when it already fits, because a sheet smaller than the cap is left alone </summary>
-    public void ShrinkToFit(Int32 longest)
+    public void ShrinkToFit(int longest)
     {
         if (Width <= longest && Height <= longest) return;
-        var scale = (Double)longest / Math.Max(Width, Height);
-        Resize((Int32)Math.Max(1, Math.Round(Width * scale)), (Int32)Math.Max(1, Math.Round(Height * scale)));
+        var scale = (double)longest / Math.Max(Width, Height);
+        Resize((int)Math.Max(1, Math.Round(Width * scale)), (int)Math.Max(1, Math.Round(Height * scale)));
     }
 
     /// <summary>
     /// One axis of a resize. When shrinking, each output takes the source pixels covering its span,
     /// weighted by how much of the span they cover; when enlarging, it blends the two nearest.
     /// </summary>
-    private static Single[] Resample<T>(T[] source, Int32 w, Int32 h, Int32 c, Int32 size, Boolean horizontal)
+    private static float[] Resample<T>(T[] source, int w, int h, int c, int size, bool horizontal)
         where T : unmanaged, INumberBase<T>
     {
         var along = horizontal ? w : h;
         var across = horizontal ? h : w;
         var tw = horizontal ? size : w;
         var th = horizontal ? h : size;
-        var target = new Single[tw * th * c];
+        var target = new float[tw * th * c];
         if (size == along)
         {
             for (var index = 0; index < target.Length; index++)
             {
-                target[index] = Single.CreateTruncating(source[index]);
+                target[index] = float.CreateTruncating(source[index]);
             }
 
             return target;
         }
 
-        var taps = new (Int32 Index, Single Weight)[size][];
-        var ratio = (Double)along / size;
+        var taps = new (int Index, float Weight)[size][];
+        var ratio = (double)along / size;
         for (var index = 0; index < size; index++)
         {
             var starts = new List<(int, float)>();
@@ -504,19 +504,19 @@ public sealed class Raster
             {
                 var start = index * ratio;
                 var end = start + ratio;
-                for (var p = (Int32)Math.Floor(start); p < Math.Min(along, (Int32)Math.Ceiling(end)); p++)
+                for (var p = (int)Math.Floor(start); p < Math.Min(along, (int)Math.Ceiling(end)); p++)
                 {
                     var covered = Math.Min(end, p + 1) - Math.Max(start, p);
-                    if (covered > 1e-9) starts.Add((p, (Single)(covered / ratio)));
+                    if (covered > 1e-9) starts.Add((p, (float)(covered / ratio)));
                 }
             }
             else
             {
                 var centre = (index + 0.5) * ratio - 0.5;
-                var i = (Int32)Math.Floor(centre);
+                var i = (int)Math.Floor(centre);
                 var weight = centre - i;
-                starts.Add((Math.Clamp(i, 0, along - 1), (Single)(1 - weight)));
-                starts.Add((Math.Clamp(i + 1, 0, along - 1), (Single)weight));
+                starts.Add((Math.Clamp(i, 0, along - 1), (float)(1 - weight)));
+                starts.Add((Math.Clamp(i + 1, 0, along - 1), (float)weight));
             }
 
             taps[index] = starts.ToArray();
@@ -528,15 +528,15 @@ public sealed class Raster
             {
                 for (var channel = 0; channel < c; channel++)
                 {
-                    Single sum = 0;
+                    float sum = 0;
                     foreach (var (at, weight) in taps[index])
                     {
                         var o = horizontal ? (line * w + at) * c + channel : (at * w + line) * c + channel;
-                        sum += Single.CreateTruncating(source[o]) * weight;
+                        sum += float.CreateTruncating(source[o]) * weight;
                     }
 
-                    var out1 = horizontal ? (line * tw + index) * c + channel : (index * tw + line) * c + channel;
-                    target[out1] = sum;
+                    var targetAt = horizontal ? (line * tw + index) * c + channel : (index * tw + line) * c + channel;
+                    target[targetAt] = sum;
                 }
             }
         });
@@ -544,7 +544,7 @@ public sealed class Raster
     }
 
     /// <summary> Corners in picture coordinates </summary>
-    public void FillPolygon(IReadOnlyList<(Double X, Double Y)> corners, Bgr colour)
+    public void FillPolygon(IReadOnlyList<(double X, double Y)> corners, Bgr colour)
     {
         foreach (var (y, x1, x2) in PolygonSpans(corners, Width, Height))
         {
@@ -559,12 +559,12 @@ public sealed class Raster
     /// The spans a polygon covers by taking each row's crossings, which is the parity rule ordinarily
     /// and the non zero winding rule when  <paramref name="winding" /> is set.
     /// </summary>
-    public static IEnumerable<(Int32 Y, Int32 X1, Int32 X2)> PolygonSpans(
-        IReadOnlyList<(Double X, Double Y)> corners, Int32 width, Int32 height, Boolean winding = false)
+    public static IEnumerable<(int Y, int X1, int X2)> PolygonSpans(
+        IReadOnlyList<(double X, double Y)> corners, int width, int height, bool winding = false)
     {
         if (corners.Count < 3) yield break;
-        var top = Math.Max(0, (Int32)Math.Floor(corners.Min(p => p.Y)));
-        var bottom = Math.Min(height - 1, (Int32)Math.Ceiling(corners.Max(p => p.Y)));
+        var top = Math.Max(0, (int)Math.Floor(corners.Min(p => p.Y)));
+        var bottom = Math.Min(height - 1, (int)Math.Ceiling(corners.Max(p => p.Y)));
         if (winding)
         {
             foreach (var span in WindingSpans(corners, width, top, bottom))
@@ -575,7 +575,7 @@ public sealed class Raster
             yield break;
         }
 
-        var crossings = new List<Double>();
+        var crossings = new List<double>();
         for (var y = top; y <= bottom; y++)
         {
             double sample = y + 0.5;
@@ -593,8 +593,8 @@ public sealed class Raster
             crossings.Sort();
             for (var index = 0; index + 1 < crossings.Count; index += 2)
             {
-                var x1 = Math.Max(0, (Int32)Math.Ceiling(crossings[index] - 0.5));
-                var x2 = Math.Min(width, (Int32)Math.Ceiling(crossings[index + 1] - 0.5));
+                var x1 = Math.Max(0, (int)Math.Ceiling(crossings[index] - 0.5));
+                var x2 = Math.Min(width, (int)Math.Ceiling(crossings[index + 1] - 0.5));
                 if (x2 > x1) yield return (y, x1, x2);
             }
         }
@@ -605,15 +605,15 @@ public sealed class Raster
     /// stretch of the polygon lying over it, which leaves a pixel the edge only partly crosses
     /// partly covered rather than wholly in or out.
     /// </summary>
-    public static void PolygonCoverage(IReadOnlyList<(Double X, Double Y)> corners, Int32 width, Int32 height,
-        Action<Int32, Int32, Single> covered)
+    public static void PolygonCoverage(IReadOnlyList<(double X, double Y)> corners, int width, int height,
+        Action<int, int, float> covered)
     {
         if (corners.Count < 3 || width <= 0 || height <= 0) return;
-        var top = Math.Max(0, (Int32)Math.Floor(corners.Min(p => p.Y)));
-        var bottom = Math.Min(height - 1, (Int32)Math.Ceiling(corners.Max(p => p.Y)));
-        const Int32 stripes = 16;
-        var line = new Single[width];
-        var crossings = new List<(Double X, Int32 Sign)>();
+        var top = Math.Max(0, (int)Math.Floor(corners.Min(p => p.Y)));
+        var bottom = Math.Min(height - 1, (int)Math.Ceiling(corners.Max(p => p.Y)));
+        const int stripes = 16;
+        var line = new float[width];
+        var crossings = new List<(double X, int Sign)>();
         for (var row = top; row <= bottom; row++)
         {
             Array.Clear(line);
@@ -647,9 +647,9 @@ public sealed class Raster
                     var left = Math.Max(0, crossings[index].X);
                     var right = Math.Min(width, crossings[index + 1].X);
                     if (right <= left) continue;
-                    for (var column = (Int32)Math.Floor(left); column < width && column < right; column++)
+                    for (var column = (int)Math.Floor(left); column < width && column < right; column++)
                     {
-                        var step = (Single)(Math.Min(right, column + 1) - Math.Max(left, column));
+                        var step = (float)(Math.Min(right, column + 1) - Math.Max(left, column));
                         if (step <= 0) continue;
                         line[column] += step / stripes;
                         first = Math.Min(first, column);
@@ -669,10 +669,10 @@ public sealed class Raster
     }
 
     /// <summary> The non zero winding spans of a polygon with any number of corners </summary>
-    private static IEnumerable<(Int32 Y, Int32 X1, Int32 X2)> WindingSpans(
-        IReadOnlyList<(Double X, Double Y)> corners, Int32 width, Int32 top, Int32 bottom)
+    private static IEnumerable<(int Y, int X1, int X2)> WindingSpans(
+        IReadOnlyList<(double X, double Y)> corners, int width, int top, int bottom)
     {
-        var crossings = new List<(Double X, Int32 Sign)>();
+        var crossings = new List<(double X, int Sign)>();
         for (var y = top; y <= bottom; y++)
         {
             double sample = y + 0.5;
@@ -697,21 +697,21 @@ public sealed class Raster
             {
                 count += crossings[index].Sign;
                 if (count == 0) continue;
-                var x1 = Math.Max(0, (Int32)Math.Ceiling(crossings[index].X - 0.5));
-                var x2 = Math.Min(width, (Int32)Math.Ceiling(crossings[index + 1].X - 0.5));
+                var x1 = Math.Max(0, (int)Math.Ceiling(crossings[index].X - 0.5));
+                var x2 = Math.Min(width, (int)Math.Ceiling(crossings[index + 1].X - 0.5));
                 if (x2 > x1) yield return (y, x1, x2);
             }
         }
     }
 
     /// <summary> Write a patch over the picture with its top-left at (x, y), done a row at a time because it is a byte copy each </summary>
-    public void Paste(Raster patch, Int32 x, Int32 y)
+    public void Paste(Raster patch, int x, int y)
     {
         if (patch.Channels != Channels) throw new ArgumentException("Channels differ");
         for (var row = 0; row < patch.Height; row++)
         {
             var targetY = y + row;
-            if ((UInt32)targetY >= (UInt32)Height)
+            if ((uint)targetY >= (uint)Height)
             {
                 continue;
             }
@@ -724,7 +724,7 @@ public sealed class Raster
         }
     }
 
-    public void Level(Double blackPercent, Double whitePercent, Double gamma)
+    public void Level(double blackPercent, double whitePercent, double gamma)
     {
         var lut = LevelTable(blackPercent, whitePercent, gamma);
         var pixels = Pixels;
@@ -735,25 +735,25 @@ public sealed class Raster
     }
 
     /// <summary> Levels given as percentages of the range </summary>
-    public static Byte[] LevelTable(Double blackPercent, Double whitePercent, Double gamma)
+    public static byte[] LevelTable(double blackPercent, double whitePercent, double gamma)
     {
         return Levelled(blackPercent / 100 * 255, whitePercent / 100 * 255, gamma);
     }
 
     /// <summary> Levels already held as absolute numbers rather than a percentage </summary>
-    public static Byte[] LevelTableOfLevels(Int32 black, Int32 white, Double gamma)
+    public static byte[] LevelTableOfLevels(int black, int white, double gamma)
     {
         return Levelled(black, white, gamma);
     }
 
-    private static Byte[] Levelled(Double black, Double white, Double gamma)
+    private static byte[] Levelled(double black, double white, double gamma)
     {
         var scale = Math.Max(1e-9, white - black);
-        var answer = new Byte[256];
+        var answer = new byte[256];
         for (var shade = 0; shade < 256; shade++)
         {
             var probability = Math.Clamp((shade - black) / scale, 0, 1);
-            answer[shade] = (Byte)Math.Clamp(Math.Round(255 * Math.Pow(probability, 1.0 / gamma)), 0, 255);
+            answer[shade] = (byte)Math.Clamp(Math.Round(255 * Math.Pow(probability, 1.0 / gamma)), 0, 255);
         }
 
         return answer;

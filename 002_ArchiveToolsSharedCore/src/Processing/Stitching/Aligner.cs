@@ -175,7 +175,7 @@ public static class Aligner
 
         // Only the matches between parts the anchor reaches go into the fit.
         var agreed = alignment.Matches
-            .Where(m => reached.Contains(m.Key.Item1) && reached.Contains(m.Key.Item2))
+            .Where(m => reached.Contains(m.Key.From) && reached.Contains(m.Key.To))
             .ToDictionary(m => m.Key, m => m.Value);
 
         // Recorded scans the matches did not reach keep their recorded places.

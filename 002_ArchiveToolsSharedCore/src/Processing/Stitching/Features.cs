@@ -34,7 +34,7 @@ public static class Features
             List<(PointD A, PointD B)> pairs = Pairs(unrotated, rotated);
             if (Environment.GetEnvironmentVariable("STITCH_DEBUG") == "1")
             {
-                Console.WriteLine($"    points: quarter {quarter}: {unrotated.Count} and {rotated.Count} corners, {pairs.Count} pairs, consensus {(pairs.Count < 6 ? null : Consensus(pairs)?.Item2)}");
+                Console.WriteLine($"    points: quarter {quarter}: {unrotated.Count} and {rotated.Count} corners, {pairs.Count} pairs, consensus {(pairs.Count < 6 ? null : Consensus(pairs)?.Kept)}");
             }
             if (pairs.Count < 6)
             {
@@ -194,7 +194,7 @@ public static class Features
 
     /// The placement that the most of the pairs agree on, guessed from two pairs at a time and
     /// then refitted on every pair that lands within four pixels of it.
-    private static (Similarity, int)? Consensus(List<(PointD A, PointD B)> pairs)
+    private static (Similarity Fit, int Kept)? Consensus(List<(PointD A, PointD B)> pairs)
     {
         var random = new Random(1234);
         int best = 0;

@@ -201,7 +201,7 @@ public static class Tiff
       {
          var plane = index / perPlane;
          var n = index % perPlane;
-         var across2 = n % across;
+         var column = n % across;
          var y0 = n / across * chunkH;
          var rows = tiled ? chunkH : Math.Min(chunkH, h - y0);
 
@@ -217,7 +217,7 @@ public static class Tiff
          if (p.Predictor == 2) Undifference(chunk, chunkRowBytes, rows, perPixel, bits, ifd.Motorola);
          else if (p.Predictor == 3) throw new PictureRefusedException("it holds floating-point samples");
 
-         var xBytes = (int)((long)across2 * chunkW * bitsPerPixel / 8);
+         var xBytes = (int)((long)column * chunkW * bitsPerPixel / 8);
          var copy = (int)Math.Min(chunkRowBytes, rowBytes - xBytes);
          for (var y = 0; y < rows && y0 + y < h; y++)
             Buffer.BlockCopy(chunk, y * chunkRowBytes, buffers[plane], (int)((y0 + y) * rowBytes) + xBytes, copy);
