@@ -50,8 +50,8 @@ public sealed class GlassCard : ContentControl
             {
                 var (glass, says, width, height, unit) = Boxes[i];
                 var (w, h) = typed[i];
-                if (w is { } w1) { width.Text = w1 > 0 ? Shown(w1) : ""; }
-                if (h is { } h2) { height.Text = h2 > 0 ? Shown(h2) : ""; }
+                if (w is { } typedWidth) { width.Text = typedWidth > 0 ? Shown(typedWidth) : ""; }
+                if (h is { } typedHeight) { height.Text = typedHeight > 0 ? Shown(typedHeight) : ""; }
                 width.PlaceholderText = Shown(glass.SaidWidth);
                 height.PlaceholderText = Shown(glass.SaidHeight);
                 unit.Text = Unit;

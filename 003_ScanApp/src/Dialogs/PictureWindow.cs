@@ -199,7 +199,7 @@ public sealed partial class PictureWindow : Window
     {
         if (!System.IO.Path.GetExtension(path).StartsWith(".tif", StringComparison.OrdinalIgnoreCase)) return 1;
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-        return Math.Max(1, StoredPicture.TiffPages(stream).Item2.Count);
+        return Math.Max(1, StoredPicture.TiffPages(stream).Kinds.Count);
     }
 
     /// <summary>Shows how the window stands: what can be done now, the tools in hand, the deleted mark, the status and the zoom.</summary>

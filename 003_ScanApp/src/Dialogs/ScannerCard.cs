@@ -122,7 +122,7 @@ public sealed class ScannerCard : ContentControl
 
     // Empty is for the scanner's own; anything else is a width and a height each a
     // number above zero, and not larger than the scanner says it is.
-    public (string, string)? Check()
+    public (string Title, string Message)? Check()
     {
         foreach (var box in Scanners)
             {
@@ -160,23 +160,23 @@ public sealed class ScannerCard : ContentControl
             var scanner = box.Scanner;
             if (box.Width is not null && Size(box) is { } size)
                 {
-                scanner.Width = size.Item1;
-                scanner.Height = size.Item2;
+                scanner.Width = size.Width;
+                scanner.Height = size.Height;
                 }
-            if (box.Brightness is { } brightness && TryLevel(brightness, scanner.SaidBrightness, out var value1))
+            if (box.Brightness is { } brightness && TryLevel(brightness, scanner.SaidBrightness, out var brightnessLevel))
                 {
-                scanner.Brightness = value1;
+                scanner.Brightness = brightnessLevel;
                 }
-            if (box.Contrast is { } contrast && TryLevel(contrast, scanner.SaidContrast, out var value2))
+            if (box.Contrast is { } contrast && TryLevel(contrast, scanner.SaidContrast, out var contrastLevel))
                 {
-                scanner.Contrast = value2;
+                scanner.Contrast = contrastLevel;
                 }
             }
     }
 
     // A little more than the scanner says it is is read as rounding and clamped to it;
     // anything larger is refused.
-    private (double, double)? Size(Boxes boxes)
+    private (double Width, double Height)? Size(Boxes boxes)
     {
         var scanner = boxes.Scanner;
         // Half the last digit shown, in millimetres, so what was rounded up for the

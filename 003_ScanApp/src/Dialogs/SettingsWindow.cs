@@ -73,7 +73,7 @@ public sealed class SettingsWindow : Window
         if (ScannerCard.Check() is { } problem)
         {
             Pages.Show("Scanning");
-            await MessageDialog.ShowAsync(this, "Settings", problem.Item1, problem.Item2);
+            await MessageDialog.ShowAsync(this, "Settings", problem.Title, problem.Message);
             return;
         }
         var settings = App.Settings;
