@@ -64,10 +64,10 @@ public static class SettingsStore
 
     /// <summary>What <paramref name="file"/> holds under the keys
     /// <paramref name="written"/> does not: the insides of an object this
-    /// version has members of too descend, so a member added inside one is
+    /// version has members of too are gone into, so a member added inside one is
     /// neither lost to this version's save nor copied in whole and so not
-    /// changed by it. A file this cannot read is given as it is, being
-    /// written.</summary>
+    /// changed by it. Where the file cannot be read, <paramref name="written"/>
+    /// is given as it is.</summary>
     public static string KeepUnread(string written, string file, Type type, JsonSerializerOptions options)
     {
         try

@@ -5,17 +5,17 @@ namespace ArchiveTools.Shared.Scanning;
 /// </summary>
 public sealed record PaperSize(string Name, double WidthMm, double HeightMm)
 {
-    private const double tolerance = 0.5;
+    private const double Tolerance = 0.5;
 
     /// <summary>
     /// Whether a scanned piece of glass measures this, to within a small margin – scans are never quite millimetre-exact
     /// </summary>
     public bool Matches(double width, double height) =>
-        Math.Abs(width - WidthMm) <= tolerance && Math.Abs(height - HeightMm) <= tolerance;
+        Math.Abs(width - WidthMm) <= Tolerance && Math.Abs(height - HeightMm) <= Tolerance;
 
     /// <summary>
-    /// Whether this sheet would fit on a piece of glass measuring the given size – within tolerance so a sheet a hair's breadth from filling the glass still counts
+    /// Whether this sheet would fit on a piece of glass measuring the given size – within the tolerance so a sheet a hair's breadth from filling the glass still counts
     /// </summary>
     public bool Fits(double glassWidth, double glassHeight) =>
-        WidthMm <= glassWidth + tolerance && HeightMm <= glassHeight + tolerance;
+        WidthMm <= glassWidth + Tolerance && HeightMm <= glassHeight + Tolerance;
 }
